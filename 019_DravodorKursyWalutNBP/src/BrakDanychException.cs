@@ -1,0 +1,24 @@
+using System;
+using System.Runtime.Serialization;
+
+namespace Dravodor.KursyWalutNBP
+{
+    /// <summary>
+    /// Raised when the service answers 404, or when a currency filter leaves a single-day table
+    /// empty.
+    /// </summary>
+    [Serializable]
+    public class BrakDanychException : Exception
+    {
+        public BrakDanychException() { }
+
+        public BrakDanychException(String message) : base(message) { }
+
+        public BrakDanychException(String message, Exception inner) : base(message, inner) { }
+
+        /// <summary>
+        /// This constructor does not pass the serialization data to the base constructor.
+        /// </summary>
+        protected BrakDanychException(SerializationInfo info, StreamingContext context) { }
+    }
+}
