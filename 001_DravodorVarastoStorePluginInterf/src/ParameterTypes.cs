@@ -13,6 +13,15 @@ namespace Dravodor.VarastoStore.PluginInterface
         /// <summary>
         /// User specific parameter that overrides what ever settings are in Global parameters
         /// </summary>
-        User = 2
+        User = 2,
+
+        /// <summary>
+        /// Kinds of plugin-defined parameters named by the plugins
+        /// </summary>
+        Source = 3,
+        Parameter = 4,
+        Input = 5,
+        Static = 6,
+        System = 7
     }
 }

@@ -34,5 +34,12 @@ namespace Dravodor.VarastoStore.PluginInterface
         /// 64-bit Integer
         /// </summary>
         Int64 = 6,
+
+        /// <summary>
+        /// Other names used by the plugins: Memo and Text are strings, Numeric a 64-bit integer
+        /// </summary>
+        Memo = String,
+        Text = String,
+        Numeric = Int64,
     }
 }

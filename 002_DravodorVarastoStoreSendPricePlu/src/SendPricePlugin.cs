@@ -338,7 +338,7 @@ namespace Dravodor.VarastoStore.SendPricePlugin
                         DisplayName   = "Ilość rekordów",
                         ReadOnly  = true,
                         Type          =  ParameterTypes.Source,
-                        ValueType     = ParameterValueType.Text ,  
+                        ValueType     = ParameterValueType.Int ,  
                         Visable       = false
                     },
                     new Parameter
@@ -349,7 +349,7 @@ namespace Dravodor.VarastoStore.SendPricePlugin
                         DisplayName   = "Timeout w sekundach",
                         ReadOnly  = true,
                         Type          =  ParameterTypes.Source,
-                        ValueType     = ParameterValueType.Text ,  
+                        ValueType     = ParameterValueType.Int ,  
                         Visable       = false
                     },
                     new Parameter
