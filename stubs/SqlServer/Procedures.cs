@@ -28,21 +28,25 @@ namespace SqlServerStandIn
 
         public byte[] Rpc(byte[] msg)
         {
-            var r = new TdsReader(msg);
-            r.Pos = r.I32(); // skip ALL_HEADERS
-            int nameLen = r.U16();
-            string proc = nameLen == 0xFFFF ? "sp_" + r.U16() : r.Chars(nameLen);
-            r.U16(); // option flags
-            var ps = new List<Param>();
-            while (!r.AtEnd && r.Peek != 0xFF && r.Peek != 0x80)
-            {
-                var p = new Param { Name = r.BVarChar(), Output = (r.U8() & 1) != 0 };
-                p.Type = r.Type();
-                p.Value = r.Value(p.Type);
-                ps.Add(p);
-            }
             var w = new TdsWriter();
-            try { Answer(proc, ps, w); }
+            string proc = "";
+            try
+            {
+                var r = new TdsReader(msg);
+                r.Pos = r.I32(); // skip ALL_HEADERS
+                int nameLen = r.U16();
+                proc = nameLen == 0xFFFF ? "sp_" + r.U16() : r.Chars(nameLen);
+                r.U16(); // option flags
+                var ps = new List<Param>();
+                while (!r.AtEnd && r.Peek != 0xFF && r.Peek != 0x80)
+                {
+                    var p = new Param { Name = r.BVarChar(), Output = (r.U8() & 1) != 0 };
+                    p.Type = r.Type();
+                    p.Value = r.Value(p.Type);
+                    ps.Add(p);
+                }
+                Answer(proc, ps, w);
+            }
             catch (Exception ex)
             {
                 Console.Error.WriteLine($"{proc}: {ex}");
