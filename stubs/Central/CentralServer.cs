@@ -92,7 +92,7 @@ namespace Central
 
         public static void Main(string[] args)
         {
-            var server = Start(args.Length > 0 ? args[0] : Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "central.settings.json"));
+            var server = Start(args.Length > 0 ? args[0] : Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Central", "central.settings.json"));
             Console.WriteLine($"Central stand-in on {string.Join(" ", server.Prefixes)} data={server.DataFolder} records={server.RecordsFolder}");
             var stop = new ManualResetEvent(false);
             Console.CancelKeyPress += (s, e) => { e.Cancel = true; stop.Set(); };
