@@ -13,6 +13,10 @@ namespace Dravodor.VarastoStore.Settings
         [Description("iHurt - Sprzedaż Hurtowa")]
         iSH = 1,
         [Description("iFK - Finanse i Księgowość")]
-        iFK = 2
+        iFK = 2,
+        /// <summary>
+        /// Nazwa z wcześniejszej wersji (migracja z 0.8.x): baza sprzedaży hurtowej.
+        /// </summary>
+        Wfirma = iSH
     }
 }

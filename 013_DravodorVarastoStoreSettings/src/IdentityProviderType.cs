@@ -13,6 +13,11 @@ namespace Dravodor.VarastoStore.Settings
 
         DomainDatabase = 1,
 
-        UserCredentials = 2
+        UserCredentials = 2,
+
+        /// <summary>
+        /// Nazwa z wcześniejszej wersji: dane logowania klienta pochodzą z bazy domenowej.
+        /// </summary>
+        ClientCredentials = DomainDatabase
     }
 }
