@@ -39,6 +39,11 @@ namespace Dravodor.VarastoStore.Model
         Task<CentralResultDTO> GetProductDataUpdateProduct(string apiUri, IList<KeyValuePair<string, string>> parameters, OAuthTokenResult token, IList<KeyValuePair<string, string>> headers);
 
         Task<bool> ReportState(PluginLogDto dto, OAuthTokenResult token);
+
+        /// <summary>
+        /// Posts the package file as multipart form data to central, with its import id and numbers.
+        /// </summary>
+        Task<CentralResultDTO> SendPostZipToCentral(string apiUri, IList<KeyValuePair<string, string>> parameters, PluginManagement.DTOs.SendPostDataDto dto, OAuthTokenResult token, IList<KeyValuePair<string, string>> headers);
     }
 
     public enum HostTarget

@@ -1,5 +1,3 @@
-using GcmSharp;
-using GcmSharp.Serialization;
 using Dravodor.VarastoStore.Model.Infrastructure.Extensions;
 using RestSharp;
 using RestSharp.Serializers;

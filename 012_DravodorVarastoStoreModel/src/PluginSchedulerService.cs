@@ -71,7 +71,7 @@ namespace Dravodor.VarastoStore.Model
             };
 
             var job = JobBuilder.Create<GenericPluginJob>().WithIdentity(pluginJobName, "PluginGroup")
-                .SetJobData(new JobDataMap(jdm))
+                .SetJobData(new JobDataMap((IDictionary<string, object>)jdm))
                 .Build();
 
             var trigger = TriggerBuilder.Create().WithIdentity(pluginJobName, "PluginGroup")

@@ -22,16 +22,16 @@ namespace Dravodor.VarastoStore.Model
         /// Detected by text match on the raw body, so any POST body that mentions both property
         /// names is taken as a zipped package upload.
         /// </summary>
-        public override bool CanHandle(string instanceName, string apiUri, string apiMethod, IList<KeyValuePair<string, string>> parameters, string body)
+        public override bool CanHandle(HostTarget hostTarget, string instanceName, string apiUri, string apiMethod, IList<KeyValuePair<string, string>> parameters, string body)
         {
             var isPackage = body != null && body.Contains("FileToSendFullPath") && body.Contains("ImportId");
             
             // The POST check ignores case, so "Post" and "POST" also match; a null apiMethod
-            // throws here.
-            return apiMethod.Equals("post", StringComparison.InvariantCultureIgnoreCase) && isPackage;
+            // throws here. The package always goes to central, as in SendGetZipToCentralHandler.
+            return apiMethod.Equals("post", StringComparison.InvariantCultureIgnoreCase) && isPackage && hostTarget == HostTarget.Central;
         }
 
-        protected override async Task<CentralResultDTO> HandleRequest(string instanceName, string apiUri, string apiMethod, IList<KeyValuePair<string, string>> parameters, string body, IList<KeyValuePair<string, string>> headers)
+        protected override async Task<CentralResultDTO> HandleRequest(HostTarget hostTarget, string instanceName, string apiUri, string apiMethod, IList<KeyValuePair<string, string>> parameters, string body, IList<KeyValuePair<string, string>> headers, ResultType resultType)
         {
             var centralService = varastoCentralServiceFactory.GetService(instanceName);
             // The body is parsed only here; CanHandle looked for the property names in the text

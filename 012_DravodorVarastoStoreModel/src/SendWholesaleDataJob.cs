@@ -1,4 +1,3 @@
-using GcmSharp.Serialization;
 using NLog;
 using Polly;
 using Quartz;
@@ -59,7 +58,7 @@ namespace Dravodor.VarastoStore.Model
 
                 
             logger.Info($"{Name}({instanceName}) - start");
-            long? instructionId = null;
+            Guid? instructionId = null;
             try
             {
                 var tsPath = fileService.CheckFilePathAndCreateFolderIfDoesNotExist(GetTimestampFilePath());
@@ -154,19 +153,20 @@ namespace Dravodor.VarastoStore.Model
                 return Path.Combine("Timestamp", $"ts{instanceName}.txt");
         }
 
-        private void GetParametersFromJobData(IJobExecutionContext context, out long? instructionId, out long? startFromTimestamp)
+        private void GetParametersFromJobData(IJobExecutionContext context, out Guid? instructionId, out long? startFromTimestamp)
         {
             instructionId = null;
             startFromTimestamp = null;
-            if (context.MergedJobDataMap.Contains("instructionId"))
+            if (context.MergedJobDataMap.Contains(GenericPluginJob.InstructionIdNameConst))
             {
-                // The direct cast needs a boxed long in the job data; an int or string there
-                // throws InvalidCastException.
-                instructionId = (long)context.MergedJobDataMap.Get("instructionId");
+                // ManualJobService puts the instruction's Guid under this key.
+                instructionId = context.MergedJobDataMap.Get(GenericPluginJob.InstructionIdNameConst) as Guid?;
             }
 
             if (context.MergedJobDataMap.Contains("timestamp"))
             {
+                // The direct cast needs a boxed long in the job data; an int or string there
+                // throws InvalidCastException.
                 startFromTimestamp = (long)context.MergedJobDataMap.Get("timestamp");
             }
 

@@ -41,6 +41,22 @@ namespace Dravodor.VarastoStore.Model
         /// </summary>
         [Obsolete("This method will be deleted. Please use SendHttpGetRequest")]
         Task<CentralResultDTO> SendGetZipToCentral(string apiUri, IList<KeyValuePair<string, string>> parameters, string body, IList<KeyValuePair<string, string>> headers);
+        /// <summary>
+        /// Uploads one zipped package of an import (SendPostZipToCentralHandler).
+        /// </summary>
+        Task<CentralResultDTO> SendPostZipToCentral(string apiUri, IList<KeyValuePair<string, string>> parameters, PluginManagement.DTOs.SendPostDataDto dto, IList<KeyValuePair<string, string>> headers);
+        /// <summary>
+        /// Token parameter read as whole seconds; missing or not a number gives the SQL default of 30.
+        /// </summary>
+        int GetTimeoutFromTokenParameters(string name);
+        /// <summary>
+        /// Token parameter read as a package size; missing or not a number gives 20000.
+        /// </summary>
+        int GetNumberOfRecords(string name);
+        /// <summary>
+        /// Posts one package of stock rows to central; false when central refuses it or there is no token.
+        /// </summary>
+        bool SendWholeserviceData(WholesaleAndClientAppDataDTOList data);
 
         Task<bool> ReportState(PluginLogDto pluginHistory);
         Task<PluginAuthorizationRepsonseDto> GetPluginAuthorizationData(IEnumerable<PluginAuthorizationRequestDto> plugins);

@@ -738,6 +738,59 @@ namespace Dravodor.VarastoStore.Model
 
         }
 
+        public async Task<CentralResultDTO> SendPostZipToCentral(string apiUri, IList<KeyValuePair<string, string>> parameters, PluginManagement.DTOs.SendPostDataDto dto, OAuthTokenResult token, IList<KeyValuePair<string, string>> headers)
+        {
+            try
+            {
+                if (token == null || token.AccessToken == null)
+                {
+                    return new CentralResultDTO(false, null, "Brak tokena!");
+                }
+
+                using (var client = new RestSharp.RestClient(httpClientFactory.CreateClient("default")))
+                {
+                    string apiResource = GetApiResource(apiUri, parameters);
+                    var request = new RestRequest(new Uri(new Uri(GetBaseUrl(HostTarget.Central, apiUri)), apiResource), Method.Post);
+                    request.ApplyCustomHeaders(headers);
+                    request.AddHeader("Authorization", $"Bearer {token.AccessToken}");
+                    request.Timeout = GetTimeout(parameters);
+                    foreach (var p in GetQueryParameters(parameters))
+                    {
+                        request.AddQueryParameter(p.Key, p.Value);
+                    }
+                    request.AddParameter(nameof(dto.ImportId), dto.ImportId.ToString());
+                    request.AddParameter(nameof(dto.PackageNumber), dto.PackageNumber);
+                    request.AddParameter(nameof(dto.TotalPackages), dto.TotalPackages);
+                    request.AddFile("files", dto.FileToSendFullPath, "application/zip");
+
+                    var response = await client.ExecuteAsync(request, CancellationToken.None).ConfigureAwait(false);
+                    switch (response.StatusCode)
+                    {
+                        case System.Net.HttpStatusCode.OK:
+                        case System.Net.HttpStatusCode.Created:
+                        case System.Net.HttpStatusCode.Accepted:
+                        case System.Net.HttpStatusCode.NoContent:
+                            return new CentralResultDTO(true, response.Content, null);
+                        case System.Net.HttpStatusCode.Unauthorized:
+                            logger.Warn("Token wygasł, ale spróbujemy się zalogować ponownie");
+                            throw new UnauthorizedAccessException();
+                        default:
+                            logger.Error("SendPostZipToCentral - nie udało się wysłać paczki do centrali. Błąd REST: {Blad}", response.GetDetailedErrorMessage());
+                            return null;
+                    }
+                }
+            }
+            catch (UnauthorizedAccessException)
+            {
+                throw;
+            }
+            catch (Exception err)
+            {
+                logger.Error(err, "Błąd w komunikacji z centralą (POST zip)");
+                return new CentralResultDTO(false, null, err.Message);
+            }
+        }
+
         public Task<bool> ReportState(PluginLogDto dto, OAuthTokenResult token)
         {
             // Validation happens synchronously, before any task is created, so bad arguments throw

@@ -29,6 +29,11 @@ namespace Dravodor.VarastoStore.Model
         private OAuthTokenResult Token { get; set; }
         private Dictionary<string, string> Parameters { get; set; }
 
+        /// <summary>
+        /// Central endpoint of the stock rows sent by SendWholesaleDataJob.
+        /// </summary>
+        public const string WholesaleDataApiUri = "/api/WholesaleAndClientAppData";
+
         private readonly TimeSpan CacheLoginDataTime = TimeSpan.FromHours(1);
         private DateTime NextLoginDataRefreshFromDB = DateTime.MinValue;
         private readonly string instanceName;
@@ -668,6 +673,46 @@ namespace Dravodor.VarastoStore.Model
             }
 
             return result;
+        }
+
+        public async Task<CentralResultDTO> SendPostZipToCentral(
+            string apiUri,
+            IList<KeyValuePair<string, string>> parameters,
+            PluginManagement.DTOs.SendPostDataDto dto,
+            IList<KeyValuePair<string, string>> headers
+        )
+        {
+            var result = await gatewayResiliencePipeline.ExecuteAsync(
+                            async cancelationToken => await gatewayService.SendPostZipToCentral(apiUri, parameters, dto, Token, headers).ConfigureAwait(false)
+                        ).ConfigureAwait(false);
+
+            if (result == null)
+            {
+                return new CentralResultDTO(false, null, "Could not get any response");
+            }
+
+            return result;
+        }
+
+        public int GetTimeoutFromTokenParameters(string name)
+        {
+            return int.TryParse(GetParameterFromToken(name), out var timeout) ? timeout : 30;
+        }
+
+        public int GetNumberOfRecords(string name)
+        {
+            return int.TryParse(GetParameterFromToken(name), out var numberOfRecords) ? numberOfRecords : 20000;
+        }
+
+        public bool SendWholeserviceData(WholesaleAndClientAppDataDTOList data)
+        {
+            if (!ValidateToken())
+            {
+                LoginUser(false);
+            }
+
+            var result = SendHttpPostRequest(HostTarget.Central, WholesaleDataApiUri, null, JsonConvert.SerializeObject(data), null).GetAwaiter().GetResult();
+            return result.Success;
         }
 
         /// <summary>

@@ -29,7 +29,7 @@ namespace Dravodor.VarastoStore.Model
             var pluginDir = Path.GetDirectoryName(location);
             // The interface library is expected beside the plugin's own assembly; a missing file
             // makes GetAssemblyName throw.
-            var interfaceFullPath = (string)Path.Combine(pluginDir, this.interfaceDllFileName);
+            var interfaceFullPath = (string)Path.Combine(pluginDir, interfaceDllFileName);
             var interfaceAssemblyName = AssemblyName.GetAssemblyName(interfaceFullPath);
             // Stays null when the interface library carries no version.
             string interfaceVersion = null;

@@ -39,8 +39,6 @@ namespace Dravodor.VarastoStore.Model
                 return Array.Find(pluginType.BaseType.GetInterfaces(), p => VarastoPluginInterfaceVersionType.VarastoPluginIterfaceType.Contains(p));
         }
 
-        private readonly DispatcherHandlerAbstract dispacherChain;
-
         #region IVarastoHost
 
         public async Task<Dravodor.VarastoStore.PluginInterface.CentralResultDTO> SendGetToCentral(

@@ -9,7 +9,6 @@ using Seterlund.CodeGuard;
 using Newtonsoft.Json;
 using System.Net.NetworkInformation;
 using Dravodor.VarastoStore.PluginInterface;
-using Dravodor.VarastoStore.Model.VarastoPlugins;
 using Autofac;
 using System.Net.Http;
 using System.Net.Http.Headers;

@@ -14,17 +14,12 @@ using System.Collections.Concurrent;
 using System.Security;
 using NLog;
 using Dravodor.VarastoStore.PluginInterface;
-using Dravodor.VarastoStore.PluginInterface.DTO;
-using Dravodor.VarastoStore.Exceptions;
 using Polly;
 using Polly.CircuitBreaker;
 using Polly.Registry;
 using Polly.Retry;
 using Polly.Timeout;
 using RestSharp;
-using Dravodor.VarastoStore.Integrations;
-using Dravodor.VarastoStore.VarastoIntegracjeRto.Plugin.Model;
-using Dravodor.VarastoStore.PluginInterface.Proxies.Requests;
 using System.Security.Authentication;
 using DeviceId;
 using Newtonsoft.Json;
@@ -34,17 +29,12 @@ using NLog.Targets;
 using System.ServiceProcess;
 using System.Xml.Serialization;
 using DeviceId.Encoders;
-using Dravodor.VarastoStore.Requests.Contracts;
-using Dravodor.VarastoStore.Helpers;
 using DeviceId.Formatters;
-using Polly.Registry.Noop;
 using System.Transactions;
 using Seterlund.CodeGuard;
 using Dravodor.VarastoStore.Model;
 using System.Net.Http;
 using Microsoft.Extensions.DependencyInjection;
-using DispatcherHandlerInvalidRequest = Dravodor.VarastoStore.Model.DispatcherHandlerInvalidRequest;
-using DispatcherHandlerPluginProxyDisabled = Dravodor.VarastoStore.Model.DispatcherHandlerPluginProxyDisabled;
 
 #pragma warning disable CA1416 // Walidacja zgodności z platformą
 

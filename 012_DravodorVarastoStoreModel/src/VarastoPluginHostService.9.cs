@@ -3,7 +3,6 @@ using Autofac.Builder;
 using Dravodor.VarastoStore.Model.Infrastructure;
 using Dravodor.VarastoStore.Model.PluginManagement.DTOs;
 using Dravodor.VarastoStore.PluginInterface;
-using Dravodor.VarastoStore.PluginInterface.Configuration;
 using Newtonsoft.Json;
 using NLog;
 using Polly;
@@ -207,7 +206,7 @@ namespace Dravodor.VarastoStore.Model
                 // Remote values only overwrite parameters already defined and typed as String;
                 // unknown keys and other types are ignored. For example, {"Days": 7} sets a String
                 // parameter named Days to "7".
-                if (predefinedParameter != null && predefinedParameter.Type == ParameterTypes.String)
+                if (predefinedParameter != null && predefinedParameter.ValueType == ParameterValueType.String)
                 {
                     predefinedParameter.Value = Convert.ToString(remoteParameter.Value, CultureInfo.InvariantCulture);
                 }

@@ -1,5 +1,4 @@
 using Autofac;
-using Dravodor.VarastoStore.Model.DataTransfer;
 using Dravodor.VarastoStore.Model.Infrastructure;
 using Dravodor.VarastoStore.PluginInterface;
 using Newtonsoft.Json;

@@ -6,7 +6,6 @@ using System.Diagnostics;
 using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
-using Dravodor.VarastoStore.Model.Extensions;
 using NLog;
 
 namespace Dravodor.VarastoStore.Model.Repository

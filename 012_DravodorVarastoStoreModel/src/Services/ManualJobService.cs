@@ -1,4 +1,3 @@
-using Dravodor.VarastoStore.PluginInterface.Controls;
 using Newtonsoft.Json;
 using NLog;
 using Quartz;

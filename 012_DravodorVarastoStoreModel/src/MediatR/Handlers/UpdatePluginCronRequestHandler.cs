@@ -1,4 +1,3 @@
-using Dravodor.VarastoStore.PluginInterface.Controls;
 using MediatR;
 using NLog;
 using Quartz;
@@ -9,7 +8,7 @@ using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
 
-namespace Dravodor.VarastoStore.Model.MediatR.Handlers
+namespace Dravodor.VarastoStore.Model.Handlers
 {
     public class UpdatePluginCronRequestHandler : IRequestHandler<UpdatePluginCronRequest, bool>
     {

@@ -1,0 +1,9 @@
+namespace Dravodor.VarastoStore.Model
+{
+    /// <summary>
+    /// Marks a repository.
+    /// </summary>
+    public interface IRepository
+    {
+    }
+}
