@@ -5,6 +5,7 @@ using System.Net.Http;
 using System.Net.Http.Headers;
 using System.Reflection;
 using Autofac;
+using Module = Autofac.Module;
 using Autofac.Extensions.DependencyInjection;
 using Dravodor.VarastoStore.Model;
 using Dravodor.VarastoStore.Model.Infrastructure;

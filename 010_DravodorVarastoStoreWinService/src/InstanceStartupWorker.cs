@@ -50,7 +50,7 @@ namespace Dravodor.VarastoStore.WinService
 				{
 					// A false return and an exception both count as a failed attempt and go on to
 					// the wait.
-					var loginOk = centralService.LoginUser(firstRunAttempt: false);
+					var loginOk = centralService.LoginUser(force: false);
 					if (loginOk)
 					{
 						e.Result = true;

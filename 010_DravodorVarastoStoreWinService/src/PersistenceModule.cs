@@ -1,5 +1,6 @@
 using System.Reflection;
 using Autofac;
+using Module = Autofac.Module;
 using Dravodor.VarastoStore.Model;
 using Dravodor.VarastoStore.Model.Repository;
 using NLog;

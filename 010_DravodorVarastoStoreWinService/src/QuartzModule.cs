@@ -1,5 +1,6 @@
 using System.Reflection;
 using Autofac;
+using Module = Autofac.Module;
 using Autofac.Extras.Quartz;
 
 // ReSharper disable CheckNamespace

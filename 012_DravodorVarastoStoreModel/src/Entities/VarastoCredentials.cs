@@ -6,8 +6,8 @@ using System.Text;
 namespace Dravodor.VarastoStore.Model.Entities
 {
     /// <summary>
-    /// Derives from EqualityComparer, so the overrides compare two arguments. Instance calls such
-    /// as credentials.Equals(other) resolve to object.Equals and compare references.
+    /// Derives from EqualityComparer, so the overrides compare two arguments; instance calls such
+    /// as credentials.Equals(other) compare the username and password through them.
     /// </summary>
     public class VarastoCredentials : EqualityComparer<VarastoCredentials>
     {
@@ -41,6 +41,10 @@ namespace Dravodor.VarastoStore.Model.Entities
 
             return false;
         }
+
+        public override bool Equals(object obj) => obj is VarastoCredentials other && Equals(this, other);
+
+        public override int GetHashCode() => GetHashCode(this);
 
         /// <summary>
         /// Hashes this instance's fields, not obj's.
