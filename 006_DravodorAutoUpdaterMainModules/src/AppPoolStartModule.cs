@@ -53,7 +53,7 @@ namespace Dravodor.AutoUpdater.MainModules
                             LogInfo("Application pool '{0}' is already running.", poolName);
                             continue;
                         }
-                        else if (!appPool.State.In(ObjectState.Starting, ObjectState.Started))
+                        else if (!new[] { ObjectState.Starting, ObjectState.Started }.Contains(appPool.State))
                         {
                             appPool.Start();
                         }

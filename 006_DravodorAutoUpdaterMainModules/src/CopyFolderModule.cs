@@ -1,5 +1,6 @@
 using Dravodor.AutoUpdater.Interface;
 using Dravodor.AutoUpdater.Model;
+using Microsoft.Extensions.Logging;
 using Newtonsoft.Json.Linq;
 using Polly;
 using Polly.Retry;

@@ -45,7 +45,7 @@ namespace Dravodor.AutoUpdater.MainModules
                         }
                         else
                         {
-                            Host.SetProperty<Version>("App.AssemblyVersion", assemblyVersion);
+                            Host.SetProperty("App.AssemblyVersion", assemblyVersion);
                         }
 
                         return true;

@@ -6,7 +6,6 @@ using System.Threading.Tasks;
 using Dravodor.AutoUpdater.Interface;
 using Dravodor.AutoUpdater.Model;
 using Dravodor.AutoUpdater.MainModules.FileModules.DTOs;
-using Dravodor.AutoUpdater.MainModules.ZipFileModule.DTOs;
 using Newtonsoft.Json;
 using Polly;
 using System.Text.RegularExpressions;

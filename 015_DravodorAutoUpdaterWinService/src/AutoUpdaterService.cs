@@ -145,7 +145,7 @@ namespace Dravodor.AutoUpdater.WinService
             logger.Info("AutoUpdater STOP signal received. Shutting down...");
             // The scheduler goes down first, waiting for running jobs to complete.
             var sched = schedulerFactory.GetScheduler().GetAwaiter().GetResult();
-            sched?.Shutdown(true);
+            sched?.Shutdown(true).GetAwaiter().GetResult();
 
             if (startupWorker != null)
             {
@@ -180,7 +180,7 @@ namespace Dravodor.AutoUpdater.WinService
 
             foreach (var job in updateProcedureService.GetJobs())
             {
-                var jobData = new Dictionary<string, object>
+                IDictionary<string, object> jobData = new Dictionary<string, object>
                 {
                     { GenericUpdaterJob.JobNameConst, job.Name }
                 };
@@ -336,10 +336,13 @@ namespace Dravodor.AutoUpdater.WinService
                 }
                 else
                 {
-                    logger.Error(e, "Error during reading failSafeProcedure.json... entering fail safe procedure");
+                    // A failure of the fail-safe procedure itself propagates to the caller.
+                    logger.Error(e, "Error during reading failSafeProcedure.json");
+                    throw;
                 }
 
-                updateProcedure = JsonConvert.DeserializeObject<UpdateProcedure>(File.ReadAllText(GetFailSafeProcedureFileName()));
+                // The fail-safe file is loaded with its variables filled in, like the main one.
+                updateProcedure = LoadUpdateProcedure(true);
 
                 updateProcedureService.SetUpdateProcedure(updateProcedure);
             }
