@@ -92,7 +92,7 @@ namespace Dravodor.AutoUpdater.KolexModules
             }
             finally
             {
-                Marshal.ReleaseComObject(kolex);
+                if (Marshal.IsComObject(kolex)) Marshal.ReleaseComObject(kolex);
             }
         }
     }

@@ -123,13 +123,13 @@ namespace Dravodor.AutoUpdater.KolexModules
                 var resultPresentConfig = kolex.PobierzWersje(out version, out dllVersion, out detils);
                 if (resultPresentConfig == 0)
                 {
-                    this.LogInfo(string.Format("Wersja bazy:{0}, wersja DLL: {1}", version, dllVersion));
+                    this.LogInfo(string.Format("OK: Wersja bazy:{0}, wersja DLL: {1}", version, dllVersion));
                     versionResult = true;
                 }
                 else
                 {
                     this.LogError(
-                        string.Format("OK: Kolex PobierzWersje result {0}. Details: {1}",
+                        string.Format("Kolex PobierzWersje result {0}. Details: {1}",
                         resultPresentConfig, detils));
                 }
             }
@@ -142,7 +142,7 @@ namespace Dravodor.AutoUpdater.KolexModules
             {
                 // Released even when the probe throws, so a failing host does not leave the COM
                 // object alive until finalization.
-                Marshal.ReleaseComObject(kolex);
+                if (Marshal.IsComObject(kolex)) Marshal.ReleaseComObject(kolex);
             }
 
             if (versionResult) return 1; // Host works
@@ -177,7 +177,7 @@ namespace Dravodor.AutoUpdater.KolexModules
             }
             finally
             {
-                Marshal.ReleaseComObject(kolex);
+                if (Marshal.IsComObject(kolex)) Marshal.ReleaseComObject(kolex);
             }
 
             if (versionResult) return 2; // domain object works

@@ -148,18 +148,18 @@ namespace Dravodor.AutoUpdater.KolexModules
                     // already WYK, so both calls are skipped then.
                     if (pliki.Count != 0 && !StatusPrzesylki(kolexPrzesylka, przesylka, out result))
                     {
-                        Marshal.ReleaseComObject(kolexPrzesylka);
+                        if (Marshal.IsComObject(kolexPrzesylka)) Marshal.ReleaseComObject(kolexPrzesylka);
                         LogError(result);
                         return false;
                     }
-                    Marshal.ReleaseComObject(kolexPrzesylka);
+                    if (Marshal.IsComObject(kolexPrzesylka)) Marshal.ReleaseComObject(kolexPrzesylka);
                     
                 }
                 return true;
             }
             finally
             {
-                Marshal.ReleaseComObject(kolex);
+                if (Marshal.IsComObject(kolex)) Marshal.ReleaseComObject(kolex);
             }
         }
 	

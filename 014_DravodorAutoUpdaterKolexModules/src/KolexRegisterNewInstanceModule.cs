@@ -18,7 +18,8 @@ namespace Dravodor.AutoUpdater.KolexModules
 		{
 			// Created before the try so the finally block always has an object to release. If
 			// creation itself throws, there is nothing to release.
-			var kolexKli = (IKOLEx2_KLI)Activator.CreateInstance(Type.GetTypeFromCLSID(new Guid("827DE399-184F-416F-8B03-7080F9428D1E")));
+			// No COM activation off Windows (Mono): the same class is created directly there.
+			var kolexKli = (IKOLEx2_KLI)(Environment.OSVersion.Platform == PlatformID.Win32NT ? Activator.CreateInstance(Type.GetTypeFromCLSID(new Guid("827DE399-184F-416F-8B03-7080F9428D1E"))) : new KOLEx2_KLI());
 
 			try
 			{
@@ -57,7 +58,7 @@ namespace Dravodor.AutoUpdater.KolexModules
 					IdAplikacji = parameters.ApplicationId,
 				};
 
-				var generatorInstalacjiXmlRequest = Serialize(generatorInstalacji);
+				var generatorInstalacjiXmlRequest = Serialize<GeneratorInstalacji.GeneratorInstalacji>(generatorInstalacji);
 
 				string resultXml;
 				var generatorInstalacjiResult = kolexKli.GeneratorInstalacji(generatorInstalacjiXmlRequest, out resultXml);
@@ -79,7 +80,7 @@ namespace Dravodor.AutoUpdater.KolexModules
 			finally
 			{
 				// Runs on every exit path, including the early returns above.
-				Marshal.ReleaseComObject(kolexKli);
+				if (Marshal.IsComObject(kolexKli)) Marshal.ReleaseComObject(kolexKli);
 			}
 		}
 

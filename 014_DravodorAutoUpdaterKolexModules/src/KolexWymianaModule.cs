@@ -14,7 +14,8 @@ namespace Dravodor.AutoUpdater.KolexModules
 		/// </summary>
 		public override bool Execute(string jsonParams, string propertyContext)
 		{
-			var kolexKli = (IKOLEx2_KLI) Activator.CreateInstance(Type.GetTypeFromCLSID(new Guid("827DE399-184F-416F-8B03-7080F9428D1E")));
+			// No COM activation off Windows (Mono): the same class is created directly there.
+			var kolexKli = (IKOLEx2_KLI)(Environment.OSVersion.Platform == PlatformID.Win32NT ? Activator.CreateInstance(Type.GetTypeFromCLSID(new Guid("827DE399-184F-416F-8B03-7080F9428D1E"))) : new KOLEx2_KLI());
 
 			try
 			{
@@ -37,7 +38,7 @@ namespace Dravodor.AutoUpdater.KolexModules
 				};
 				LogHost(parameters.KolexParameters.Host);
 
-				var wymianaXmlRequest = Serialize(wymiana);
+				var wymianaXmlRequest = Serialize<Wymiana.Wymiana>(wymiana);
 
 				string resultMessage;
 				// A nonzero code is logged with the request XML, and the method still returns true
@@ -55,7 +56,7 @@ namespace Dravodor.AutoUpdater.KolexModules
 			}
 			finally
 			{
-				Marshal.ReleaseComObject(kolexKli);
+				if (Marshal.IsComObject(kolexKli)) Marshal.ReleaseComObject(kolexKli);
 			}
 		}
 

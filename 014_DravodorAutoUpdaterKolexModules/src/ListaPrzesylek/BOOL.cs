@@ -1,0 +1,4 @@
+namespace Dravodor.AutoUpdater.KolexModules.ListaPrzesylek
+{
+	public enum BOOL { TAK, NIE }
+}

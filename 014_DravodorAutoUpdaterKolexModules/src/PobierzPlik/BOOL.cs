@@ -1,0 +1,4 @@
+namespace Dravodor.AutoUpdater.KolexModules.PobierzPlik
+{
+	public enum BOOL { TAK, NIE }
+}
