@@ -153,9 +153,9 @@ namespace Dravodor.AutoUpdater.Interface
                 Regex.Replace(
                     Regex.Replace(
                         Regex.Replace(value,
-                            "{programfilesx64}", GetProgramFilesFolder(true), RegexOptions.IgnoreCase),
-                            "{programfiles}", GetProgramFilesFolder(false), RegexOptions.IgnoreCase),
-                            "{programdata}", GetEnvironmentVariable("programdata"), RegexOptions.IgnoreCase),
+                            "{programfilesx64}", GetProgramFilesFolder(true) ?? "", RegexOptions.IgnoreCase),
+                            "{programfiles}", GetProgramFilesFolder(false) ?? "", RegexOptions.IgnoreCase),
+                            "{programdata}", GetEnvironmentVariable("programdata") ?? "", RegexOptions.IgnoreCase),
                             "{date}", DateTime.Now.ToString("yyyyMMdd"), RegexOptions.IgnoreCase);
         }
     }

@@ -169,8 +169,7 @@ namespace KOLEx2_Klient
             if (!Directory.Exists(Przesylki)) return new XElement[0];
             return Directory.GetFiles(Przesylki, "Przesylka.xml", SearchOption.AllDirectories).Select(XElement.Load)
                 .Where(p => zadanie.Elements().All(e => e.Value == "" || p.Element(e.Name.LocalName) == null
-                    || string.Equals(p.Element(e.Name.LocalName).Value, e.Value, StringComparison.OrdinalIgnoreCase)))
-                .OrderBy(p => File.GetCreationTimeUtc(Path.Combine(Przesylki, Pole(p, "IdPrzesylki")))).ToArray();
+                    || string.Equals(p.Element(e.Name.LocalName).Value, e.Value, StringComparison.OrdinalIgnoreCase))).ToArray();
         }
 
         private FileInfo[] Pliki(XElement przesylka) =>
