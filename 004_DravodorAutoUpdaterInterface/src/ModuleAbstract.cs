@@ -147,15 +147,15 @@ namespace Dravodor.AutoUpdater.Interface
             // Order matters: {programfilesx64} is replaced before {programfiles}, otherwise the
             // shorter pattern would never match inside the longer one anyway, but keep specific
             // tokens first. Braces are regex quantifier syntax that .NET treats literally here. A
-            // replacement of null from a missing variable yields an empty string. Example:
+            // missing variable is replaced by an empty string (Regex.Replace throws on null). Example:
             // "{date}\log" becomes "20240131\log".
             return Regex.Replace(
                 Regex.Replace(
                     Regex.Replace(
                         Regex.Replace(value,
-                            "{programfilesx64}", GetProgramFilesFolder(true) ?? "", RegexOptions.IgnoreCase),
-                            "{programfiles}", GetProgramFilesFolder(false) ?? "", RegexOptions.IgnoreCase),
-                            "{programdata}", GetEnvironmentVariable("programdata") ?? "", RegexOptions.IgnoreCase),
+                            "{programfilesx64}", GetProgramFilesFolder(true) ?? string.Empty, RegexOptions.IgnoreCase),
+                            "{programfiles}", GetProgramFilesFolder(false) ?? string.Empty, RegexOptions.IgnoreCase),
+                            "{programdata}", GetEnvironmentVariable("programdata") ?? string.Empty, RegexOptions.IgnoreCase),
                             "{date}", DateTime.Now.ToString("yyyyMMdd"), RegexOptions.IgnoreCase);
         }
     }
