@@ -8,6 +8,7 @@ using System;
 using System.IO;
 using System.Linq;
 using System.Runtime.InteropServices;
+using System.Text;
 using System.Xml.Linq;
 
 namespace KOLEx2_Klient
@@ -57,9 +58,10 @@ namespace KOLEx2_Klient
         public int Konfiguracja(string xml, out string result) => Wykonaj(xml, out result, zadanie =>
         {
             var plik = Path.Combine(Folder, "Konfiguracja.xml");
-            // An empty Konfiguracja reads the configuration, a filled one replaces it.
-            if (zadanie.HasElements) File.WriteAllText(plik, xml);
-            return File.Exists(plik) ? File.ReadAllText(plik) : Deklaracja + "<Konfiguracja><Instalacje /></Konfiguracja>";
+            // An empty Konfiguracja reads the configuration, a filled one replaces it (kept in the
+            // encoding its declaration names).
+            if (zadanie.HasElements) File.WriteAllText(plik, xml, Encoding.GetEncoding(1250));
+            return File.Exists(plik) ? File.ReadAllText(plik, Encoding.GetEncoding(1250)) : Deklaracja + "<Konfiguracja><Instalacje /></Konfiguracja>";
         });
 
         public int GeneratorInstalacji(string xml, out string result) => Wykonaj(xml, out result, zadanie =>
