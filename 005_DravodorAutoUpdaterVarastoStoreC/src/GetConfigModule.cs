@@ -3,6 +3,7 @@ namespace Dravodor.AutoUpdater.VarastoStoreConfigModules
     using DeviceId;
     using DeviceId.Windows;
     using Dravodor.AutoUpdater.Interface;
+    using Dravodor.AutoUpdater.Model;
     using Newtonsoft.Json;
     using System;
     using System.Data;
@@ -60,7 +61,9 @@ namespace Dravodor.AutoUpdater.VarastoStoreConfigModules
                         Host.SetProperty("Kolex.PS_ID", kolexSettings.PsId); 
                         Host.SetProperty("Kolex.Host", kolexSettings.KolexServer); 
                         Host.SetProperty("DomainDataSource", domainDataSource); 
-                        Host.SetProperty("Kolex.DataSource", DatabaseType.SqlServer);
+                        // MsSql is 0, which the Kolex modules read as "not yet tested": they probe
+                        // Kolex.Host, then DomainDataSource, as ShouldTestConnection asks.
+                        Host.SetProperty("Kolex.DataSource", DatabaseType.MsSql);
                         // Credentials go through the protected setter so they are not stored in
                         // plain form alongside the other properties.
                         Host.SetPropertyProtected("Kolex.WsUser", kolexSettings.KolexWsUser);
@@ -131,7 +134,7 @@ namespace Dravodor.AutoUpdater.VarastoStoreConfigModules
 
                 if (File.Exists(iConnectorConfigFile))
                 {
-                    var settings = JsonConvert.DeserializeObject<ConnectorSettings>(DecryptString(File.ReadAllText(iConnectorConfigFile)));
+                    var settings = JsonConvert.DeserializeObject<ConnectorSettings>(DecryptConnectorString(File.ReadAllText(iConnectorConfigFile)));
                     if(settings != null && settings.DomainConfiguration != null && settings.DomainConfiguration.Any())
                     {
                         // Dictionary order decides which domain wins when several are configured.
@@ -305,6 +308,17 @@ namespace Dravodor.AutoUpdater.VarastoStoreConfigModules
             var keyBytes = Encoding.UTF8.GetBytes(new DeviceIdBuilder().OnWindows(w => w.AddProcessorId()).ToString());
             var decoded = ProtectedData.Unprotect(encrypted, keyBytes, DataProtectionScope.LocalMachine);
             return Encoding.UTF8.GetString(decoded);
+        }
+
+        /// <summary>
+        /// iConnectorConfig.enc is written by the VarastoStore service (its SecurityUtils): entropy
+        /// from the motherboard serial, text in the system code page.
+        /// </summary>
+        private static string DecryptConnectorString(string input)
+        {
+            var keyBytes = Encoding.Default.GetBytes(new DeviceIdBuilder().OnWindows(w => w.AddMotherboardSerialNumber()).ToString());
+            var decoded = ProtectedData.Unprotect(Convert.FromBase64String(input), keyBytes, DataProtectionScope.LocalMachine);
+            return Encoding.Default.GetString(decoded);
         }
 
         private static string EncryptString(string input)
