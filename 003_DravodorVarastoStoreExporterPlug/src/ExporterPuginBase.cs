@@ -23,7 +23,7 @@ namespace Dravodor.VarastoStore.ExporterPlugins
     {
         private readonly ResiliencePipeline<List<DatabaseSettings>> getDatabaseSettingsPipeline;
         private readonly ResiliencePipeline deletePipeline;
-        protected readonly IStateService stateService;
+        protected IStateService stateService;
 
         /// <summary>
         /// Returns the first day to export for a data type, using startDate when the caller
@@ -40,7 +40,6 @@ namespace Dravodor.VarastoStore.ExporterPlugins
 
         protected ExporterPuginBase()
         {
-            stateService = new StateService(this, Host);
             // Settings are read up to six times, with a 10 second pause between attempts. A null
             // result is retried like an exception, and the last failure reaches the caller.
             getDatabaseSettingsPipeline = new ResiliencePipelineBuilder<List<DatabaseSettings>>().AddRetry(new RetryStrategyOptions<List<DatabaseSettings>>
@@ -65,6 +64,8 @@ namespace Dravodor.VarastoStore.ExporterPlugins
         /// </summary>
         protected virtual async Task<bool> RunExporter(string connectionString, IList<Parameter> parameters, CancellationToken cancellationToken)
         {
+            // Made per run: the host sets Host and the instance only after creating the plugin.
+            stateService = new StateService(this, Host, InstanceName);
             var exporterParameters = new ExporterParameters
             {
                 IsCentral = GetParameterValue(parameters, nameof(ExporterParameters.IsCentral), false),
