@@ -102,7 +102,7 @@ namespace Dravodor.VarastoStore.ExporterPlugins.Tasks
                     Password = this.FtpPassword
                 };
                 
-                string logPath = Path.Combine(Path.GetDirectoryName(Assembly.GetEntryAssembly().Location), "Logs");
+                string logPath = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Logs");
                 winscpPipeline.Execute(() =>
                 {
                     using (Session session = new Session())
