@@ -11,6 +11,7 @@ using System.ServiceProcess;
 using System.Text.RegularExpressions;
 using System.Threading;
 using System.Threading.Tasks;
+using Parameter = Dravodor.VarastoStore.PluginInterface.Parameter;
 
 namespace Dravodor.VarastoStore.AutoUpdaterPlugin
 {
