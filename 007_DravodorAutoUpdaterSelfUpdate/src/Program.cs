@@ -73,7 +73,7 @@ namespace Dravodor.AutoUpdater.SelfUpdate
             // One id ties the copy and the service start together in the logs.
             var commandId = Guid.NewGuid().ToString();
 
-            // Any failure is logged and swallowed; if copying throws, the service is not
+            // Any failure is logged and swallowed; if copying fails, the service is not
             // restarted.
             try
             {
@@ -105,9 +105,11 @@ namespace Dravodor.AutoUpdater.SelfUpdate
                 mCopy.Host = host;
                 mCopy.SetLoggerFactory(logFact);
 
-                // The service start only runs after the copy returns, so the service restarts with
-                // the new files in place.
-                mCopy.Execute(JsonConvert.SerializeObject(cfPars), commandId);
+                // The service start only runs after the copy succeeds, so the service restarts with
+                // the new files in place. CopyFolderModule catches its own errors and returns false,
+                // so a failed copy is turned into an exception here and skips the start.
+                if (!mCopy.Execute(JsonConvert.SerializeObject(cfPars), commandId))
+                    throw new MainModuleException("Copying the new version failed; the service is not started");
 
                 // starting services
                 var cServiceDTO = new ServiceStartStopDTO()
