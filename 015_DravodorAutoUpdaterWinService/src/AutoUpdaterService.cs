@@ -328,7 +328,9 @@ namespace Dravodor.AutoUpdater.WinService
                 // the fail-safe one instead.
                 updateProcedureService.SetUpdateProcedure(updateProcedure);
             }
-            catch (Exception e)
+            // An AuLoadException comes from the fail-safe procedure (missing variables) and
+            // propagates as it is, without a second try of the fail-safe file.
+            catch (Exception e) when (e is not AuLoadException)
             {
                 if (!failSafeProcedure)
                 {

@@ -25,8 +25,10 @@ internal static class Program {
             .WithNotParsed(errors => { LogParsingErrors(errors); });
 
         // Services start in the system directory, so relative paths are resolved against the
-        // executable's folder instead; falls back to "." when no directory can be taken.
-        Directory.SetCurrentDirectory(Path.GetDirectoryName(Environment.GetCommandLineArgs()[0]) ?? ".");
+        // executable's folder instead; falls back to "." when no directory can be taken. The
+        // assembly's own path is used: under mono-service the first command-line argument is the
+        // host, not this executable.
+        Directory.SetCurrentDirectory(Path.GetDirectoryName(typeof(Program).Assembly.Location) ?? ".");
 
         var service = new AutoUpdaterService();
 
