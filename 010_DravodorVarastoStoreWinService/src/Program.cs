@@ -46,7 +46,7 @@ namespace Dravodor.VarastoStore.WinService
 
 			// A service starts with the system directory as its working directory. This makes
 			// relative paths resolve against the executable's folder.
-			Directory.SetCurrentDirectory(Path.GetDirectoryName(Environment.GetCommandLineArgs()[0]) ?? ".");
+			Directory.SetCurrentDirectory(Path.GetDirectoryName(typeof(Program).Assembly.Location) ?? ".");
 
 			// When run from a console, the service starts and stops in-process instead of
 			// registering with the service control manager.
