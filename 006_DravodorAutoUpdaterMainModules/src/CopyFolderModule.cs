@@ -229,7 +229,8 @@ namespace Dravodor.AutoUpdater.MainModules
                             string variableName = itemProperties.Name;
                             string variableValue = UnescapeChars(itemProperties.Value.ToString());
                             processStartInfo.Environment[variableName] = variableValue;
-                            logger.LogInformation("variables file {0} exists={1}", variableName, variableValue);
+                            // Only the name is logged: the values may be secrets.
+                            logger.LogInformation("variable {0} set for the script", variableName);
                         }
                     }
 

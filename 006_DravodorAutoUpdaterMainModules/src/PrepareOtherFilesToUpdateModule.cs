@@ -59,8 +59,9 @@ namespace Dravodor.AutoUpdater.MainModules
         {
             var files = Directory.GetFiles(tempFolder, packagePrefixName + "*.zip*");
             // The prefix is inserted into the pattern as is, so regex characters in it act as
-            // regex syntax. The name must end in ".zip".
-            var rx = new Regex($"^{packagePrefixName}{@"(.)*"}\\.zip$");
+            // regex syntax. The name must end in ".zip" or be the first part ".zip.001" of a split
+            // package, which Unzip joins.
+            var rx = new Regex($"^{packagePrefixName}{@"(.)*"}\\.(zip|zip\\.001)$");
             foreach (var file in files)
             {
                 if (rx.Match(Path.GetFileName(file)).Success)
