@@ -138,6 +138,20 @@ namespace Dravodor.Tests
         }
 
         [Fact]
+        public void ForceSelfUpdate_EndsTheStartedServiceWithExitCode1()
+        {
+            foreach (var f in Directory.GetFiles(AppDomain.CurrentDomain.BaseDirectory).Where(f => f.EndsWith(".dll") || f.EndsWith(".exe") || f.EndsWith(".config")))
+                File.Copy(f, P(Path.GetFileName(f)));
+            File.WriteAllText(P("updateprocedure.json"), JsonConvert.SerializeObject(new { Startup = new { Steps = new[] { Step("ForceSelfUpdateModule") } } }));
+            using (var service = Process.Start(new ProcessStartInfo("mono-service", $"--no-daemon -l:{P("lock")} Dravodor.AutoUpdater.WinService.exe") { WorkingDirectory = dir, UseShellExecute = false }))
+            {
+                if (!service.WaitForExit(60000)) service.Kill();
+                Assert.Equal(1, service.ExitCode);
+                Assert.Contains("ForceSelfUpdateModule Exiting...", File.ReadAllText(Directory.GetFiles(P("logs")).Single()));
+            }
+        }
+
+        [Fact]
         public void KillProcess_KillsProcessOfThatNameRunFromThePath()
         {
             File.Copy("/bin/sleep", P("ausleeper"));
