@@ -11,6 +11,7 @@ namespace Dravodor.VarastoStore.WinService
 		private readonly BackgroundWorker worker;
 		private readonly IVarastoCentralService centralService;
 		private readonly ILogger logger;
+		private readonly ManualResetEventSlim cancelled = new ManualResetEventSlim();
 
 		public event RunWorkerCompletedEventHandler RunCompleted;
 		public void OnRunCompleted(bool result, bool cancelled, Exception ex = null)
@@ -90,6 +91,7 @@ namespace Dravodor.VarastoStore.WinService
 		public void CancelAsync()
 		{
 			this.worker.CancelAsync();
+			this.cancelled.Set();
 		}
 
 		public bool IsStartupWorkerCancellationPending()
@@ -134,11 +136,10 @@ namespace Dravodor.VarastoStore.WinService
 			
 			logger.Warn("({InstanceName}) Waiting for next login try for {NextTryInMinutes} minutes after {FirstLoginAttempt} attempt", InstanceName, nextTryInMinutes, firstLoginAttempt);
 
-			// Sleeps one minute at a time, so a cancel is noticed within about a minute instead of
-			// after the full wait.
+			// Waits one minute at a time; CancelAsync ends the wait at once.
 			while (nextTryInMinutes > 0)
 			{
-				Thread.Sleep(60 * 1000);
+				cancelled.Wait(60 * 1000);
 				nextTryInMinutes--;
 
 				if (IsStartupWorkerCancellationPending())
