@@ -20,7 +20,7 @@ namespace Dravodor.Tests
     [Collection("CurrentDirectory")]
     public class ConfigMigrationTests : IDisposable
     {
-        private static readonly string dir = Path.Combine(Path.GetTempPath(), "varasto-migration-" + Guid.NewGuid().ToString("N"));
+        internal static readonly string dir = Path.Combine(Path.GetTempPath(), "varasto-migration-" + Guid.NewGuid().ToString("N"));
         private static readonly string keys = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "keys");
         private readonly string previousDirectory = Directory.GetCurrentDirectory();
 
