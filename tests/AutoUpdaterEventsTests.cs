@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Concurrent;
+using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
@@ -8,6 +9,10 @@ using System.Net.Sockets;
 using Apache.NMS;
 using Apache.NMS.ActiveMQ;
 using Dravodor.AutoUpdater.Model;
+using Dravodor.AutoUpdater.Model.Entities;
+using Microsoft.Extensions.Logging;
+using Microsoft.Extensions.Logging.Abstractions;
+using Newtonsoft.Json.Linq;
 using Xunit;
 
 namespace Dravodor.Tests
@@ -114,6 +119,40 @@ namespace Dravodor.Tests
                     Directory.Delete(dir, true);
                 }
             }
+        }
+
+        // A failed event step is reported at once (Success false); the fallback steps run only when
+        // the failed step is Important.
+        [Theory]
+        [InlineData(true)]
+        [InlineData(false)]
+        public void A_failed_event_step_publishes_a_failed_result_and_runs_the_fallback_only_when_important(bool important)
+        {
+            var dir = Path.Combine(Path.GetTempPath(), "au-event-" + Guid.NewGuid().ToString("N"));
+            Directory.CreateDirectory(Path.Combine(dir, "in"));
+            File.WriteAllText(Path.Combine(dir, "in/database-1.0.0.zip"), "db");
+            Step Move(string from) => new Step { ModuleName = "Dravodor.AutoUpdater.MainModules.MoveFilesModule", Important = important,
+                Parameters = JObject.FromObject(new { TempFolder = from, TargetFolder = Path.Combine(dir, "out"), PackagePrefixName = "database" }) };
+            var lf = NullLoggerFactory.Instance;
+            var modules = new ModuleService(new Logger<ModuleService>(lf), lf);
+            Assert.True(modules.LoadModules(AppDomain.CurrentDomain.BaseDirectory, new[] { "Dravodor.AutoUpdater.MainModules.MoveFilesModule" }));
+            using (var connection = new ConnectionFactory("tcp://127.0.0.1:" + broker.Port).CreateConnection(null, null))
+            {
+                var bus = new ActiveMqMessageBus(connection.CreateSession(AcknowledgementMode.AutoAcknowledge), "AutoUpdaterTest", new JsonMessageSerializer());
+                var results = new BlockingCollection<UpdateDatabaseResultEvent>();
+                bus.Subscribe<UpdateDatabaseResultEvent>(DestinationType.Topic, results.Add);
+                connection.Start();
+                var service = new UpdateProcedureService(modules, new Logger<UpdateProcedureService>(lf), bus);
+                service.SetUpdateProcedure(new UpdateProcedure { Events = { new UpdaterEvent { Name = "UpdateDatabaseEvent",
+                    Steps = { Move("") }, FailedSteps = new List<Step> { Move(Path.Combine(dir, "in")) } } } });
+
+                new UptadeDatabaseEventHandler(service).Handle(new UpdateDatabaseEvent());
+
+                Assert.True(results.TryTake(out var result, 30000));
+                Assert.Equal(("UpdateDatabaseEvent", false), (result.EventName, result.Success));
+                Assert.Equal(important, File.Exists(Path.Combine(dir, "out/database-1.0.0.zip")));
+            }
+            Directory.Delete(dir, true);
         }
     }
 }
