@@ -78,6 +78,7 @@ namespace Dravodor.Tests
             Directory.SetCurrentDirectory(previousDirectory);
             central.Dispose();
             sql.Dispose();
+            Directory.Delete(work, true);
         }
 
         private static string Copy(string from, string to)
