@@ -17,6 +17,7 @@ using System.Reflection;
 using System.Runtime.Remoting.Messaging;
 using System.Runtime.Remoting.Proxies;
 using System.Text;
+using System.Threading;
 using System.Threading.Tasks;
 using System.Xml.Linq;
 using Xunit;
@@ -27,7 +28,8 @@ namespace Dravodor.Tests
     /// Plugins 002, 008, 009, 011 and 018 run by the VarastoStore plugin host for instance "1": found
     /// in plugins/ under the working folder, registered, authorized by the central stand-in (its
     /// clients.json), executed; the host logs in and talks to central through its own central service
-    /// and gateway. The central stand-in listens on 8097, the plugins' "dev" address.
+    /// and gateway. The central stand-in listens on a free port; the plugins' "dev" address
+    /// (localhost:8097) is turned to it by the handler of the gateway's http client.
     /// </summary>
     [Collection("CurrentDirectory")]
     public sealed class PluginHostTests : IDisposable
@@ -38,6 +40,18 @@ namespace Dravodor.Tests
         private readonly TdsServer sql;
         private readonly Central.CentralServer central;
         private readonly List<PluginLogDto> states = new List<PluginLogDto>();
+        private readonly int port = Central.CentralServer.FreePort();
+
+        private sealed class ToStandIn : HttpClientHandler
+        {
+            private readonly int port;
+            public ToStandIn(int port) => this.port = port;
+            protected override Task<HttpResponseMessage> SendAsync(HttpRequestMessage request, CancellationToken cancellationToken)
+            {
+                if (request.RequestUri.Port == 8097) request.RequestUri = new UriBuilder(request.RequestUri) { Port = port }.Uri;
+                return base.SendAsync(request, cancellationToken);
+            }
+        }
 
         private sealed class Proxy<T> : RealProxy
         {
@@ -60,7 +74,7 @@ namespace Dravodor.Tests
             var settingsFile = Path.Combine(sqlData, "CBT_AMES_PROMOCJE_GENERUJ.0.json");
             File.WriteAllText(settingsFile, File.ReadAllText(settingsFile).Replace("127.0.0.1:8099", "127.0.0.1:" + ames));
             sql = TdsServer.Start(0, sqlData, recordsFolder: Path.Combine(work, "sql-records"));
-            central = Central.CentralServer.Start(new Central.Settings { Ports = new[] { 8097 }, AmesPort = ames, DataFolder = centralData, RecordsFolder = Path.Combine(work, "central-records") });
+            central = Central.CentralServer.Start(new Central.Settings { Ports = new[] { port }, AmesPort = ames, DataFolder = centralData, RecordsFolder = Path.Combine(work, "central-records") });
             foreach (var type in new[] { typeof(VarastoStore.SendPricePlugin.SendPricePlugin), typeof(VarastoStore.AutoUpdaterPlugin.AutoUpdaterPlugin),
                          typeof(UpdateProductDatabasePlugin.UpdateProductDatabasePlugin), typeof(VarastoStore.LoyalityProgramExportPlugins.LoyalityProgramExportPlugin),
                          typeof(VarastoStore.SpecialOfferPlugin.SpecialOfferPlugin) })
@@ -104,7 +118,7 @@ namespace Dravodor.Tests
             var client = JArray.Parse(File.ReadAllText(Path.Combine(centralData, "clients.json")))[0];
             var settings = new ConnectorSettings
             {
-                Environment = "dev", OAuthUrl = "http://127.0.0.1:8097/", ApiUrl = "http://127.0.0.1:8097/", OAuthLoginPrefix = "iConnector", Scopes = "VarastoStore",
+                Environment = "dev", OAuthUrl = $"http://127.0.0.1:{port}/", ApiUrl = $"http://127.0.0.1:{port}/", OAuthLoginPrefix = "iConnector", Scopes = "VarastoStore",
                 DisableClientRegistration = true, IdentityProvider = IdentityProviderType.UserCredentials
             };
             settings.DomainConfiguration["1"] = new DomainConfig { Server = "127.0.0.1," + sql.Port, DatabaseName = "iHurt", UserName = "varasto", Password = "StandIn#2024" };
@@ -118,7 +132,7 @@ namespace Dravodor.Tests
             var identity = new Proxy<IIdentityProviderService>(call => call.MethodName == "GetCredentials" ? (object)credentials : Task.FromResult(credentials)).Object;
             var services = new ServiceCollection();
             services.AddHttpClient("oAuth", c => c.BaseAddress = new Uri(settings.OAuthUrl));
-            services.AddHttpClient("default");
+            services.AddHttpClient("default").ConfigurePrimaryHttpMessageHandler(() => new ToStandIn(port));
             var http = services.BuildServiceProvider().GetRequiredService<IHttpClientFactory>();
             var logger = NLog.LogManager.GetLogger("PluginHostTests");
             var oAuth = new OAuthService(logger, config, http);
