@@ -280,7 +280,8 @@ namespace Dravodor.VarastoStore.AutoUpdaterPlugin
                     Name = "AutoUpdaterPath",
                     Type = ParameterTypes.Static,
                     ValueType = ParameterValueType.Text,
-                    DefaultValue = @"{ProgramFiles}\Dravodor.AutoUpdater.WinService\Dravodor.AutoUpdater.WinService.exe",
+                    // Joined by Path.Combine: the backslashes did not make a path on Mono, so the file was never found.
+                    DefaultValue = Path.Combine("{ProgramFiles}", "Dravodor.AutoUpdater.WinService", "Dravodor.AutoUpdater.WinService.exe"),
                     DisplayName = "Auto updater path",
                     ReadOnly = true,
                     Description = "Auto updater path to retrieve assembly version",
