@@ -303,6 +303,24 @@ namespace Dravodor.VarastoStore.WinService
 
                 await scheduler.ScheduleJob(jobdetail1, triggerJob1).ConfigureAwait(false);
 
+                // The wholesale stock job is scheduled the same way, on its own cron from the token
+                // parameters; the job itself checks DisableWholesaleSendJob on every run.
+                var job2name = VarastoJob.GetJobName(nameof(SendWholesaleDataJob), instanceName);
+
+                var jobdetail2 = JobBuilder
+                    .Create<SendWholesaleDataJob>()
+                    .WithIdentity(job2name, "VarastoJobs")
+                    .SetJobData(new JobDataMap(parameters))
+                    .Build();
+
+                ITrigger triggerJob2 = TriggerBuilder.Create()
+                    .WithIdentity(job2name, "VarastoJobs")
+                    .WithCronSchedule(centralServiceFactory.GetService(instanceName).GetCronExpressionFromTokenParameters(Consts.VarastoCentral.CronStoreSendWholesaleDataConfig))
+                    .ForJob(job2name, "VarastoJobs")
+                    .Build();
+
+                await scheduler.ScheduleJob(jobdetail2, triggerJob2).ConfigureAwait(false);
+
             }
             catch (Exception ex)
             {

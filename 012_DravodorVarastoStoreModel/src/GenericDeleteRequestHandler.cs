@@ -58,10 +58,10 @@ namespace Dravodor.VarastoStore.Model
             IList<KeyValuePair<string, string>> headers, ResultType resultType)
 
         {
-            // The target host, uri, query parameters, body and headers are passed on unchanged,
+            // The target host, uri, query parameters and headers are passed on unchanged (DELETE has no body),
             // and the central result is returned without inspection. A service is resolved per
             // instance name on every call.
-            return await varastoCentralServiceFactory.GetService(instanceName).SendHttpPostRequest(hostTarget, apiUri, parameters, body, headers).ConfigureAwait(false);
+            return await varastoCentralServiceFactory.GetService(instanceName).SendHttpDeleteRequest(hostTarget, apiUri, parameters, headers).ConfigureAwait(false);
         }
     }
 }

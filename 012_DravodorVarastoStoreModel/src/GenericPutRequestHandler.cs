@@ -59,7 +59,7 @@ namespace Dravodor.VarastoStore.Model
         {
             // The request is forwarded as received to the service for this instance, and its
             // result is returned as is. The apiMethod and resultType arguments are not passed on.
-            return await varastoCentralServiceFactory.GetService(instanceName).SendHttpPostRequest(hostTarget, apiUri, parameters, body, headers).ConfigureAwait(false);
+            return await varastoCentralServiceFactory.GetService(instanceName).SendHttpPutRequest(hostTarget, apiUri, parameters, body, headers).ConfigureAwait(false);
         }
     }
 }

@@ -12,7 +12,7 @@ namespace Dravodor.VarastoStore.Model
 {
     public class SendPostZipToCentralHandler : DispatcherHandlerAbstract
     {
-        public SendPostZipToCentralHandler(Logger logger, IServiceFactory<IVarastoCentralService> varastoCentralServiceFactory) :
+        public SendPostZipToCentralHandler(ILogger logger, IServiceFactory<IVarastoCentralService> varastoCentralServiceFactory) :
           base(logger, varastoCentralServiceFactory)
         {
 

@@ -33,6 +33,7 @@ namespace Dravodor.VarastoStore.Model
             this.jobNameToCronConfigKey = new Dictionary<string, string>(StringComparer.InvariantCultureIgnoreCase)
             {
                 { "CheckForNewInstructionsToCallJob", "iConnector_CronInstruction" },
+                { "SendWholesaleDataJob", Consts.VarastoCentral.CronStoreSendWholesaleDataConfig },
             };
         }
 
@@ -88,7 +89,7 @@ namespace Dravodor.VarastoStore.Model
                         var newTrigger = TriggerBuilder.Create()
                             .WithIdentity(jobName, VarastoJob.GroupName)
                             .WithCronSchedule(newCron)
-                            .ForJob(jobClassName, VarastoJob.GroupName)
+                            .ForJob(jobName, VarastoJob.GroupName)
                             .Build();
 
                         var newFireTime = await scheduler.RescheduleJob(trigger.Key, newTrigger).ConfigureAwait(false);

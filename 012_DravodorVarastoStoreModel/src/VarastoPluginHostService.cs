@@ -54,14 +54,15 @@ namespace Dravodor.VarastoStore.Model
             pluginCancellationTokenSource = new CancellationTokenSource();
 
             var sendGetZipHandler = new SendGetZipToCentralHandler(logger, varastoCentralServiceFactory);
+            var sendPostZipHandler = new SendPostZipToCentralHandler(logger, varastoCentralServiceFactory);
             DispatcherHandlerAbstract genericGet = new GenericGetRequestHandler(logger, varastoCentralServiceFactory);
             DispatcherHandlerAbstract genericPost = new GenericPostRequestHandler(logger, varastoCentralServiceFactory);
             DispatcherHandlerAbstract genericPatch = new GenericPatchRequestHandler(logger, varastoCentralServiceFactory);
             DispatcherHandlerAbstract genericPut = new GenericPutRequestHandler(logger, varastoCentralServiceFactory);
             DispatcherHandlerAbstract genericDelete = new GenericDeleteRequestHandler(logger, varastoCentralServiceFactory);
-            // Order sets dispatch priority: a request is offered to the zip handler first, then
+            // Order sets dispatch priority: a request is offered to the zip handlers first, then
             // post, get, patch, put and delete, each passing on what it does not handle.
-            var chains = new DispatcherHandlerAbstract[] { sendGetZipHandler, genericPost, genericGet, genericPatch, genericPut, genericDelete };
+            var chains = new DispatcherHandlerAbstract[] { sendGetZipHandler, sendPostZipHandler, genericPost, genericGet, genericPatch, genericPut, genericDelete };
 
             DispatcherHandlerAbstract current = null;
             foreach (var handler in chains)

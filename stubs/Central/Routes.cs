@@ -36,7 +36,7 @@ namespace Central
             if (r.Method == "GET" && path.StartsWith("api/product/")) return ProductZip(r.Path.Substring("api/product/".Length));
             if (r.Method == "GET" && path == "api/specialoffer")
                 return File.Exists(Path.Combine(DataFolder, "SpecialOffer.xml")) ? new Reply { Status = 200, Body = File.ReadAllBytes(Path.Combine(DataFolder, "SpecialOffer.xml")), ContentType = "application/xml" } : Reply.Of(404);
-            if (post && path.StartsWith("api/wholesaleandclientappdata/"))
+            if (post && path.StartsWith("api/wholesaleandclientappdata"))
                 return DataReply(r, false) ?? Reply.Json(new { Received = (Prop(r.Json, "list") as JArray)?.Count ?? 0 });
             if (post && path == "api/package/upload") return Package(r);
             // Generic: data/<METHOD>/<path>, else 404 (multipart uploads are kept whatever the path).

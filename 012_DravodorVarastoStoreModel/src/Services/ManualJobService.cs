@@ -42,7 +42,7 @@ namespace Dravodor.VarastoStore.Model.Services
         {
             IReadOnlyCollection<TriggerKey> triggers = await sched.GetTriggerKeys(GroupMatcher<TriggerKey>.AnyGroup()).ConfigureAwait(false);
             var jobName = instruction.Command;
-            var triggerKeys = triggers.Where(p => p.Name.StartsWith(jobName));
+            var triggerKeys = triggers.Where(p => p.Name.Equals(VarastoJob.GetJobName(jobName, InstanceName)));
             if (!triggerKeys.Any())
             {
                 throw new BusinessException("Nie znaleziono triggera dla joba: " + jobName);
