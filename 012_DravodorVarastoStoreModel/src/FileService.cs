@@ -46,9 +46,10 @@ namespace Dravodor.VarastoStore.Model
 
                 if (!Directory.Exists(directoryPath))
                 {
-                    // A missing directory is resolved relative to the executable's folder, not the
-                    // working directory.
-                    var dirpathCity = Path.Combine(Path.GetDirectoryName(System.Diagnostics.Process.GetCurrentProcess().MainModule.FileName), directoryPath);
+                    // A missing directory is resolved relative to the executable's folder (this
+                    // assembly's, beside it; on Mono the process's main module is mono itself), not
+                    // the working directory.
+                    var dirpathCity = Path.Combine(Path.GetDirectoryName(typeof(FileService).Assembly.Location), directoryPath);
                     var fileName = Path.GetFileName(path);
                     var filepath = Path.Combine(dirpathCity, fileName);
 
@@ -83,7 +84,7 @@ namespace Dravodor.VarastoStore.Model
                 {
                     // Unlike the method above, this returns a folder when the folder is created,
                     // but the input unchanged when it already exists.
-                    var dirpathCity = Path.Combine(Path.GetDirectoryName(Process.GetCurrentProcess().MainModule.FileName), folderPath);
+                    var dirpathCity = Path.Combine(Path.GetDirectoryName(typeof(FileService).Assembly.Location), folderPath);
 
                     if (!Directory.Exists(dirpathCity))
                         Directory.CreateDirectory(dirpathCity);
@@ -224,7 +225,7 @@ namespace Dravodor.VarastoStore.Model
             }
             else
             {
-                var fullPath = Path.Combine(Path.GetDirectoryName(Process.GetCurrentProcess().MainModule.FileName), logFilePath);
+                var fullPath = Path.Combine(Path.GetDirectoryName(typeof(FileService).Assembly.Location), logFilePath);
                 if (!Directory.Exists(fullPath))
                     Directory.CreateDirectory(fullPath);
 

@@ -119,8 +119,9 @@ namespace Dravodor.VarastoStore.Model
                 return value;
             }
 
-            var programFilesX64 = GetProgramFilesFolder(true);
-            var programFiles = GetProgramFilesFolder();
+            // Neither variable exists off Windows (Mono on Linux); Regex.Replace refuses a null replacement.
+            var programFilesX64 = GetProgramFilesFolder(true) ?? string.Empty;
+            var programFiles = GetProgramFilesFolder() ?? string.Empty;
 
             var newValue = Regex.Replace(value, "{programfilesx64}", programFilesX64, RegexOptions.IgnoreCase);
             newValue = Regex.Replace(newValue, "{programfiles}", programFiles, RegexOptions.IgnoreCase);

@@ -677,7 +677,8 @@ namespace Dravodor.VarastoStore.Model
         /// <returns></returns>
         private string GetApiResource(string apiUri, IList<KeyValuePair<string, string>> parameters)
         {
-            Uri uri = new Uri(apiUri, UriKind.RelativeOrAbsolute);
+            // Mono takes "/api/..." for an absolute file URI under RelativeOrAbsolute; a leading slash is a relative path.
+            Uri uri = new Uri(apiUri, apiUri.StartsWith("/") ? UriKind.Relative : UriKind.RelativeOrAbsolute);
             if (parameters == null || !parameters.Any())
             {
                 return uri.IsAbsoluteUri == false ? apiUri : apiUri.Substring((uri.Scheme + "://" + uri.Authority).Length);
@@ -751,7 +752,8 @@ namespace Dravodor.VarastoStore.Model
                 {
                     string apiResource = GetApiResource(apiUri, parameters);
                     var request = new RestRequest(new Uri(new Uri(GetBaseUrl(HostTarget.Central, apiUri)), apiResource), Method.Post);
-                    request.ApplyCustomHeaders(headers);
+                    // Not ApplyCustomHeaders: its default JSON content type would replace the multipart one.
+                    if (headers != null) foreach (var h in headers) request.AddHeader(h.Key, h.Value);
                     request.AddHeader("Authorization", $"Bearer {token.AccessToken}");
                     request.Timeout = GetTimeout(parameters);
                     foreach (var p in GetQueryParameters(parameters))
