@@ -44,19 +44,18 @@ namespace Dravodor.Tests
     }
 
     /// <summary>
-    /// An IVarastoHost that only records what plugins log.
+    /// A stand-in object of interface T whose calls are all answered by one function (null for void).
     /// </summary>
-    public sealed class LogHost : RealProxy
+    public sealed class Fake<T> : RealProxy
     {
-        public readonly List<string> Lines = new List<string>();
-        public LogHost() : base(typeof(IVarastoHost)) { }
-        public IVarastoHost Host => (IVarastoHost)GetTransparentProxy();
+        private readonly Func<IMethodCallMessage, object> answer;
+        public Fake(Func<IMethodCallMessage, object> answer) : base(typeof(T)) => this.answer = answer;
+        public T Object => (T)GetTransparentProxy();
 
         public override IMessage Invoke(IMessage msg)
         {
             var call = (IMethodCallMessage)msg;
-            lock (Lines) Lines.Add($"{call.MethodName}: {(call.ArgCount > 1 ? call.GetArg(1) : null)} {(call.ArgCount > 2 ? call.GetArg(2) : null)}");
-            return new ReturnMessage(null, null, 0, call.LogicalCallContext, call);
+            return new ReturnMessage(answer(call), null, 0, call.LogicalCallContext, call);
         }
     }
 
@@ -70,8 +69,9 @@ namespace Dravodor.Tests
         [InlineData("fluentftp")]
         public void The_chosen_library_uploads_the_export_files_to_the_store_server_of_the_settings_row(string library)
         {
-            var log = new LogHost();
-            var plugin = new DailyExporterPlugin { Host = log.Host };
+            var log = new List<string>();
+            var host = new Fake<IVarastoHost>(call => { log.Add($"{call.MethodName}: {call.GetArg(1)} {(call.ArgCount > 2 ? call.GetArg(2) : null)}"); return null; }).Object;
+            var plugin = new DailyExporterPlugin { Host = host };
             var dbs = new DatabaseSettings
             {
                 FtpHost = "127.0.0.1:" + (library == "winscp" ? servers.SshPort : servers.FtpPort),
@@ -87,9 +87,9 @@ namespace Dravodor.Tests
                 File.WriteAllText(files[i], $"<CENY DATA=\"2026-01-0{i + 1}\">{library}</CENY>");
             }
 
-            var sent = new FtpLibraryFactory(plugin, log.Host, dbs, new ExporterParameters { FtpLibrary = library }).CreateFtpSendTask().Send(files);
+            var sent = new FtpLibraryFactory(plugin, host, dbs, new ExporterParameters { FtpLibrary = library }).CreateFtpSendTask().Send(files);
 
-            Assert.True(sent, string.Join("\n", log.Lines));
+            Assert.True(sent, string.Join("\n", log));
             foreach (var file in files)
                 Assert.Equal(File.ReadAllText(file), File.ReadAllText(Path.Combine(servers.Home, Path.GetFileName(file))));
         }
