@@ -5,8 +5,13 @@ using Newtonsoft.Json.Linq;
 using SqlServerStandIn;
 using System;
 using System.Collections.Generic;
+using System.Diagnostics;
 using System.IO;
 using System.Linq;
+using System.Net;
+using System.Net.Sockets;
+using System.Runtime.Remoting.Messaging;
+using System.Runtime.Remoting.Proxies;
 using System.Threading.Tasks;
 using Xunit;
 
@@ -19,8 +24,55 @@ namespace Dravodor.Tests
     /// auth server (ConnectionStringAllowed, so the plugin gets the stand-in's connection string).
     /// </summary>
     [Collection("CurrentDirectory")]
-    public sealed class ExporterPluginHostTests : IClassFixture<FtpSftpServers>, IDisposable
+    public sealed class ExporterPluginHostTests : IClassFixture<ExporterPluginHostTests.FtpSftpServers>, IDisposable
     {
+        /// <summary>
+        /// Debian's sshd (SFTP) and vsftpd (FTPS) on free local ports, started by tests/servers/ftp-sftp.sh;
+        /// uploads land in Home (user exporter, password exporter1).
+        /// </summary>
+        public sealed class FtpSftpServers : IDisposable
+        {
+            public readonly string Dir = Path.Combine(Path.GetTempPath(), "ftp-sftp-" + Guid.NewGuid().ToString("N"));
+            public readonly int SshPort = FreePort(), FtpPort = FreePort();
+            public string Home => Path.Combine(Dir, "home");
+
+            public FtpSftpServers() => Run($"start {Dir} {SshPort} {FtpPort}");
+            public void Dispose() => Run($"stop {Dir}");
+
+            private static int FreePort()
+            {
+                var listener = new TcpListener(IPAddress.Loopback, 0);
+                listener.Start();
+                var port = ((IPEndPoint)listener.LocalEndpoint).Port;
+                listener.Stop();
+                return port;
+            }
+
+            private static void Run(string args)
+            {
+                var script = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "servers", "ftp-sftp.sh");
+                var p = Process.Start(new ProcessStartInfo("bash", $"\"{script}\" {args}") { UseShellExecute = false });
+                p.WaitForExit();
+                if (p.ExitCode != 0) throw new InvalidOperationException("ftp-sftp.sh " + args + " failed");
+            }
+        }
+
+        /// <summary>
+        /// A stand-in object of interface T whose calls are all answered by one function (null for void).
+        /// </summary>
+        public sealed class Fake<T> : RealProxy
+        {
+            private readonly Func<IMethodCallMessage, object> answer;
+            public Fake(Func<IMethodCallMessage, object> answer) : base(typeof(T)) => this.answer = answer;
+            public T Object => (T)GetTransparentProxy();
+
+            public override IMessage Invoke(IMessage msg)
+            {
+                var call = (IMethodCallMessage)msg;
+                return new ReturnMessage(answer(call), null, 0, call.LogicalCallContext, call);
+            }
+        }
+
         private readonly FtpSftpServers servers;
         private readonly string previousDirectory = Directory.GetCurrentDirectory();
         private readonly string work = Path.Combine(Path.GetTempPath(), "exporter-" + Guid.NewGuid().ToString("N"));
@@ -50,12 +102,12 @@ namespace Dravodor.Tests
             sql.Dispose();
         }
 
-        private async Task Run(string plugin, int ftpPort, string parameters)
+        private async Task Run(string plugin, int ftpPort, string parameters, string password = "exporter1")
         {
             File.WriteAllText(Path.Combine(data, "O_MHD_POBIERZ_PARAMETRY_Z_IHURT.json"), $@"{{
   ""columns"": {{ ""ID_PS"": ""nvarchar"", ""ID_PS_PAYBACK"": ""nvarchar"", ""NAZWA_PS"": ""nvarchar"", ""LOKALIZACJA"": ""nvarchar"", ""LISTA_REJESTROW"": ""nvarchar"",
     ""LISTA_MAGAZYNOW"": ""nvarchar"", ""FTP_HOST"": ""nvarchar"", ""FTP_UZYTKOWNIK"": ""nvarchar"", ""FTP_HASLO"": ""nvarchar"", ""FTP_KATALOG"": ""nvarchar"", ""FTP_CZY_TRYB_PASYWNY"": ""bit"" }},
-  ""rows"": [ [ ""PS01"", ""PB0001"", ""Sklep 1"", ""Warszawa"", ""1,2"", ""MAG1"", ""127.0.0.1:{ftpPort}"", ""exporter"", ""exporter1"", ""{servers.Home}"", true ] ]
+  ""rows"": [ [ ""PS01"", ""PB0001"", ""Sklep 1"", ""Warszawa"", ""1,2"", ""MAG1"", ""127.0.0.1:{ftpPort}"", ""exporter"", ""{password}"", ""{servers.Home}"", true ] ]
 }}");
             var settings = new ConnectorSettings();
             settings.DomainConfiguration["1"] = new DomainConfig { Server = "127.0.0.1," + sql.Port, DatabaseName = "iHurt", UserName = "varasto", Password = "StandIn#2024" };
@@ -110,6 +162,16 @@ namespace Dravodor.Tests
             var calls = Directory.GetFiles(Path.Combine(work, "records", "IE_MHD_CENY")).OrderBy(f => f).Select(f => JObject.Parse(File.ReadAllText(f)));
             Assert.Equal(new (bool, DateTime?)[] { (true, null), (false, new DateTime(2026, 12, 12)) },
                 calls.Select(c => ((bool)c["@CZY_CALOSCIOWY"], (DateTime?)c["@PAR_OSTATNIA_DATA_EKSPORTU_CAL"])));
+        }
+
+        [Fact]
+        public async Task A_failed_price_upload_saves_no_price_date_and_still_removes_the_file()
+        {
+            await Run("Dravodor.VarastoStore.ExporterPlugins.DailyExporterPlugin", servers.FtpPort, "{\"Tasks\": \"CE\", \"FtpLibrary\": \"fluentftp\"}", "wrong");
+
+            Assert.Empty(Uploaded());
+            Assert.False(Directory.Exists(Path.Combine(work, "State")));
+            Assert.Empty(Directory.GetFiles(Path.Combine(work, "Exporter"), "*", SearchOption.AllDirectories));
         }
 
         [Fact]
