@@ -53,18 +53,6 @@ namespace Dravodor.Tests
             }
         }
 
-        private sealed class Proxy<T> : RealProxy
-        {
-            private readonly Func<IMethodCallMessage, object> answer;
-            public Proxy(Func<IMethodCallMessage, object> answer) : base(typeof(T)) => this.answer = answer;
-            public T Object => (T)GetTransparentProxy();
-            public override IMessage Invoke(IMessage msg)
-            {
-                var call = (IMethodCallMessage)msg;
-                return new ReturnMessage(answer(call), null, 0, call.LogicalCallContext, call);
-            }
-        }
-
         public PluginHostTests()
         {
             var bin = AppDomain.CurrentDomain.BaseDirectory;
@@ -122,14 +110,14 @@ namespace Dravodor.Tests
                 DisableClientRegistration = true, IdentityProvider = IdentityProviderType.UserCredentials
             };
             settings.DomainConfiguration["1"] = new DomainConfig { Server = "127.0.0.1," + sql.Port, DatabaseName = "iHurt", UserName = "varasto", Password = "StandIn#2024" };
-            var config = new Proxy<IVarastoConfigManager>(call => settings).Object;
-            var mediator = new Proxy<IVarastoMediatorService>(call =>
+            var config = new ExporterPluginHostTests.Fake<IVarastoConfigManager>(call => settings).Object;
+            var mediator = new ExporterPluginHostTests.Fake<IVarastoMediatorService>(call =>
             {
                 if (call.GetArg(0) is PluginStateRequest state) states.Add(state.PluginLog);
                 return call.MethodName.StartsWith("Update") && !call.MethodName.Contains("PluginCron") ? (object)true : Task.FromResult(true);
             }).Object;
             var credentials = new VarastoCredentials(((string)client["ClientId"]).Substring("iConnector_".Length), (string)client["ClientSecret"]);
-            var identity = new Proxy<IIdentityProviderService>(call => call.MethodName == "GetCredentials" ? (object)credentials : Task.FromResult(credentials)).Object;
+            var identity = new ExporterPluginHostTests.Fake<IIdentityProviderService>(call => call.MethodName == "GetCredentials" ? (object)credentials : Task.FromResult(credentials)).Object;
             var services = new ServiceCollection();
             services.AddHttpClient("oAuth", c => c.BaseAddress = new Uri(settings.OAuthUrl));
             services.AddHttpClient("default").ConfigurePrimaryHttpMessageHandler(() => new ToStandIn(port));
