@@ -79,6 +79,7 @@ namespace Dravodor.Tests
         private readonly string data;
         private readonly TdsServer sql;
         private readonly List<PluginLogDto> states = new List<PluginLogDto>();
+        private readonly NLog.Targets.MemoryTarget log = new NLog.Targets.MemoryTarget { Layout = "${message}" };
 
         public ExporterPluginHostTests(FtpSftpServers servers)
         {
@@ -122,8 +123,10 @@ namespace Dravodor.Tests
                 List = new[] { new PluginAuthorizationResponseDetailsDto { PluginName = plugin, IsAuthorized = true, ConnectionStringAllowed = true, CronExpression = "0 0 3 * * ?" } }
             })).Object;
             var registered = new InstanceRegisteredPlugins();
+            var logging = new NLog.Config.LoggingConfiguration();
+            logging.AddRuleForAllLevels(log);
             using (var host = new VarastoPluginHostService(new ServiceFactory<IVarastoCentralService>(name => central), mediator,
-                new DbInstanceProviderService(config), registered, config, NLog.LogManager.GetLogger("ExporterPluginHostTests")))
+                new DbInstanceProviderService(config), registered, config, new NLog.LogFactory { Configuration = logging }.GetLogger("ExporterPluginHostTests")))
             {
                 host.ScanPlugins();
                 host.AuthorizePlugins("1");
@@ -172,6 +175,20 @@ namespace Dravodor.Tests
             Assert.Empty(Uploaded());
             Assert.False(Directory.Exists(Path.Combine(work, "State")));
             Assert.Empty(Directory.GetFiles(Path.Combine(work, "Exporter"), "*", SearchOption.AllDirectories));
+        }
+
+        [Fact]
+        public async Task An_SFTP_upload_to_a_server_that_is_not_SSH_times_out_is_retried_and_reported_failed_and_the_run_ends()
+        {
+            // 16 tries of two 15 s host key scans, with the task's retry delays: about 12 minutes.
+            var run = Run("Dravodor.VarastoStore.ExporterPlugins.DailyExporterPlugin", servers.FtpPort, "{\"Tasks\": \"CE\"}");
+            Assert.Same(run, await Task.WhenAny(run, Task.Delay(TimeSpan.FromMinutes(16))));
+            await run;
+
+            Assert.Contains("DailyExporterPlugin: Błąd wysyłki FTP (2)", log.Logs);
+            Assert.Contains("DailyExporterPlugin: Wyslka dla zadania 'CE'. Plikow: 1; wynik: False", log.Logs);
+            Assert.Empty(Uploaded());
+            Assert.False(Directory.Exists(Path.Combine(work, "State")));
         }
 
         [Fact]

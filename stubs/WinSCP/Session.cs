@@ -4,6 +4,7 @@ using Renci.SshNet;
 using Renci.SshNet.Common;
 using System;
 using System.IO;
+using System.Threading;
 
 namespace WinSCP
 {
@@ -19,7 +20,8 @@ namespace WinSCP
         public string UserName { get; set; }
         public string Password { get; set; }
         public string SshHostKeyFingerprint { get; set; }
-        internal ConnectionInfo ConnectionInfo => new PasswordConnectionInfo(HostName, PortNumber == 0 ? 22 : PortNumber, UserName, Password ?? "");
+        // WinSCP's default SessionOptions.Timeout: a server that does not answer within 15 seconds fails the session.
+        internal ConnectionInfo ConnectionInfo => new PasswordConnectionInfo(HostName, PortNumber == 0 ? 22 : PortNumber, UserName, Password ?? "") { Timeout = TimeSpan.FromSeconds(15) };
     }
 
     public sealed class TransferOptions
@@ -53,7 +55,7 @@ namespace WinSCP
             sftp.HostKeyReceived += (s, e) => e.CanTrust = sessionOptions.SshHostKeyFingerprint.EndsWith(e.FingerPrintSHA256) || sessionOptions.SshHostKeyFingerprint.EndsWith(e.FingerPrintMD5);
             try
             {
-                sftp.Connect();
+                Connect(sftp);
             }
             catch (Exception ex)
             {
@@ -79,7 +81,7 @@ namespace WinSCP
                     fingerprint = $"{e.HostKeyName} {e.KeyLength} {(algorithm == "MD5" ? e.FingerPrintMD5 : e.FingerPrintSHA256)}";
                     e.CanTrust = false;
                 };
-                try { sftp.Connect(); }
+                try { Connect(sftp); }
                 catch (Exception ex) when (fingerprint == null) { throw new SessionRemoteException("Cannot read the host key. " + ex.Message, ex); }
                 catch (SshConnectionException) { }
             }
@@ -114,6 +116,12 @@ namespace WinSCP
             }
             return result;
         }
+
+        /// <summary>
+        /// ConnectAsync ends at ConnectionInfo.Timeout; on Mono the blocking Connect waits on forever
+        /// for a server that never sends an SSH identification (an FTP server, say).
+        /// </summary>
+        private static void Connect(SftpClient sftp) => sftp.ConnectAsync(CancellationToken.None).GetAwaiter().GetResult();
 
         public void Close()
         {
