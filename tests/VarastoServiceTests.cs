@@ -1,4 +1,5 @@
 using System;
+using System.ComponentModel;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
@@ -74,6 +75,24 @@ namespace Dravodor.Tests
                 }
                 Assert.InRange(watch.Elapsed.TotalSeconds, 0, 15);
             }
+        }
+
+        [Fact]
+        public void Service_whose_start_fails_logs_it_keeps_running_and_stops()
+        {
+            // No settings at all: building the instances' services throws in the startup worker.
+            var dir = ConfigMigrationTests.dir;
+            if (Directory.Exists(dir)) Directory.Delete(dir, true);
+            Directory.SetCurrentDirectory(Directory.CreateDirectory(dir).FullName);
+            var service = new VarastoService();
+            var worker = (BackgroundWorker)typeof(VarastoService).GetField("startupWorker", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(service);
+            Call(service, "OnStart", new object[] { new string[0] });
+            for (var i = 0; i < 60 && worker.IsBusy; i++) Thread.Sleep(500);
+            // The completion handler runs on a pool thread; an exception there would end this process.
+            Thread.Sleep(2000);
+            var watch = Stopwatch.StartNew();
+            Call(service, "OnStop", new object[0]);
+            Assert.InRange(watch.Elapsed.TotalSeconds, 0, 15);
         }
 
         private static void Call(VarastoService service, string method, object[] args) =>

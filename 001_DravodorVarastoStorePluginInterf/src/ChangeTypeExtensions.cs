@@ -21,10 +21,10 @@ namespace Dravodor.VarastoStore.PluginInterface
 
             if (value is string) // source type is string.
             {
-                if (targetType == typeof(Guid)) // target type is guid.
+                if ((Nullable.GetUnderlyingType(targetType) ?? targetType) == typeof(Guid) && (string)value != string.Empty) // target type is guid (or guid?).
                 {
-                    // Convert.ChangeType cannot produce a Guid, so strings are parsed with the
-                    // Guid constructor, which throws on malformed text.
+                    // Convert.ChangeType cannot produce a Guid, so non-empty strings are parsed with
+                    // the Guid constructor, which throws on malformed text.
                     return (new Guid(Convert.ToString(value, cultureInfo))).ChangeType<T>(cultureInfo);
                 }
 
@@ -41,7 +41,8 @@ namespace Dravodor.VarastoStore.PluginInterface
                 }
             }
 
-            return (T)Convert.ChangeType(value, targetType, cultureInfo);
+            // Convert.ChangeType cannot target Nullable<>, so it converts to the underlying type.
+            return (T)Convert.ChangeType(value, Nullable.GetUnderlyingType(targetType) ?? targetType, cultureInfo);
         }
 
         /// <summary>

@@ -50,8 +50,8 @@ namespace Dravodor.VarastoStore.WinService
 			// Idle pooled connections close after 10 000 ms, which is process-wide and not limited
 			// to these clients.
 			ServicePointManager.MaxServicePointIdleTime = (int) TimeSpan.FromSeconds(10).TotalMilliseconds;
-			// The factory is built from its own ServiceCollection inside this delegate, kept apart
-			// from the Autofac container.
+			// The factory is built once from its own ServiceCollection inside this delegate, kept
+			// apart from the Autofac container.
 			builder.Register(ctx =>
 			{
 				var services = new ServiceCollection();
@@ -79,7 +79,7 @@ namespace Dravodor.VarastoStore.WinService
 				var httpClientFactory = services.BuildServiceProvider()
 					.GetRequiredService<IHttpClientFactory>();
 				return httpClientFactory;
-			});
+			}).SingleInstance();
 
 
 			// The excluded services need a connection string or other parameters and are

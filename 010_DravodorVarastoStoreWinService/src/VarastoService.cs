@@ -98,7 +98,7 @@ namespace Dravodor.VarastoStore.WinService
             if (this.startupWorker != null)
             {
                 this.startupWorker.CancelAsync();
-                this.instanceStartupWorkers.ForEach(instance => instance.CancelAsync());
+                lock (this.instanceStartupWorkers) this.instanceStartupWorkers.ForEach(instance => instance.CancelAsync());
 
                 // Each wait loop makes at most 10 tries of 10 s, so each stage adds up to about
                 // 100 s to the stop.
@@ -178,15 +178,19 @@ namespace Dravodor.VarastoStore.WinService
             // Each instance gets its own worker and its own resolved factory. The completion
             // handler is attached before any worker starts, and all workers are started only after
             // the list is complete.
-            foreach (var instance in instances)
+            // The list is filled and started under its lock, which OnStop takes to cancel the workers.
+            lock (this.instanceStartupWorkers)
             {
-                var factory = this.container.Resolve<IServiceFactory<IVarastoCentralService>>();
-                var instanceExec = new InstanceStartupWorker(instance, factory, NLog.LogManager.GetLogger(typeof(InstanceStartupWorker).FullName));
-                instanceExec.RunCompleted += this.InstanceStartupWorker_RunCompleted;
-                this.instanceStartupWorkers.Add(instanceExec);
-            }
+                foreach (var instance in instances)
+                {
+                    var factory = this.container.Resolve<IServiceFactory<IVarastoCentralService>>();
+                    var instanceExec = new InstanceStartupWorker(instance, factory, NLog.LogManager.GetLogger(typeof(InstanceStartupWorker).FullName));
+                    instanceExec.RunCompleted += this.InstanceStartupWorker_RunCompleted;
+                    this.instanceStartupWorkers.Add(instanceExec);
+                }
 
-            this.instanceStartupWorkers.ForEach(w => w.RunAsync());
+                this.instanceStartupWorkers.ForEach(w => w.RunAsync());
+            }
         }
 
         private void StartupWorker_DoWork(object sender, DoWorkEventArgs e)
@@ -213,7 +217,7 @@ namespace Dravodor.VarastoStore.WinService
                 return;
             }
 
-            if (!e.Cancelled)
+            if (!e.Cancelled && e.Error == null)
             {
                 this.logger.Info("Instance {0} initialized", playStartWorker.InstanceName);
 
@@ -241,6 +245,13 @@ namespace Dravodor.VarastoStore.WinService
         {
             if (e.Cancelled)
             {
+                return;
+            }
+
+            // Reading Result would rethrow a DoWork error here, on a pool thread.
+            if (e.Error != null)
+            {
+                logger?.Error(e.Error, "VarastoStore startup failed");
                 return;
             }
 

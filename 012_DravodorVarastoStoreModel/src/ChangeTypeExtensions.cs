@@ -24,10 +24,10 @@ namespace Dravodor.VarastoStore.Model
             else if (value is string)
             {
                 // Convert string to Guid value
-                if (t == typeof(Guid))
+                if ((Nullable.GetUnderlyingType(t) ?? t) == typeof(Guid) && (value as string) != string.Empty)
                 {
-                    // Guid cannot go through Convert.ChangeType, so the string is parsed into a
-                    // Guid first; a malformed string throws FormatException.
+                    // Guid cannot go through Convert.ChangeType, so a non-empty string is parsed
+                    // into a Guid first (for Guid or Guid?); a malformed string throws FormatException.
                     return ChangeType<T>(new Guid(Convert.ToString(value, cultureInfo)), cultureInfo);
                 }
                 // If the string is empty, Guid, decimal, and float should return the default of the data type

@@ -63,9 +63,7 @@ namespace Dravodor.VarastoStore.Model
                 return await this.nextProcessor.Handle(hostTarget, instanceName, apiUri, apiMethod, parameters, body, headers, resultType).ConfigureAwait(false);
             }
 
-            // The message's placeholders are never filled, so the placeholders are logged as
-            // written.
-            this.logger.Error("Unable to find processor to handle request: {0}{1}");
+            this.logger.Error("Unable to find processor to handle request: {0} {1}", apiMethod, apiUri);
             return await Task.FromResult(new CentralResultDTO(false, null, "Unable to find processor to handle request")).ConfigureAwait(false);
         }
 

@@ -112,16 +112,16 @@ namespace Dravodor.VarastoStore.Model
         }
 
         /// <summary>
-        /// Returns all registered plugins of the instance
+        /// Returns the authorised plugins of the instance
         /// </summary>
         /// <param name="instanceName">The instance's name</param>
         /// <returns></returns>
         public IEnumerable<PluginInfo> GetAuthorizedPlugins(string instanceName)
         {
             EnsureInstanceExists(instanceName);
-            // ConcurrentDictionary.Values returns a snapshot of all plugins. Authorisation is not
-            // checked here.
-            return instanceRegisteredPlugins[instanceName].Values;
+            // ConcurrentDictionary.Values returns a snapshot of all plugins; as in IsAuthorized,
+            // only those whose AuthInfo reports true are kept.
+            return instanceRegisteredPlugins[instanceName].Values.Where(p => p.AuthInfo?.Result ?? false);
         }
 
         /// <summary>

@@ -71,7 +71,8 @@ namespace Dravodor.VarastoStore.Model
             {
                 try
                 {
-                    var jsonKeyValues = JsonConvert.DeserializeObject<Dictionary<string, object>>(instruction.Params);
+                    // The JSON literal null gives no parameters.
+                    var jsonKeyValues = JsonConvert.DeserializeObject<Dictionary<string, object>>(instruction.Params) ?? new Dictionary<string, object>();
                     foreach (var item in jsonKeyValues)
                     {
                         // A repeated key throws, and the error is reported through msg.

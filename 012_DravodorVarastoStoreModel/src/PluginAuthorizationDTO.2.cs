@@ -4,12 +4,13 @@ using RestSharp.Serializers;
 using Seterlund.CodeGuard;
 using System;
 using System.Collections.Generic;
+using System.Linq;
 
 namespace Dravodor.VarastoStore.Model
 {
     /// <summary>
-    /// Comparer over the instance's arguments, not over itself; ApiAccess is compared by reference
-    /// and left out of the hash.
+    /// Comparer over the instance's arguments, not over itself; ApiAccess is compared entry by
+    /// entry and left out of the hash.
     /// </summary>
     public class PluginAuthorizationDTO : IEqualityComparer<PluginAuthorizationDTO>
     {
@@ -44,9 +45,8 @@ namespace Dravodor.VarastoStore.Model
                 return false;
             if (x.ExpiresAt != y.ExpiresAt)
                 return false;
-            // Reference equality on the collections, so two lists with the same entries compare
-            // unequal.
-            return x.ApiAccess.Equals(y.ApiAccess);
+            // The lists compare entry by entry, in order, with ApiAccessDTO's comparer.
+            return x.ApiAccess.SequenceEqual(y.ApiAccess, new ApiAccessDTO());
         }
         public int GetHashCode(PluginAuthorizationDTO obj)
         {

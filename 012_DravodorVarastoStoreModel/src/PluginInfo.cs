@@ -45,8 +45,8 @@ namespace Dravodor.VarastoStore.Model
         #region IEqualityComparer
 
         /// <summary>
-        /// Names compare case-insensitively, then AuthInfo uses object.Equals, which is reference
-        /// equality unless overridden. A null x.AuthInfo throws here.
+        /// Names compare case-insensitively, then AuthInfo by its values (PluginAuthorizationDto's
+        /// comparer); two null AuthInfo values are equal.
         /// </summary>
         public bool Equals(PluginInfo x, PluginInfo y)
         {
@@ -55,7 +55,7 @@ namespace Dravodor.VarastoStore.Model
                 return false;
             }
 
-            if (!x.AuthInfo.Equals(y.AuthInfo))
+            if (x.AuthInfo == null || y.AuthInfo == null ? x.AuthInfo != y.AuthInfo : !x.AuthInfo.Equals(x.AuthInfo, y.AuthInfo))
             {
                 return false;
             }
@@ -64,8 +64,7 @@ namespace Dravodor.VarastoStore.Model
         }
 
         /// <summary>
-        /// Hashes the name case-sensitively while Equals ignores case, so names differing only in
-        /// case can land in different buckets.
+        /// Hashes the name ignoring case, as Equals compares it.
         /// </summary>
         public int GetHashCode(PluginInfo pluginInfo)
         {
@@ -74,7 +73,7 @@ namespace Dravodor.VarastoStore.Model
                 throw new ArgumentNullException("pluginInfo");
             }
 
-            return pluginInfo.Name.GetHashCode();
+            return StringComparer.CurrentCultureIgnoreCase.GetHashCode(pluginInfo.Name);
         }
 
         #endregion

@@ -85,8 +85,8 @@ namespace Dravodor.VarastoStore.Model
 
         private async Task RemoveTriggerIfUnauthorized(string pluginJobName, PluginAuthorizationDto authInfo)
         {
-            // Unlike ScheduleNewPluginJob, this dereferences authInfo without a null check.
-            if (authInfo.Result)
+            // As in ScheduleNewPluginJob, a null authInfo counts as not authorised.
+            if (authInfo?.Result == true)
             {
                 return;
             }
@@ -98,7 +98,7 @@ namespace Dravodor.VarastoStore.Model
 
         private async Task UpdateTriggerIfChanged(TriggerKey triggerKey, string pluginJobName, string instanceName, PluginAuthorizationDto authInfo)
         {
-            if (!authInfo.Result)
+            if (authInfo?.Result != true)
             {
                 return;
             }

@@ -21,6 +21,7 @@ namespace Dravodor.VarastoStore.Model
         private readonly ResiliencePipeline<bool> gatewayRegistrationPipeline;
         private readonly ResiliencePipeline<RegistrationStatus> gatewayCheckStatusPipeline;
         private RegistrationInfo? cachedRegistrationInfo = null;
+        private string cachedInstanceName = null;
 
         public RegistrationService(IOAuthService oAuthService, ILogger logger)
         {
@@ -157,6 +158,7 @@ namespace Dravodor.VarastoStore.Model
             // The cache is updated even when writing the file fails, so this process still sees
             // the new state.
             cachedRegistrationInfo = registrationInfo;
+            cachedInstanceName = instanceName;
         }
 
         /// <summary>
@@ -167,9 +169,8 @@ namespace Dravodor.VarastoStore.Model
 
         private RegistrationInfo? GetRegistrationInfo(string instanceName)
         {
-            // The cache holds one record whatever the instance, so after the first load every
-            // instance name returns it.
-            if (cachedRegistrationInfo != null) { return cachedRegistrationInfo; }
+            // The cache holds the record last saved, and serves only the instance it was saved for.
+            if (cachedRegistrationInfo != null && cachedInstanceName == instanceName) { return cachedRegistrationInfo; }
             try
             {
                 var registrationFile = GetRegistrationFileName(instanceName);

@@ -28,8 +28,8 @@ namespace Dravodor.VarastoStore.Model
         }
 
         /// <summary>
-        /// The check and the add share one lock, so the factory runs at most once per name. The
-        /// read after the lock is fine only because entries are never removed.
+        /// The check, the add and the read share one lock, so the factory runs at most once per
+        /// name and no read meets another thread's add.
         /// </summary>
         public T GetRepository(string name)
         {
@@ -39,8 +39,8 @@ namespace Dravodor.VarastoStore.Model
                 {
                     instances.Add(name, this.factory(name));
                 }
+                return instances[name];
             }
-            return instances[name];
         }
     }
 }

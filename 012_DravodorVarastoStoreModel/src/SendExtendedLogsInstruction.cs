@@ -46,7 +46,8 @@ namespace Dravodor.VarastoStore.Model
             {
                 if (!string.IsNullOrWhiteSpace(instruction.Params))
                 {
-                    p = JsonConvert.DeserializeObject<SendExtendedLogsParametersDto>(instruction.Params);
+                    // The JSON literal null gives the defaults, as empty Params does.
+                    p = JsonConvert.DeserializeObject<SendExtendedLogsParametersDto>(instruction.Params) ?? new SendExtendedLogsParametersDto();
                 }
                 else
                 {

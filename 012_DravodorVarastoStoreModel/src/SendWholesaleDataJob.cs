@@ -84,6 +84,9 @@ namespace Dravodor.VarastoStore.Model
                         // The first batch starts from the loaded timestamp; later batches continue
                         // from the timestamp the previous batch returned.
                         data = repositoryRetryPolicy.Execute(() => storeRepository.GetWholesaleData(newTimestamp ?? timestamp, numberOfRecords, timeout, out newTimestamp));
+                        // Null after every retry is a failed read, not the end of the data.
+                        if (data == null)
+                            throw new InvalidOperationException($"({instanceName})Procedura składowana nie zwróciła poprawnych danych");
                         if (data != null && data.Any())
                         {
                             logger.Info($"({instanceName})Pobrano {data.Count()} rekordów");

@@ -38,9 +38,9 @@ namespace Dravodor.VarastoStore.Model
                 {
                     instances.Add(instanceName, this.factory(instanceName));
                 }
-            }
 
-            return instances[instanceName];
+                return instances[instanceName];
+            }
         }
     }
 }

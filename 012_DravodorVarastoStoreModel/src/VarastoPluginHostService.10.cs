@@ -64,10 +64,9 @@ namespace Dravodor.VarastoStore.Model
             }
             catch (Exception ex)
             {
-                // Any failure yields an empty list rather than the input, so the plug-in then gets
-                // no parameters at all.
+                // On any failure the plug-in keeps its own parameters, as when there is no file.
                 logger.Error(ex, "{0}: load config parameter plugin exception", pluginName);
-                return new List<Parameter>();
+                return pluginParameters;
             }
         }
         private Dictionary<string, string> LoadParameters(string fileName)

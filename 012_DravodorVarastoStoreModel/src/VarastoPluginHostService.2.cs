@@ -27,10 +27,10 @@ namespace Dravodor.VarastoStore.Model
             var version = controller.GetType().Assembly.GetName().Version;
             var location = controller.GetType().Assembly.Location;
             var pluginDir = Path.GetDirectoryName(location);
-            // The interface library is expected beside the plugin's own assembly; a missing file
-            // makes GetAssemblyName throw.
+            // The interface library is expected beside the plugin's own assembly; with no such
+            // file there is no version.
             var interfaceFullPath = (string)Path.Combine(pluginDir, interfaceDllFileName);
-            var interfaceAssemblyName = AssemblyName.GetAssemblyName(interfaceFullPath);
+            var interfaceAssemblyName = File.Exists(interfaceFullPath) ? AssemblyName.GetAssemblyName(interfaceFullPath) : null;
             // Stays null when the interface library carries no version.
             string interfaceVersion = null;
             if (interfaceAssemblyName != null && interfaceAssemblyName.Version != null)

@@ -228,10 +228,9 @@ namespace Dravodor.VarastoStore.Model
             if (string.IsNullOrWhiteSpace(parameters)) return new Dictionary<string, object>();
             try
             {
-                // A JSON literal null deserializes to a null dictionary, which the calling loop
-                // does not handle.
+                // A JSON literal null deserializes to a null dictionary, which counts as empty.
                 Dictionary<string, object> result = JsonConvert.DeserializeObject<Dictionary<string, object>>(parameters);
-                return result;
+                return result ?? new Dictionary<string, object>();
             }
             catch (Exception ex)
             {

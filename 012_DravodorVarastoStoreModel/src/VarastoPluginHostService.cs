@@ -104,8 +104,9 @@ namespace Dravodor.VarastoStore.Model
             Version vers = plugin.GetType().Assembly.GetName().Version;
             // Reads the interface library's version from the file beside the plugin's own
             // assembly, which records the interface version the plugin was shipped with rather
-            // than the one the host loaded.
-            Version ifVers = AssemblyName.GetAssemblyName(Path.Combine(Path.GetDirectoryName(plugin.GetType().Assembly.Location), interfaceDllFileName))?.Version;
+            // than the one the host loaded; with no such file there is no version.
+            string ifPath = Path.Combine(Path.GetDirectoryName(plugin.GetType().Assembly.Location), interfaceDllFileName);
+            Version ifVers = File.Exists(ifPath) ? AssemblyName.GetAssemblyName(ifPath).Version : null;
 
             string ifaceVersion = null;
             // Version stays null when no assembly name comes back, and the plugin is still

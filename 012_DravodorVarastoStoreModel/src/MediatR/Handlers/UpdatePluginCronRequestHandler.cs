@@ -36,7 +36,7 @@ namespace Dravodor.VarastoStore.Model.Handlers
 
                 var triggerKey = triggers.SingleOrDefault(p => p.Name == pluginJobName && p.Group == "PluginGroup");
 
-                if (await sched.GetTrigger(triggerKey).ConfigureAwait(false) is ICronTrigger existingTrigger && !existingTrigger.CronExpressionString.Equals(request.PluginAuthorization.CronExpression))
+                if (triggerKey != null && await sched.GetTrigger(triggerKey).ConfigureAwait(false) is ICronTrigger existingTrigger && !existingTrigger.CronExpressionString.Equals(request.PluginAuthorization.CronExpression))
                 {
                     var quartzTrigger = TriggerBuilder.Create()
                         .WithIdentity(pluginJobName, "PluginGroup")
