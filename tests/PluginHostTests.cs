@@ -12,7 +12,9 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Net;
 using System.Net.Http;
+using System.Net.Sockets;
 using System.Reflection;
 using System.Runtime.Remoting.Messaging;
 using System.Runtime.Remoting.Proxies;
@@ -101,7 +103,7 @@ namespace Dravodor.Tests
             File.WriteAllText(Path.Combine("ConfigParameters", plugin + "_1.enc"), (string)encrypt.Invoke(null, new object[] { JsonConvert.SerializeObject(values) }));
         }
 
-        private async Task Run(string plugin)
+        private async Task Run(string plugin, int? databasePort = null, int? cancelAfterMs = null)
         {
             var client = JArray.Parse(File.ReadAllText(Path.Combine(centralData, "clients.json")))[0];
             var settings = new ConnectorSettings
@@ -109,7 +111,7 @@ namespace Dravodor.Tests
                 Environment = "dev", OAuthUrl = $"http://127.0.0.1:{port}/", ApiUrl = $"http://127.0.0.1:{port}/", OAuthLoginPrefix = "iConnector", Scopes = "VarastoStore",
                 DisableClientRegistration = true, IdentityProvider = IdentityProviderType.UserCredentials
             };
-            settings.DomainConfiguration["1"] = new DomainConfig { Server = "127.0.0.1," + sql.Port, DatabaseName = "iHurt", UserName = "varasto", Password = "StandIn#2024" };
+            settings.DomainConfiguration["1"] = new DomainConfig { Server = "127.0.0.1," + (databasePort ?? sql.Port), DatabaseName = "iHurt", UserName = "varasto", Password = "StandIn#2024" };
             var config = new ExporterPluginHostTests.Fake<IVarastoConfigManager>(call => settings).Object;
             var mediator = new ExporterPluginHostTests.Fake<IVarastoMediatorService>(call =>
             {
@@ -131,9 +133,11 @@ namespace Dravodor.Tests
                 Assert.True(centralService.LoginUser());
                 host.ScanPlugins();
                 host.AuthorizePlugins("1");
+                // As the service's stop does while the job runs.
+                if (cancelAfterMs != null) _ = Task.Delay(cancelAfterMs.Value).ContinueWith(t => host.CancellAllPluginJobs());
                 await host.Execute(plugin, null, "1");
             }
-            Assert.True(states.Last().State == PluginState.Stopped, states.Last().State + " " + states.Last().AdditionalInfo);
+            if (cancelAfterMs == null) Assert.True(states.Last().State == PluginState.Stopped, states.Last().State + " " + states.Last().AdditionalInfo);
         }
 
         private JObject[] Received(string path) => central.Records.Where(r => ((string)r["Path"]).TrimStart('/') == path).ToArray();
@@ -157,6 +161,27 @@ namespace Dravodor.Tests
             Assert.Equal(("PS01", "T0004", "5900000000024", 105.00m), ((string)last["S"], (string)last["P"], (string)last["B"], (decimal)last["PR"]));
             var file = Path.Combine(work, "Timestamp", "ts_price.txt");
             Assert.Equal(marker, File.Exists(file) ? File.ReadAllText(file).Trim() : null);
+        }
+
+        [Fact]
+        public async Task Send_price_cancelled_during_the_query_ends_at_once_with_a_failed_run()
+        {
+            // A database that takes the connection and never answers, so the query still runs when the job is cancelled.
+            var database = new TcpListener(IPAddress.Loopback, 0);
+            database.Start();
+            try
+            {
+                var watch = System.Diagnostics.Stopwatch.StartNew();
+
+                await Run("Dravodor.VarastoStore.SendPricePlugin.SendPricePlugin", ((IPEndPoint)database.LocalEndpoint).Port, 3000);
+
+                Assert.True(watch.Elapsed < TimeSpan.FromSeconds(12), watch.Elapsed.ToString());
+                Assert.Equal(PluginState.ExecutionError, states.Last().State);
+            }
+            finally
+            {
+                database.Stop();
+            }
         }
 
         [Fact]

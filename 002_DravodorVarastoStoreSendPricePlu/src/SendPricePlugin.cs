@@ -35,7 +35,8 @@ namespace Dravodor.VarastoStore.SendPricePlugin
         public SendPricePlugin()
         {
             // A read is retried when it throws or returns no price list, up to 3 more tries 30
-            // seconds apart; after that the last outcome is returned or the exception is thrown.
+            // seconds apart, unless the run is cancelled; after that the last outcome is returned or
+            // the exception is thrown.
             repositoryRetryPipeline = new ResiliencePipelineBuilder<PricesDto>()
                 .AddRetry(new RetryStrategyOptions<PricesDto>
                 {
@@ -93,10 +94,20 @@ namespace Dravodor.VarastoStore.SendPricePlugin
                     return false;
                 }
 
-                // The cancellationToken of Execute is passed in, not the pipeline token, so the
-                // pipeline's own cancellation does not reach the query.
-                var data = await repositoryRetryPipeline.ExecuteAsync(async token => 
-                    await GetPriceData(connectionString, instanceName, getTimestampResult.Timestamp, numberOfRecords, timeout, cancellationToken).ConfigureAwait(false)).ConfigureAwait(false);
+                // The cancellationToken of Execute reaches both the query and the pipeline, so a
+                // cancelled read is not retried and the run ends with false.
+                PricesDto data;
+                try
+                {
+                    data = await repositoryRetryPipeline.ExecuteAsync(async token =>
+                        await GetPriceData(connectionString, instanceName, getTimestampResult.Timestamp, numberOfRecords, timeout, cancellationToken).ConfigureAwait(false), cancellationToken).ConfigureAwait(false);
+                }
+                catch (Exception) when (cancellationToken.IsCancellationRequested)
+                {
+                    this.LogInfo($"({this.InstanceName}) Otrzymano sygnał do przerwania... job kończy zadanie");
+
+                    return false;
+                }
 
                 // An empty batch ends the run normally; this is also what GetPriceData returns
                 // when the output marker cannot be parsed.
@@ -260,7 +271,7 @@ namespace Dravodor.VarastoStore.SendPricePlugin
                         {
                             if (cancellationToken.IsCancellationRequested)
                             {
-                                break;
+                                throw new OperationCanceledException(cancellationToken);
                             }
 
                             var record = new PriceDto();
