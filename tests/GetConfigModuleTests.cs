@@ -69,13 +69,15 @@ namespace Dravodor.Tests
         [InlineData("plain")]
         [InlineData("encrypted")]
         [InlineData("iConnectorConfig")]
+        // No exe.config at all: the iConnector file is read all the same.
+        [InlineData("iConnectorConfig alone")]
         public void GetConfig_sets_the_store_Kolex_settings_for_the_next_step(string source)
         {
             if (source == "plain") ExeConfig($"<connectionStrings><add name=\"DefaultConnection\" connectionString=\"Data Source={DataSource};{Login}\"/></connectionStrings>");
             if (source == "encrypted") ExeConfig($"<appSettings><add key=\"connectionString\" value=\"{RsaEncrypt($"Data Source={DataSource};{Login}")}\"/></appSettings>");
-            if (source == "iConnectorConfig")
+            if (source.StartsWith("iConnectorConfig"))
             {
-                ExeConfig("<appSettings/>");
+                if (source == "iConnectorConfig") ExeConfig("<appSettings/>");
                 // As the VarastoStore service writes it (012 SecurityUtils).
                 var entropy = Encoding.Default.GetBytes(new DeviceIdBuilder().OnWindows(w => w.AddMotherboardSerialNumber()).ToString());
                 var json = $"{{\"DomainConfiguration\":{{\"1\":{{\"Server\":\"{DataSource}\",\"DatabaseName\":\"store\",\"UserName\":\"varasto\",\"Password\":\"StandIn#2024\"}}}}}}";

@@ -43,8 +43,7 @@ namespace Dravodor.AutoUpdater.VarastoStoreConfigModules
             try
             {
                 // The service's own exe.config is tried first; the encrypted iConnector file is
-                // consulted only when that finds no connection string. A missing exe.config throws
-                // here and skips the second source entirely.
+                // consulted only when that is missing or finds no connection string.
                 if (GetConnectionStringOld(parameters.VarastoStoreServiceLocation, out string connectionString) ||
                     GetConnectionStringV13(parameters.VarastoStoreServiceLocation, out connectionString))
                 {
@@ -97,8 +96,14 @@ namespace Dravodor.AutoUpdater.VarastoStoreConfigModules
         {
             connectionString = null;
 
-            // Throws if the config file is absent; this method has no catch of its own.
-            var varastoAppConfigFile = File.ReadAllText(Path.Combine(varastoStoreServiceLocation, "Dravodor.VarastoStore.WinService.exe.config"));
+            var varastoAppConfigPath = Path.Combine(varastoStoreServiceLocation, "Dravodor.VarastoStore.WinService.exe.config");
+            if (!File.Exists(varastoAppConfigPath))
+            {
+                LogWarning("App.Config: File not found at {0}", varastoAppConfigPath);
+                return false;
+            }
+
+            var varastoAppConfigFile = File.ReadAllText(varastoAppConfigPath);
             var xmlDoc = new XmlDocument();
             xmlDoc.LoadXml(varastoAppConfigFile);
             // The encrypted appSettings entry takes precedence over the plain DefaultConnection
@@ -341,9 +346,8 @@ namespace Dravodor.AutoUpdater.VarastoStoreConfigModules
                 LogInfo($"Using test protect PS_ID: {kolexSettings.PsId}");
             }
 
-            // Reached even when isTest is false, so a null PsId from the database throws here and
-            // GetKolexConfig returns false.
-            if (kolexSettings.PsId.Length > MAX_ID_LENGTH)
+            // Reached even when isTest is false; a null PsId from the database is left as it is.
+            if (kolexSettings.PsId?.Length > MAX_ID_LENGTH)
             {
                 LogWarning($"PS_ID exceeds {MAX_ID_LENGTH} chars. Original was: {kolexSettings.PsId}. Cutting...");
                 kolexSettings.PsId = kolexSettings.PsId.Substring(0, MAX_ID_LENGTH);
