@@ -70,9 +70,11 @@ namespace Dravodor.VarastoStore.SendPricePlugin
                 }
                 else
                 { timestampTmp = 0L;
-                    // The first run creates the folder and a file holding 0, so the reading starts
-                    // from the beginning.
-                    Directory.CreateDirectory(Path.GetDirectoryName(timestampPath));
+                    // The first run creates the folder (none for a bare file name) and a file
+                    // holding 0, so the reading starts from the beginning.
+                    var timestampFolder = Path.GetDirectoryName(timestampPath);
+                    if (!string.IsNullOrEmpty(timestampFolder))
+                        Directory.CreateDirectory(timestampFolder);
                     await SaveTimestamp(timestampTmp, timestampPath).ConfigureAwait(false);
                 }
 
