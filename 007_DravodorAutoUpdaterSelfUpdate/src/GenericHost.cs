@@ -29,13 +29,14 @@ namespace Dravodor.AutoUpdater.SelfUpdate
         public T GetProperty<T>(string name)
         {
             var value = GetProperty(name);
-            // A missing name yields default(T) for non-nullable T; for Nullable<T> the null flows
-            // to ChangeType, which throws for value types.
-            if (value == null && Nullable.GetUnderlyingType(typeof(T)) == null) return default(T);
+            // A missing name yields default(T), which is null for Nullable<T>; a stored value that
+            // already is a T is returned as it is.
+            if (value == null) return default(T);
+            if (value is T typedValue) return typedValue;
 
-            // Convert.ChangeType needs an IConvertible value; stored objects of other types throw
-            // InvalidCastException here.
-            return (T)Convert.ChangeType(value, typeof(T));
+            // Other values go through Convert.ChangeType to T (to its underlying type for
+            // Nullable<T>); a value that is not IConvertible throws InvalidCastException here.
+            return (T)Convert.ChangeType(value, Nullable.GetUnderlyingType(typeof(T)) ?? typeof(T));
         }
 
         public void SetProperty(string name, object value)
