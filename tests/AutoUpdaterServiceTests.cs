@@ -118,6 +118,35 @@ namespace Dravodor.Tests
         }
 
         [Theory]
+        // A second job named "Move": scheduling the jobs fails after the startup steps ran.
+        [InlineData(false, "Job scheduler failed to start")]
+        // ActiveMQ on with no broker on the port: building the service's container fails.
+        [InlineData(true, "Startup failed")]
+        public void A_startup_or_scheduling_error_is_logged_and_the_service_runs_on_until_SIGTERM(bool activeMq, string logged)
+        {
+            var procedure = Procedure("start", "start", "job", "job");
+            var dir = ServiceFolder("", activeMq ? procedure : procedure.Replace("\"Jobs\": [ ", "\"Jobs\": [ { \"Name\": \"Move\", \"CronExpression\": \"0 0 0 * * ?\", \"Steps\": [] }, "),
+                Procedure("safe", "safe", "safe", "safe"));
+            var config = Path.Combine(dir, "Dravodor.AutoUpdater.WinService.exe.config");
+            if (activeMq) File.WriteAllText(config, File.ReadAllText(config).Replace("enable=\"false\"", "enable=\"true\"").Replace(":61616", ":1"));
+            using (var service = Start(dir))
+            {
+                try
+                {
+                    Assert.True(WaitFor(() => Log(dir).Contains(logged)), Log(dir));
+                    Assert.False(service.WaitForExit(2000), Log(dir));
+                    Process.Start("kill", $"-TERM {service.Id}").WaitForExit();
+                    Assert.True(service.WaitForExit(30000), Log(dir));
+                    Assert.Equal(0, service.ExitCode);
+                }
+                finally
+                {
+                    Stop(service, dir);
+                }
+            }
+        }
+
+        [Theory]
         // ProgramW6432 and programdata do not exist here: the token becomes an empty string.
         [InlineData("{programfilesx64}/App", "/App")]
         [InlineData("{PROGRAMDATA}/Data/{date}", "/Data/DATE")]

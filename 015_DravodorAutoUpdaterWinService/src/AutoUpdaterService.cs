@@ -142,9 +142,11 @@ namespace Dravodor.AutoUpdater.WinService
 
         protected override void OnStop()
         {
-            logger.Info("AutoUpdater STOP signal received. Shutting down...");
+            // Logger and scheduler factory are null when the stop comes before the worker built the
+            // container.
+            logger?.Info("AutoUpdater STOP signal received. Shutting down...");
             // The scheduler goes down first, waiting for running jobs to complete.
-            var sched = schedulerFactory.GetScheduler().GetAwaiter().GetResult();
+            var sched = schedulerFactory?.GetScheduler().GetAwaiter().GetResult();
             sched?.Shutdown(true).GetAwaiter().GetResult();
 
             if (startupWorker != null)
@@ -156,12 +158,12 @@ namespace Dravodor.AutoUpdater.WinService
                 // attempts and once a minute while waiting.
                 while (IsStarupWorkerCancellationPending() && IsStarupWorkerBusy() && attempt < attemptMax)
                 {
-                    logger.Info("Wait for cancel StartupWorker ({0} of {1})", ++attempt, attemptMax);
+                    logger?.Info("Wait for cancel StartupWorker ({0} of {1})", ++attempt, attemptMax);
                     Thread.Sleep(10000);
                 }
             }
 
-            logger.Info("AutoUpdater service is stopped");
+            logger?.Info("AutoUpdater service is stopped");
             // Logging is flushed before the container is disposed; nothing should log after this.
             LogManager.Shutdown();
             container?.Dispose();
@@ -211,9 +213,26 @@ namespace Dravodor.AutoUpdater.WinService
                 return;
             }
 
+            // A failed startup is logged, as reading e.Result would rethrow it on this pool thread.
+            // The logger field is not set yet when building the container failed.
+            if (e.Error != null)
+            {
+                (logger ?? LogManager.GetCurrentClassLogger()).Error(e.Error, "Startup failed");
+                return;
+            }
+
             if ((bool)e.Result)
             {
-                RunJobScheduler().GetAwaiter().GetResult();
+                // A repeated job name or a bad cron expression is logged; thrown here it would end
+                // the process.
+                try
+                {
+                    RunJobScheduler().GetAwaiter().GetResult();
+                }
+                catch (Exception ex)
+                {
+                    logger.Error(ex, "Job scheduler failed to start");
+                }
             }
         }
 
