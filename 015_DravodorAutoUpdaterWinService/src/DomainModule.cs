@@ -24,7 +24,7 @@ namespace Dravodor.AutoUpdater.WinService
             builder.RegisterAssemblyTypes(new[] { modelAssembly })
                 .Where(t => t.Name.EndsWith("Service"))
                 .AssignableTo<IAutoServiceRegister>()
-                .As(t => !t.GetInterfaces().Any()
+                .As(t => !t.GetInterfaces().Any(i => i.Name != "IAutoServiceRegister")
                         ? t
                         : t
                             .GetInterfaces()
@@ -37,11 +37,11 @@ namespace Dravodor.AutoUpdater.WinService
             builder.RegisterAssemblyTypes(new[] { modelAssembly })
                 .Where(t => t.Name.EndsWith("Repository"))
                 .AssignableTo<IAutoServiceRegister>()
-                .As(t => !t.GetInterfaces().Any()
+                .As(t => !t.GetInterfaces().Any(i => i.Name != "IAutoServiceRegister")
                         ? t
                         : t
                             .GetInterfaces()
-                            .First(i => i.Name != "IAutoRepositoryRegister")
+                            .First(i => i.Name != "IAutoServiceRegister")
                 )
                 .InstancePerLifetimeScope();
 

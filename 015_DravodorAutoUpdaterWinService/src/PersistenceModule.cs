@@ -23,7 +23,7 @@ namespace Dravodor.AutoUpdater.WinService
             builder.RegisterAssemblyTypes(new[] { persistenceAssembly })
                 .Where(t => t.Name.EndsWith("Repository"))
                 .AssignableTo<IRepository>()
-                .As(t => !t.GetInterfaces().Any()
+                .As(t => !t.GetInterfaces().Any(i => i.Name != "IRepository")
                         ? t
                         : t
                             .GetInterfaces()
