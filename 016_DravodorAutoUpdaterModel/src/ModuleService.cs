@@ -62,16 +62,17 @@ namespace Dravodor.AutoUpdater.Model
         }
 
         /// <summary>
-        /// A missing or null value gives default(T) for non-nullable T, so an int property that is
-        /// absent reads as 0. Otherwise the value goes through Convert.ChangeType, which throws
-        /// when the stored type cannot be converted.
+        /// A missing or null value gives default(T), so an int property that is absent reads as 0
+        /// and an int? one as null. Otherwise the value goes through Convert.ChangeType (to the
+        /// underlying type for a nullable T), which throws when the stored type cannot be
+        /// converted.
         /// </summary>
         public T GetProperty<T>(string name)
         {
             var value = GetProperty(name);
-            if (value == null && Nullable.GetUnderlyingType(typeof(T)) == null)
+            if (value == null)
                 return default(T);
-            return (T) Convert.ChangeType(value, typeof(T));
+            return (T) Convert.ChangeType(value, Nullable.GetUnderlyingType(typeof(T)) ?? typeof(T));
         }
 
         public bool IsModuleRegistered(string moduleName)
