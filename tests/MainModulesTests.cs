@@ -201,6 +201,16 @@ namespace Dravodor.Tests
         }
 
         [Fact]
+        public void PrepareFilesToUpdate_JoinsSplitPackageWhoseSuffixHasDigits()
+        {
+            Package("Svc_x64.1.1.0.0.zip", "1.1.0.0", split: true);
+            Assert.True(Run(
+                Step("DetermineCurrentAppVersionModule", new { AssemblyFilePath = Dll1000 }),
+                Step("PrepareFilesToUpdateModule", new { TempFolder = P("pkg"), PackagePrefixName = "Svc", TempAppFolder = P("app/new") })));
+            Assert.Equal("1.1.0.0", File.ReadAllText(P("app/new/v.txt")));
+        }
+
+        [Fact]
         public void PrepareOtherFilesToUpdate_JoinsSplitPackageAndUnpacksIt()
         {
             Package("Tools_2024.zip", "tools", split: true);
@@ -221,6 +231,23 @@ namespace Dravodor.Tests
             Assert.Equal("old", File.ReadAllText(P("app/app.config.bak")));
             Assert.False(File.Exists(P("app/stale.txt")) || File.Exists(P("app/bin/y.dll")) || Directory.Exists(P("new")));
             Assert.True(File.Exists(P("app/logs/l.txt")) && File.Exists(P("app/bin/x.dll")));
+        }
+
+        [Theory]
+        // The backup cannot be written (a folder app.config.bak holding a folder app.config stands
+        // there): nothing is removed.
+        [InlineData("app/app.config.bak/app.config/f", "old")]
+        // A folder stands where new/bin/x.dll is to go: the source keeps it.
+        [InlineData("app/bin/x.dll/f", "new")]
+        public void ReplaceAllFiles_FailsAndKeepsTheFilesWhenABackupOrMoveFails(string blocker, string config)
+        {
+            Write("new/app.config", "new");
+            Write("new/bin/x.dll");
+            Write("app/app.config", "old");
+            Write(blocker);
+            Assert.False(Run(Step("ReplaceAllFilesModule", new { SourceFolder = P("new"), TargetFolder = P("app"), FilesToBackup = new[] { "app.config" }, RemoveAllBeforeReplace = true, NotRemovableFolders = new[] { "bin" } })));
+            Assert.Equal(config, File.ReadAllText(P("app/app.config")));
+            Assert.True(File.Exists(P("new/bin/x.dll")));
         }
 
         [Theory]

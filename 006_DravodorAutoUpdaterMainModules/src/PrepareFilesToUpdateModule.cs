@@ -25,10 +25,10 @@ namespace Dravodor.AutoUpdater.MainModules
         /// </summary>
         private readonly string fileNamePattern = @"(?<fileNameSuffix>[\._a-zA-Z0-9]*)\.(?<major>\d{1,6})\.(?<minor>\d{1,6})\.(?<build>\d{1,6})\.(?<revision>\d{1,6})(?<additionalInfo>[_a-zA-Z]*)";
         /// <summary>
-        /// Format placeholders 0 to 3 take the version parts; the suffix here allows no digits,
-        /// unlike fileNamePattern.
+        /// Format placeholders 0 to 3 take the version parts; the suffix allows the same characters
+        /// as in fileNamePattern.
         /// </summary>
-        private readonly string fileNamePatternExactVersion = @"(?<fileNameSuffix>[\._a-zA-Z]*)\.{0}\.{1}\.{2}\.{3}(?<additionalInfo>[_a-zA-Z]*)";
+        private readonly string fileNamePatternExactVersion = @"(?<fileNameSuffix>[\._a-zA-Z0-9]*)\.{0}\.{1}\.{2}\.{3}(?<additionalInfo>[_a-zA-Z]*)";
 
         public PrepareFilesToUpdateModule()
         {

@@ -40,20 +40,22 @@ namespace Dravodor.AutoUpdater.MainModules
             if (!ValidateParameters(parameters))
                 return false;
             // Backup has to come before removal, because removal spares only files ending in
-            // ".bak".
-            BackupFiles(parameters.TargetFolder, parameters.FilesToBackup);
+            // ".bak". A file that could not be backed up stops the step before anything is removed.
+            if (!BackupFiles(parameters.TargetFolder, parameters.FilesToBackup))
+                return false;
             if (parameters.RemoveAllBeforeReplace)
                 RemoveFilesBeforeReplace(parameters.TargetFolder, parameters.NotRemovableFolders);
 
             // Files in the target that have no counterpart in the source are left alone unless
             // removal ran.
-            MoveAllFiles(parameters.SourceFolder, parameters.TargetFolder);
-            // The source folder is deleted even if some files failed to move, so those files are
-            // lost.
+            // The source folder is deleted only when every file moved; otherwise it keeps the files
+            // that failed and the step fails.
+            if (!MoveAllFiles(parameters.SourceFolder, parameters.TargetFolder))
+                return false;
             RemoveSourceFolder(parameters);
 
-            // Always returns true once validation passes; failures on single files are only
-            // logged.
+            // Returns true once validation passes and every backup and move succeeded; failures to
+            // delete single files are only logged.
             return true;
         }
 
@@ -72,10 +74,11 @@ namespace Dravodor.AutoUpdater.MainModules
 
         /// <summary>
         /// Moves the files and then walks the subfolders recursively, merging into the existing
-        /// target tree.
+        /// target tree. Returns false when any file could not be moved; the others are still moved.
         /// </summary>
-        private void MoveAllFiles(string sourceFolder, string targetFolder)
+        private bool MoveAllFiles(string sourceFolder, string targetFolder)
         {
+            var result = true;
             IOResiliencePipeline.Execute(() =>
             {
                 Directory.CreateDirectory(targetFolder);
@@ -105,6 +108,7 @@ namespace Dravodor.AutoUpdater.MainModules
                 catch (Exception ex)
                 {
                     LogError(ex, "Unable to copy file {0}", file.FullName);
+                    result = false;
                 }
             }
 
@@ -117,16 +121,19 @@ namespace Dravodor.AutoUpdater.MainModules
                     Directory.CreateDirectory(destSubDir);
                     return true;
                 });
-                MoveAllFiles(folder.FullName, destSubDir);
+                result = MoveAllFiles(folder.FullName, destSubDir) && result;
             }
+            return result;
         }
 
         /// <summary>
         /// Only top-level files of the target are checked, matched by file name alone; each becomes
-        /// "name.bak" next to the original, replacing an older backup.
+        /// "name.bak" next to the original, replacing an older backup. Returns false when any of
+        /// them could not be backed up.
         /// </summary>
-        private void BackupFiles(string targetFolder, string[] filesToBackup)
+        private bool BackupFiles(string targetFolder, string[] filesToBackup)
         {
+            var result = true;
             Directory.EnumerateFiles(targetFolder)
                 .ToList()
                 .ForEach(file =>
@@ -148,9 +155,11 @@ namespace Dravodor.AutoUpdater.MainModules
                         catch (Exception ex)
                         {
                             LogError(ex, "Unable to backup file {0}", file);
+                            result = false;
                         }
                     }
                 });
+            return result;
         }
 
         /// <summary>
