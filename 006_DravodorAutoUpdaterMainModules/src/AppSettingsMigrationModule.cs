@@ -15,7 +15,7 @@ namespace Dravodor.AutoUpdater.MainModules
             // test the final paths.
             FillVariables(parameters);
 
-            if (!ValidateParameters(parameters))
+            if (parameters == null || !ValidateParameters(parameters))
             {
                 return false;
             }

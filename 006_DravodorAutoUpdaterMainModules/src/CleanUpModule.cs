@@ -148,11 +148,11 @@ namespace Dravodor.AutoUpdater.MainModules
         }
 
         /// <summary>
-        /// Parameters are dereferenced here without a null check, so null parameters throw before
-        /// validation is reached.
+        /// Runs before validation; null parameters are left for validation to report.
         /// </summary>
         private void FillVariables(CleanUpParametersDto parameters)
         {
+            if (parameters == null) return;
             parameters.BackupFolder = SetupVariables(parameters.BackupFolder);
             if (parameters.FoldersToCleanUp != null)
             {

@@ -333,6 +333,7 @@ namespace Dravodor.AutoUpdater.MainModules
 
         private static void FillVariables(CopyFolderParametersDto parameters)
         {
+            if (parameters == null) return;
             parameters.TargetFolder = SetupVariables(parameters.TargetFolder);
             parameters.SourceFolder = SetupVariables(parameters.SourceFolder);
         }

@@ -70,10 +70,11 @@ namespace Dravodor.AutoUpdater.MainModules
         }
 
         /// <summary>
-        /// Runs before validation, so null parameters throw here rather than being reported.
+        /// Runs before validation; null parameters are left for validation to report.
         /// </summary>
         private static void FillVariables(DetermineCurrentAppVersionParametersDto parameters)
         {
+            if (parameters == null) return;
             parameters.AssemblyFilePath = SetupVariables(parameters.AssemblyFilePath);
         }
 

@@ -173,6 +173,7 @@ namespace Dravodor.AutoUpdater.MainModules
 
         private static void FillVariables(MoveFilesParametersDto parameters)
         {
+            if (parameters == null) return;
             parameters.TargetFolder = SetupVariables(parameters.TargetFolder);
             parameters.TempFolder = SetupVariables(parameters.TempFolder);
         }

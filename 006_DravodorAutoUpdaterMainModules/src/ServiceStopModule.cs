@@ -30,7 +30,7 @@ namespace Dravodor.AutoUpdater.MainModules
 
             var parameters = DeserializeParameters<ServiceStartStopDTO>(jsonParams);
             ValidateParameters(parameters);
-            var serviceController = new ServiceController { ServiceName = parameters.ServiceName };
+            using var serviceController = new ServiceController { ServiceName = parameters.ServiceName };
             try
             {
                 serviceController.Start();
@@ -118,7 +118,7 @@ namespace Dravodor.AutoUpdater.MainModules
 
         public bool ExecuteInner(ServiceStopDTO parameters)
         {
-            var serviceController = new ServiceController { ServiceName = parameters.ServiceName };
+            using var serviceController = new ServiceController { ServiceName = parameters.ServiceName };
             try
             {
                 if (serviceController.Status == ServiceControllerStatus.Running)
@@ -166,10 +166,10 @@ namespace Dravodor.AutoUpdater.MainModules
             {
                 // Escapes backslashes and quotes for the WQL string literal.
                 string escapedServiceName = serviceName.Replace("\\", "\\\\").Replace("'", "\\'");
-                ManagementObjectSearcher wmiSearch = new ManagementObjectSearcher(
+                using ManagementObjectSearcher wmiSearch = new ManagementObjectSearcher(
                 String.Format("SELECT PROCESSID FROM WIN32_SERVICE WHERE NAME = '{0}'", escapedServiceName));
 
-                ManagementObjectCollection objCollection = wmiSearch.Get();
+                using ManagementObjectCollection objCollection = wmiSearch.Get();
                 // Exactly one matching service is required.
                 if (objCollection.Count != 1)
                 {
@@ -192,7 +192,7 @@ namespace Dravodor.AutoUpdater.MainModules
                 }
 
                 // Throws when no such process exists, which the catch turns into false.
-                var process = Process.GetProcessById(pid);
+                using var process = Process.GetProcessById(pid);
                 if (process == null)
                 {
                     LogError("Could not find PID of the service. Is this stopped already?");
@@ -200,6 +200,7 @@ namespace Dravodor.AutoUpdater.MainModules
                 }
 
                 process.Kill();
+                process.WaitForExit();
 
                 return true;
             }
