@@ -93,8 +93,8 @@ namespace Dravodor.VarastoStore.WinService
 				// Create service with an interface name (e.g. IXxxService => XxxService)
 				.As(t =>
 				{
-					// A type that implements no interface is registered as itself.
-					if (t.GetInterfaces().Any() == false) return t;
+					// A type that implements no interface but IAutoServiceRegister is registered as itself.
+					if (t.GetInterfaces().All(i => i.Name == nameof(IAutoServiceRegister))) return t;
 					// The first interface other than IAutoServiceRegister is used, so that
 					// interface's order decides the service type.
 					return t.GetInterfaces().First(i => i.Name != nameof(IAutoServiceRegister));
