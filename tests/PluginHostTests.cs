@@ -101,7 +101,7 @@ namespace Dravodor.Tests
             File.WriteAllText(Path.Combine("ConfigParameters", plugin + "_1.enc"), (string)encrypt.Invoke(null, new object[] { JsonConvert.SerializeObject(values) }));
         }
 
-        private async Task Run(string plugin)
+        private async Task Run(string plugin, PluginState state = PluginState.Stopped)
         {
             var client = JArray.Parse(File.ReadAllText(Path.Combine(centralData, "clients.json")))[0];
             var settings = new ConnectorSettings
@@ -133,7 +133,7 @@ namespace Dravodor.Tests
                 host.AuthorizePlugins("1");
                 await host.Execute(plugin, null, "1");
             }
-            Assert.True(states.Last().State == PluginState.Stopped, states.Last().State + " " + states.Last().AdditionalInfo);
+            Assert.True(states.Last().State == state, states.Last().State + " " + states.Last().AdditionalInfo);
         }
 
         private JObject[] Received(string path) => central.Records.Where(r => ((string)r["Path"]).TrimStart('/') == path).ToArray();
@@ -204,6 +204,18 @@ namespace Dravodor.Tests
             Assert.Equal(new[] { true, true, true }, parts);
         }
 
+        [Fact]
+        public async Task Update_product_database_fails_when_central_never_delivers_the_database()
+        {
+            const string plugin = "Dravodor.UpdateProductDatabasePlugin.UpdateProductDatabasePlugin";
+            StoreParameters(plugin, new { WaitBeforeFirstRequest = "0", WaitBeforeNextRequests = "0", ImportDataFromCentralTimeLimit = "0" });
+            File.WriteAllText(Path.Combine(centralData, "product", "ready-after.txt"), "1000");
+
+            await Run(plugin, PluginState.ExecutionError);
+
+            Assert.False(Directory.Exists(Path.Combine(work, "sql-records", "CBT_IHURT_IMPORT")));
+        }
+
         [Theory]
         [InlineData("Dravodor.VarastoStore.LoyalityProgramExportPlugins.LoyalityProgramExportPlugin", null, 1)]
         [InlineData("Dravodor.VarastoStore.LoyalityProgramExportPlugins.LoyalityProgramExportOnDemandPlugin", true, 1)]
@@ -223,6 +235,17 @@ namespace Dravodor.Tests
             var text = Encoding.GetEncoding(1250).GetString(file);
             Assert.StartsWith("<?xml version=\"1.0\" encoding=\"windows-1250\"?>", text);
             Assert.Contains("<PROMOCJE ID_PS=\"AMES01\">", text);
+        }
+
+        [Fact]
+        public async Task Loyalty_export_sends_nothing_for_a_shop_whose_promotions_cannot_be_read()
+        {
+            // Read four times, 30 seconds apart.
+            File.Delete(Path.Combine(sqlData, "CBT_AMES_PROMOCJE_GENERUJ.1.AMES01.json"));
+
+            await Run("Dravodor.VarastoStore.LoyalityProgramExportPlugins.LoyalityProgramExportPlugin", PluginState.ExecutionError);
+
+            Assert.Empty(Received("api/offers/sync"));
         }
     }
 }

@@ -166,16 +166,15 @@ namespace Dravodor.UpdateProductDatabasePlugin
     }
 
     /// <summary>
-    /// Polls central for the compressed database until it arrives and imports it. Returns true also
-    /// when the time limit passes without an import; only cancellation yields false.
+    /// Polls central for the compressed database until it arrives and imports it. Returns false
+    /// when the time limit passes without an import or on cancellation.
     /// </summary>
     private async Task<Boolean> ImportDataFromCentral(Guid id, CancellationToken cancellationToken)
     {
       LogInfo($"({InstanceName}) Waiting before the first request ...");
 
-      // Blocks the thread rather than awaiting, so cancellation is not observed during the wait
-      // (default 60 seconds).
-      Thread.Sleep((int)TimeSpan.FromSeconds(GetParameterValue<int>(executionParameters, ("WaitBeforeFirstRequest"))).TotalMilliseconds);
+      // Cancellation ends the wait (default 60 seconds) early.
+      await Task.WhenAny(Task.Delay(TimeSpan.FromSeconds(GetParameterValue<int>(executionParameters, ("WaitBeforeFirstRequest"))), cancellationToken)).ConfigureAwait(false);
 
       if (cancellationToken.IsCancellationRequested)
       {
@@ -242,12 +241,12 @@ namespace Dravodor.UpdateProductDatabasePlugin
         if (DateTime.Now > importDataFromCentralTimeLimit)
         {
           LogInfo($"({InstanceName}) Download and import product database - time limit exceeded");
-          break;
+          return false;
         }
 
         LogInfo($"({InstanceName}) Waiting before next request ...");
 
-        Thread.Sleep((int)TimeSpan.FromSeconds(GetParameterValue<int>(executionParameters, ("WaitBeforeNextRequests"))).TotalMilliseconds);
+        await Task.WhenAny(Task.Delay(TimeSpan.FromSeconds(GetParameterValue<int>(executionParameters, ("WaitBeforeNextRequests"))), cancellationToken)).ConfigureAwait(false);
       }
 
       responseFromCentral = null;

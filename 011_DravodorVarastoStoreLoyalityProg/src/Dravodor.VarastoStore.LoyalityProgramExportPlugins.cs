@@ -198,6 +198,12 @@ namespace Dravodor.VarastoStore.LoyalityProgramExportPlugins
                 base.LogInfo($"Pobieranie promocji dla punktu: " + punkt.AMES_ID_PS);
                 string xml = await dbOfferPipeline.ExecuteAsync(
                     async token => await PobierzPromocje(connectionString, punkt.AMES_ID_PS, cancellationToken).ConfigureAwait(false), cancellationToken).ConfigureAwait(false);
+                // A shop whose promotions could not be read is not sent and fails the run.
+                if (xml == null)
+                {
+                    result = false;
+                    continue;
+                }
                 // The &= keeps going after a failed shop, so every shop is attempted and the
                 // method returns false if any upload still failed after its retries.
                 result &= await apiPipeline.ExecuteAsync(

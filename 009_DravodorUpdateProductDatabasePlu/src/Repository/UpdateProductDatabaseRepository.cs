@@ -24,7 +24,7 @@ namespace Dravodor.UpdateProductDatabasePlugin.Repository
         #region Methods
         /// <summary>
         /// Calls the export procedure with only the XML output parameter; a DBNull output becomes
-        /// its string form, not null.
+        /// null.
         /// </summary>
         public ProductDTO GetProductXml(int timeout)
         {
@@ -50,7 +50,7 @@ namespace Dravodor.UpdateProductDatabasePlugin.Repository
 
                     connection.Close();
 
-                    return new ProductDTO() { IsSuccess = true, Xml = xmlOutParameter.Value?.ToString() };
+                    return new ProductDTO() { IsSuccess = true, Xml = xmlOutParameter.Value == DBNull.Value ? null : xmlOutParameter.Value?.ToString() };
                 }
             }
         }
