@@ -96,6 +96,19 @@ namespace Dravodor.Tests
         }
 
         [Fact]
+        public void DodajInstalacje_keeps_the_installations_of_a_configuration_declared_in_utf8()
+        {
+            // The stand-in answers with the file's text as it reads it (windows-1250).
+            File.WriteAllText(Path.Combine(KolexHost("localhost"), "Konfiguracja.xml"), "<?xml version=\"1.0\" encoding=\"utf-8\"?><Konfiguracja><Instalacje>"
+                + "<Instalacja><IdInstalacji>{F0000000-0000-0000-0000-000000000001}</IdInstalacji><Nazwa>Sklep łąka</Nazwa></Instalacja></Instalacje></Konfiguracja>", System.Text.Encoding.GetEncoding(1250));
+
+            Assert.True(Run(("KolexDodajInstalacjeModule", new { Name = "Sklep" })));
+
+            var nazwy = XElement.Load(Path.Combine(KolexHost("localhost"), "Konfiguracja.xml")).Descendants("Nazwa").Select(n => n.Value);
+            Assert.Equal(new[] { "Sklep łąka", "Sklep" }, nazwy);
+        }
+
+        [Fact]
         public void DodajPrzesylke_sends_each_existing_file_once_with_date_tokens_filled()
         {
             var a = File_("a.csv", "1;2");
@@ -135,6 +148,17 @@ namespace Dravodor.Tests
             Assert.False(Directory.Exists(temp));
         }
 
+        [Fact]
+        public void PobierzPliki_legacy_leaves_the_package_waiting_when_a_file_cannot_be_saved()
+        {
+            var temp = Path.Combine(dir, "temp");
+            Directory.CreateDirectory(Path.Combine(temp, "a.csv"));
+
+            Assert.False(Run(AddPackage(File_("a.csv", "a")), ("KolexPobierzPlikiModule", new { ApplicationId = Cel, TempFolder = temp, UseLegacySaveMethod = true })));
+
+            Assert.Equal("DOW", Packages().Single().Element("Status").Value);
+        }
+
         [Theory]
         [InlineData(true)]
         [InlineData(false)]
@@ -142,7 +166,7 @@ namespace Dravodor.Tests
         {
             if (configured) Run(("KolexDodajInstalacjeModule", new { Name = "Sklep" }));
 
-            Assert.True(Run(("KolexWymianaModule", new { })));
+            Assert.Equal(configured, Run(("KolexWymianaModule", new { })));
 
             var log = Path.Combine(KolexHost("localhost"), "Wymiany.log");
             Assert.Equal(configured, File.Exists(log) && File.ReadAllText(log).Contains(instanceId + " WO automat=TAK"));

@@ -201,7 +201,7 @@ namespace Dravodor.AutoUpdater.KolexModules
                 string[] strArray = match2.Value.Split(new char[] { '"' });
                 for (int i = 0; i < strArray.Length; i++)
                 {
-                    if (strArray[i].Equals("encoding="))
+                    if (strArray[i].Trim().Equals("encoding="))
                     {
                         kodowanie = strArray[i + 1];
                     }
@@ -230,9 +230,7 @@ namespace Dravodor.AutoUpdater.KolexModules
 
         public static T DeserializeXML<T>(string xml, string kodowanie = "Windows-1250")
         {
-            // The kodowanie argument is not passed on; Windows-1250 is always used unless the xml
-            // declares its own encoding.
-            return (T)DeserializeXML(typeof(T), xml, "Windows-1250");
+            return (T)DeserializeXML(typeof(T), xml, kodowanie);
         }
     }
 }

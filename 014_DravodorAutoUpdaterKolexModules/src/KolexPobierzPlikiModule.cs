@@ -107,12 +107,11 @@ namespace Dravodor.AutoUpdater.KolexModules
                                 }
                             }
 
-                            // A packet without exactly one row yields null, and the file is
-                            // skipped but still logged as saved. A failed local write is also not
-                            // treated as a failure.
-                            if (plikData != null)
+                            // A packet without exactly one row yields null; that or a failed
+                            // local write fails the step and the package stays waiting.
+                            if (plikData == null || !ZapiszPlikLocal(parameters, plikData))
                             {
-                                ZapiszPlikLocal(parameters, plikData);
+                                return false;
                             }
 
                             plikData = null;

@@ -41,12 +41,11 @@ namespace Dravodor.AutoUpdater.KolexModules
 				var wymianaXmlRequest = Serialize<Wymiana.Wymiana>(wymiana);
 
 				string resultMessage;
-				// A nonzero code is logged with the request XML, and the method still returns true
-				// on both branches.
+				// A nonzero code is logged with the request XML and fails the step.
 				if (kolexKli.Wymiana(wymianaXmlRequest, out resultMessage) != 0)
 				{
 					LogError($"Błąd wymiany: {resultMessage}, xml: {wymianaXmlRequest}");
-					return true;
+					return false;
 				}
 				else
 				{
