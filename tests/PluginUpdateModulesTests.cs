@@ -60,6 +60,20 @@ namespace Dravodor.Tests
         }
 
         [Fact]
+        public void PluginPrepareToUpdate_unpacks_the_other_plugins_when_a_package_is_corrupt()
+        {
+            Zip("VarastoPlugin.SendPrice.1.0.0.1.zip", "SendPrice.dll", "1");
+            Put("updates/VarastoPlugin.Broken.1.0.0.1.zip", "not a zip");
+
+            var result = RunStep("PluginPrepareToUpdateModule",
+                new { TempFolder = P("updates"), PackagePrefixName = "VarastoPlugin.", TempPluginFolder = P("temp") });
+
+            Assert.True(result.ExecuteResult);
+            Assert.Equal("1", File.ReadAllText(P("temp/SendPrice/SendPrice.dll")));
+            Assert.False(Directory.Exists(P("temp/Broken")));
+        }
+
+        [Fact]
         public void PluginUpdate_moves_unpacked_plugins_into_the_plugin_folder_and_removes_the_packages()
         {
             Put("temp/SendPrice/SendPrice.dll", "new");
