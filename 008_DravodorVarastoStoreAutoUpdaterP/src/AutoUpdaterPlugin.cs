@@ -192,7 +192,9 @@ namespace Dravodor.VarastoStore.AutoUpdaterPlugin
             {
                 // A missing service gives null, so nothing is stored or sent for it, and its last
                 // stored status is kept.
-                var serviceStatus = ServiceController.GetServices().FirstOrDefault(p => p.ServiceName == serviceName)?.Status.ToString();
+                var services = ServiceController.GetServices();
+                var serviceStatus = services.FirstOrDefault(p => p.ServiceName == serviceName)?.Status.ToString();
+                foreach (var service in services) service.Dispose();
                 if (serviceStatus == null) LogWarning(serviceName + " is not found.");
 
                 if (string.IsNullOrWhiteSpace(serviceStatus))

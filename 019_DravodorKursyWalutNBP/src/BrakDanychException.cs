@@ -16,9 +16,6 @@ namespace Dravodor.KursyWalutNBP
 
         public BrakDanychException(String message, Exception inner) : base(message, inner) { }
 
-        /// <summary>
-        /// This constructor does not pass the serialization data to the base constructor.
-        /// </summary>
-        protected BrakDanychException(SerializationInfo info, StreamingContext context) { }
+        protected BrakDanychException(SerializationInfo info, StreamingContext context) : base(info, context) { }
     }
 }

@@ -16,6 +16,6 @@ namespace Dravodor.KursyWalutNBP
 
         public NieprawidloweZapytanieException(String message, Exception inner) : base(message, inner) { }
 
-        protected NieprawidloweZapytanieException(SerializationInfo info, StreamingContext context) { }
+        protected NieprawidloweZapytanieException(SerializationInfo info, StreamingContext context) : base(info, context) { }
     }
 }
