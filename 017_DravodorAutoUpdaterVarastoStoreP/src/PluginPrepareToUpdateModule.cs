@@ -27,7 +27,11 @@ namespace Dravodor.AutoUpdater.VarastoStorePluginModules {
                 bool atLeastOneSuccessfulUnzip = false;
 
                 foreach (var plugin in plugins) {
-                    if (Unzip(plugin, parameters.TempPluginFolder)) {
+                    // A corrupt or unreadable package fails only itself and is removed below.
+                    bool unzipped = false;
+                    try { unzipped = Unzip(plugin, parameters.TempPluginFolder); }
+                    catch (Exception e) { LogError(e, "Failed to unzip {0}", plugin.FileName); }
+                    if (unzipped) {
                         atLeastOneSuccessfulUnzip = true;
                     }
                     else {
@@ -80,36 +84,28 @@ namespace Dravodor.AutoUpdater.VarastoStorePluginModules {
 
                 Directory.CreateDirectory(tempPluginFolder);
 
-                // A corrupt or unreadable package fails only itself; the caller removes what was
-                // extracted.
-                try {
-                    using (ZipFile zip = ZipFile.Read(pluginInfo.FileName)) {
-                        string baseFolder = Path.GetFullPath(tempPluginFolder);
-                        // Adding the separator stops a sibling such as "Plugin2" passing the prefix
-                        // check for "Plugin".
-                        string basePrefix = baseFolder.EndsWith(Path.DirectorySeparatorChar.ToString(), StringComparison.Ordinal)
-                            ? baseFolder
-                            : baseFolder + Path.DirectorySeparatorChar;
-                        // Every entry is checked before anything is extracted, so a zip with a path
-                        // escaping the folder writes nothing at all.
-                        foreach (ZipEntry entry in zip) {
-                            // GetFullPath resolves ".." segments, so "../x.dll" resolves outside
-                            // baseFolder and is rejected.
-                            string entryPath = Path.GetFullPath(Path.Combine(baseFolder, entry.FileName));
-                            // An entry resolving to the base folder itself, such as "./", is allowed.
-                            if (!entryPath.StartsWith(basePrefix, StringComparison.OrdinalIgnoreCase)
-                                && !string.Equals(entryPath, baseFolder, StringComparison.OrdinalIgnoreCase)) {
-                                LogError("Entry {0} in file {1} is outside the plugin folder", entry.FileName, pluginInfo.FileName);
-                                return false;
-                            }
+                using (ZipFile zip = ZipFile.Read(pluginInfo.FileName)) {
+                    string baseFolder = Path.GetFullPath(tempPluginFolder);
+                    // Adding the separator stops a sibling such as "Plugin2" passing the prefix
+                    // check for "Plugin".
+                    string basePrefix = baseFolder.EndsWith(Path.DirectorySeparatorChar.ToString(), StringComparison.Ordinal)
+                        ? baseFolder
+                        : baseFolder + Path.DirectorySeparatorChar;
+                    // Every entry is checked before anything is extracted, so a zip with a path
+                    // escaping the folder writes nothing at all.
+                    foreach (ZipEntry entry in zip) {
+                        // GetFullPath resolves ".." segments, so "../x.dll" resolves outside
+                        // baseFolder and is rejected.
+                        string entryPath = Path.GetFullPath(Path.Combine(baseFolder, entry.FileName));
+                        // An entry resolving to the base folder itself, such as "./", is allowed.
+                        if (!entryPath.StartsWith(basePrefix, StringComparison.OrdinalIgnoreCase)
+                            && !string.Equals(entryPath, baseFolder, StringComparison.OrdinalIgnoreCase)) {
+                            LogError("Entry {0} in file {1} is outside the plugin folder", entry.FileName, pluginInfo.FileName);
+                            return false;
                         }
-
-                        zip.ExtractAll(tempPluginFolder);
                     }
-                }
-                catch (Exception e) {
-                    LogError(e, "Failed to unzip {0}", pluginInfo.FileName);
-                    return false;
+
+                    zip.ExtractAll(tempPluginFolder);
                 }
 
                 return true;
