@@ -68,7 +68,7 @@ namespace Dravodor.Tests
         public void Events_from_the_broker_run_their_steps_in_the_started_service_and_publish_the_result()
         {
             // The built service (shipped procedure and settings) in a folder of its own, ActiveMQ on.
-            var built = Path.Combine(ActiveMqBrokerFixture.RepoRoot, "015_DravodorAutoUpdaterWinService/bin",
+            var built = Path.Combine(ActiveMqBrokerFixture.RepoRoot, "Dravodor.AutoUpdater.WinService/bin",
                 Path.GetFileName(Path.GetDirectoryName(AppDomain.CurrentDomain.BaseDirectory.TrimEnd('/'))), "net48");
             var dir = Path.Combine(Path.GetTempPath(), "au-events-" + Guid.NewGuid().ToString("N"));
             Directory.CreateDirectory(dir);
