@@ -54,9 +54,9 @@ namespace Dravodor.AutoUpdater.VarastoStorePluginModules {
         /// Cleans up the temporary folder.
         /// </summary>
         /// <param name="pluginInfo"><see cref="PluginInfo"/></param>
-        /// <param name="tempPluginFolderFromParamters">Temporary folder.</param>
-        private static void CleanUpTempFolder(PluginInfo pluginInfo, string tempPluginFolderFromParamters) {
-            string tempPluginFolder = Path.Combine(tempPluginFolderFromParamters, pluginInfo.PluginName);
+        /// <param name="tempPluginFolderFromParameters">Temporary folder.</param>
+        private static void CleanUpTempFolder(PluginInfo pluginInfo, string tempPluginFolderFromParameters) {
+            string tempPluginFolder = Path.Combine(tempPluginFolderFromParameters, pluginInfo.PluginName);
             if (Directory.Exists(tempPluginFolder)) {
                 Directory.Delete(tempPluginFolder, true);
             }
@@ -66,16 +66,16 @@ namespace Dravodor.AutoUpdater.VarastoStorePluginModules {
         /// Unzips the plugin package to the temporary folder.
         /// </summary>
         /// <param name="pluginInfo"><see cref="PluginInfo"/> containing necessary info about the plugin.</param>
-        /// <param name="tempPluginFolderFromParamters">URL pointing to the temporary plugin folder.</param>
+        /// <param name="tempPluginFolderFromParameters">URL pointing to the temporary plugin folder.</param>
         /// <returns>True in case of a successful unzip, false otherwise.</returns>
-        private bool Unzip(PluginInfo pluginInfo, string tempPluginFolderFromParamters) {
+        private bool Unzip(PluginInfo pluginInfo, string tempPluginFolderFromParameters) {
             if (pluginInfo == null) {
                 throw new ArgumentNullException("pluginInfo");
             }
 
             // The file can vanish between the folder listing and this check.
             if (File.Exists(pluginInfo.FileName)) {
-                string tempPluginFolder = Path.Combine(tempPluginFolderFromParamters, pluginInfo.PluginName);
+                string tempPluginFolder = Path.Combine(tempPluginFolderFromParameters, pluginInfo.PluginName);
                 // Clears any earlier contents so stale files from another version are not mixed
                 // in.
                 if (Directory.Exists(tempPluginFolder)) {
