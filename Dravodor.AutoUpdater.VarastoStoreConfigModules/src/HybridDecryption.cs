@@ -42,8 +42,8 @@ namespace Dravodor.AutoUpdater.VarastoStoreConfigModules
         {
             using (var ms = new MemoryStream(Convert.FromBase64String(encryptedBase64String)))
             {
-                byte[] STA = new byte[3];
-                if (ms.Read(STA, 0, 3) != 3 || Encoding.UTF8.GetString(STA) != "INV")
+                byte[] marker = new byte[3];
+                if (ms.Read(marker, 0, 3) != 3 || Encoding.UTF8.GetString(marker) != "INV")
                 {
                     throw new InvalidOperationException("Incorrect format (1)");
                 }
