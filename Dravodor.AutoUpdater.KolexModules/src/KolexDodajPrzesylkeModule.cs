@@ -82,17 +82,17 @@ namespace Dravodor.AutoUpdater.KolexModules
             // A null Pliki throws here; FillVariables skips null, but CreateRequest does not.
             foreach (var fileName in parameters.Pliki)
             {
-                var absolutmeFileName = fileName;
+                var absoluteFileName = fileName;
                 if (!Path.IsPathRooted(fileName))
                 {
-                    absolutmeFileName = Path.Combine(Environment.CurrentDirectory, fileName);
+                    absoluteFileName = Path.Combine(Environment.CurrentDirectory, fileName);
                 }
 
                 // Missing files are skipped silently. Duplicates are dropped after resolving to an
                 // absolute path, so "a.txt" and "<cwd>\a.txt" count once.
-                if (File.Exists(absolutmeFileName) && !pliki.Any(p => p.Nazwa == absolutmeFileName))
+                if (File.Exists(absoluteFileName) && !pliki.Any(p => p.Nazwa == absoluteFileName))
                 {
-                    var ext = Path.GetExtension(absolutmeFileName).ToUpper().TrimStart('.');
+                    var ext = Path.GetExtension(absoluteFileName).ToUpper().TrimStart('.');
                     // Type keeps at most three upper-case letters of the extension, for example
                     // ".xlsx" gives "XLS" and no extension gives "".
                     if (ext.Length > 3)
@@ -101,7 +101,7 @@ namespace Dravodor.AutoUpdater.KolexModules
                     }
                     pliki.Add(new typPlik
                     {
-                        Nazwa = absolutmeFileName,
+                        Nazwa = absoluteFileName,
                         Typ = ext
                     });
                     numberOfFiles++;

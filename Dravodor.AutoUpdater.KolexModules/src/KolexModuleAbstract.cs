@@ -109,7 +109,7 @@ namespace Dravodor.AutoUpdater.KolexModules
 
             var version = 0;
             var dllVersion = 0;
-            var detils = "";
+            var details = "";
             var versionResult = false;
 
             try
@@ -120,7 +120,7 @@ namespace Dravodor.AutoUpdater.KolexModules
                 }
                 this.LogInfo(string.Format("Host ustawiony na: {0}", kolexHost ?? "[null]"));
 
-                var resultPresentConfig = kolex.PobierzWersje(out version, out dllVersion, out detils);
+                var resultPresentConfig = kolex.PobierzWersje(out version, out dllVersion, out details);
                 if (resultPresentConfig == 0)
                 {
                     this.LogInfo(string.Format("OK: Wersja bazy:{0}, wersja DLL: {1}", version, dllVersion));
@@ -130,7 +130,7 @@ namespace Dravodor.AutoUpdater.KolexModules
                 {
                     this.LogError(
                         string.Format("Kolex PobierzWersje result {0}. Details: {1}",
-                        resultPresentConfig, detils));
+                        resultPresentConfig, details));
                 }
             }
             catch (Exception e)
@@ -157,7 +157,7 @@ namespace Dravodor.AutoUpdater.KolexModules
                 kolex.Host = domainDataSource;
                 this.LogInfo(string.Format("Host ustawiony na: {0}", domainDataSource ?? "[null]"));
 
-                var resultPresentConfig = kolex.PobierzWersje(out version, out dllVersion, out detils);
+                var resultPresentConfig = kolex.PobierzWersje(out version, out dllVersion, out details);
                 if (resultPresentConfig == 0)
                 {
                     this.LogInfo(string.Format("OK: Wersja bazy:{0}, wersja DLL: {1}", version, dllVersion));
@@ -167,7 +167,7 @@ namespace Dravodor.AutoUpdater.KolexModules
                 {
                     this.LogError(
                         string.Format("Kolex PobierzWersje result {0}. Details: {1}",
-                        resultPresentConfig, detils));
+                        resultPresentConfig, details));
                 }
 
             }
