@@ -192,25 +192,25 @@ namespace Dravodor.AutoUpdater.KolexModules
         /// </summary>
         public static object DeserializeXML(Type typ, string xml, string kodowanie = "Windows-1250")
         {
-            Match match2 = Regex.Match(xml, "<?xml.*encoding=.*?>");
-            if (match2.Success)
+            Match match = Regex.Match(xml, "<?xml.*encoding=.*?>");
+            if (match.Success)
             {
                 // Splitting on double quotes leaves "encoding=" as a separate piece right before
                 // the value. For example, `<?xml version="1.0" encoding="utf-8"?>` gives [..., "
                 // encoding=", "utf-8", ...].
-                string[] strArray = match2.Value.Split(new char[] { '"' });
-                for (int i = 0; i < strArray.Length; i++)
+                string[] parts = match.Value.Split(new char[] { '"' });
+                for (int i = 0; i < parts.Length; i++)
                 {
-                    if (strArray[i].Trim().Equals("encoding="))
+                    if (parts[i].Trim().Equals("encoding="))
                     {
-                        kodowanie = strArray[i + 1];
+                        kodowanie = parts[i + 1];
                     }
                 }
             }
 
-            var memStreamObj = new MemoryStream(Encoding.GetEncoding(kodowanie).GetBytes(xml));
+            var stream = new MemoryStream(Encoding.GetEncoding(kodowanie).GetBytes(xml));
             var serializer = new XmlSerializer(typ);
-            var reader = new XmlTextReader(memStreamObj);
+            var reader = new XmlTextReader(stream);
             // With no resolver, external DTDs and entities are not fetched.
             reader.XmlResolver = null;
             try
