@@ -109,8 +109,7 @@ namespace Dravodor.AutoUpdater.KolexModules
             }
 
             przesylka.Pliki.Plik = pliki.ToArray();
-            var data = Serialize<Dravodor.AutoUpdater.KolexModules.DodajPrzesylke.DodajPrzesylke>(przesylka);
-            return data;
+            return Serialize<Dravodor.AutoUpdater.KolexModules.DodajPrzesylke.DodajPrzesylke>(przesylka);
         }
         /// <summary>
         /// Expands variables in Name and in each file entry, then replaces the first {date-N} with

@@ -148,7 +148,6 @@ namespace Dravodor.AutoUpdater.KolexModules
             if (versionResult) return 1; // Host works
 
             // Host failed, check for domain object:
-            kolex = null;
             kolex = new KOLEx2_KLI();
 
             try
