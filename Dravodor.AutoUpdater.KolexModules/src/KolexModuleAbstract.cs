@@ -109,7 +109,7 @@ namespace Dravodor.AutoUpdater.KolexModules
 
             var version = 0;
             var dllVersion = 0;
-            var detils = "";
+            var details = "";
             var versionResult = false;
 
             try
@@ -120,7 +120,7 @@ namespace Dravodor.AutoUpdater.KolexModules
                 }
                 this.LogInfo(string.Format("Host ustawiony na: {0}", kolexHost ?? "[null]"));
 
-                var resultPresentConfig = kolex.PobierzWersje(out version, out dllVersion, out detils);
+                var resultPresentConfig = kolex.PobierzWersje(out version, out dllVersion, out details);
                 if (resultPresentConfig == 0)
                 {
                     this.LogInfo(string.Format("OK: Wersja bazy:{0}, wersja DLL: {1}", version, dllVersion));
@@ -130,7 +130,7 @@ namespace Dravodor.AutoUpdater.KolexModules
                 {
                     this.LogError(
                         string.Format("Kolex PobierzWersje result {0}. Details: {1}",
-                        resultPresentConfig, detils));
+                        resultPresentConfig, details));
                 }
             }
             catch (Exception e)
@@ -148,7 +148,6 @@ namespace Dravodor.AutoUpdater.KolexModules
             if (versionResult) return 1; // Host works
 
             // Host failed, check for domain object:
-            kolex = null;
             kolex = new KOLEx2_KLI();
 
             try
@@ -157,7 +156,7 @@ namespace Dravodor.AutoUpdater.KolexModules
                 kolex.Host = domainDataSource;
                 this.LogInfo(string.Format("Host ustawiony na: {0}", domainDataSource ?? "[null]"));
 
-                var resultPresentConfig = kolex.PobierzWersje(out version, out dllVersion, out detils);
+                var resultPresentConfig = kolex.PobierzWersje(out version, out dllVersion, out details);
                 if (resultPresentConfig == 0)
                 {
                     this.LogInfo(string.Format("OK: Wersja bazy:{0}, wersja DLL: {1}", version, dllVersion));
@@ -167,7 +166,7 @@ namespace Dravodor.AutoUpdater.KolexModules
                 {
                     this.LogError(
                         string.Format("Kolex PobierzWersje result {0}. Details: {1}",
-                        resultPresentConfig, detils));
+                        resultPresentConfig, details));
                 }
 
             }
@@ -192,25 +191,25 @@ namespace Dravodor.AutoUpdater.KolexModules
         /// </summary>
         public static object DeserializeXML(Type typ, string xml, string kodowanie = "Windows-1250")
         {
-            Match match2 = Regex.Match(xml, "<?xml.*encoding=.*?>");
-            if (match2.Success)
+            Match match = Regex.Match(xml, "<?xml.*encoding=.*?>");
+            if (match.Success)
             {
                 // Splitting on double quotes leaves "encoding=" as a separate piece right before
                 // the value. For example, `<?xml version="1.0" encoding="utf-8"?>` gives [..., "
                 // encoding=", "utf-8", ...].
-                string[] strArray = match2.Value.Split(new char[] { '"' });
-                for (int i = 0; i < strArray.Length; i++)
+                string[] parts = match.Value.Split(new char[] { '"' });
+                for (int i = 0; i < parts.Length; i++)
                 {
-                    if (strArray[i].Trim().Equals("encoding="))
+                    if (parts[i].Trim().Equals("encoding="))
                     {
-                        kodowanie = strArray[i + 1];
+                        kodowanie = parts[i + 1];
                     }
                 }
             }
 
-            var memStreamObj = new MemoryStream(Encoding.GetEncoding(kodowanie).GetBytes(xml));
+            var stream = new MemoryStream(Encoding.GetEncoding(kodowanie).GetBytes(xml));
             var serializer = new XmlSerializer(typ);
-            var reader = new XmlTextReader(memStreamObj);
+            var reader = new XmlTextReader(stream);
             // With no resolver, external DTDs and entities are not fetched.
             reader.XmlResolver = null;
             try
