@@ -93,7 +93,7 @@ namespace Dravodor.AutoUpdater.MainModules
 
                 // The returned path is the archive actually read, which for split packages is the
                 // combined "_all.zip" file, so that file is what gets deleted afterwards.
-                filePath = Upzip(packageVersion, filePath, parameters.TempAppFolder, parameters.PackagePrefixName);
+                filePath = Unzip(packageVersion, filePath, parameters.TempAppFolder, parameters.PackagePrefixName);
 
                 // remove temp package
                 IOPolicy.Execute(() => DeleteFile(filePath));
@@ -113,7 +113,7 @@ namespace Dravodor.AutoUpdater.MainModules
             }
         }
 
-        private string Upzip(Version packageVersion, string filePath, string tempAppFolder, string packagePrefixName)
+        private string Unzip(Version packageVersion, string filePath, string tempAppFolder, string packagePrefixName)
         {
             // remove old unpacked files
             if (Directory.Exists(tempAppFolder))
