@@ -119,21 +119,21 @@ namespace Dravodor.AutoUpdater.MainModules
         private string CombineMultipartZipFilesIntoOne(string filePath, string packagePrefixName)
         {
             var files = Directory.GetFiles(Path.GetDirectoryName(filePath), "*.zip.*");
-            var fileNames = new Regex($"^{packagePrefixName}{@"(.)*"}\\.zip.\\d{"{3}"}");
+            var partNamePattern = new Regex($"^{packagePrefixName}{@"(.)*"}\\.zip.\\d{"{3}"}");
 
-            var filePathString = fileNames.Match(Path.GetFileName(filePath));
-            if (!filePathString.Success)
+            var match = partNamePattern.Match(Path.GetFileName(filePath));
+            if (!match.Success)
             {
                 throw new MainModuleException("Unable to decompress multipart zip file due to filename not matched the pattern");
             }
 
             var packageName = new StringBuilder();
             packageName.Append(packagePrefixName);
-            packageName.Append(filePathString.Groups["fileNameSuffix"].Value);
-            packageName.Append("." + filePathString.Groups["major"].Value);
-            packageName.Append("." + filePathString.Groups["minor"].Value);
-            packageName.Append("." + filePathString.Groups["build"].Value);
-            packageName.Append("." + filePathString.Groups["revision"].Value);
+            packageName.Append(match.Groups["fileNameSuffix"].Value);
+            packageName.Append("." + match.Groups["major"].Value);
+            packageName.Append("." + match.Groups["minor"].Value);
+            packageName.Append("." + match.Groups["build"].Value);
+            packageName.Append("." + match.Groups["revision"].Value);
 
             IList<string> filesToDelete = new List<string>();
 
@@ -147,7 +147,7 @@ namespace Dravodor.AutoUpdater.MainModules
                 // suffix keeps text order equal to number order.
                 foreach (var file in files.OrderBy(p => p))
                 {
-                    if (fileNames.Match(Path.GetFileName(file)).Success)
+                    if (partNamePattern.Match(Path.GetFileName(file)).Success)
                     {
                         using (var input = File.OpenRead(file))
                         {
