@@ -236,11 +236,11 @@ namespace Dravodor.AutoUpdater.MainModules
                 var match = reg.Match(Path.GetFileName(file));
                 if (match.Success)
                 {
-                    var f = Convert.ToInt32(match.Groups["major"].Value);
-                    var m = Convert.ToInt32(match.Groups["minor"].Value);
-                    var b = Convert.ToInt32(match.Groups["build"].Value);
-                    var r = Convert.ToInt32(match.Groups["revision"].Value);
-                    var version = new Version(f, m, b, r);
+                    var major = Convert.ToInt32(match.Groups["major"].Value);
+                    var minor = Convert.ToInt32(match.Groups["minor"].Value);
+                    var build = Convert.ToInt32(match.Groups["build"].Value);
+                    var revision = Convert.ToInt32(match.Groups["revision"].Value);
+                    var version = new Version(major, minor, build, revision);
 
                     // If using exact version - find exact package.
                     if (exactVersion && currentAppVersion == version)
