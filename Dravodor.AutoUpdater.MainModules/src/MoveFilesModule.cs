@@ -59,7 +59,7 @@ namespace Dravodor.AutoUpdater.MainModules
             // protects the moved files from deletion.
             var files = Directory.GetFiles(parameters.TempFolder, $"{parameters.PackagePrefixName}*.zip");
 
-            bool someStatus = true;
+            bool success = true;
             foreach (var file in files)
             {
                 try
@@ -80,7 +80,7 @@ namespace Dravodor.AutoUpdater.MainModules
                 {
                     this.logger.LogError(e, "Unable to move file {0} to {1}", file, parameters.TargetFolder);
                     // A failed move does not stop the others; it only makes the result false.
-                    someStatus = false;
+                    success = false;
                 }
             }
 
@@ -131,14 +131,14 @@ namespace Dravodor.AutoUpdater.MainModules
                         catch (Exception e)
                         {
                             this.logger.LogError(e, "Unable to delete file {0}", file);
-                            someStatus = false;
+                            success = false;
                         }
                     }
                 }
                 this.logger.LogInformation("Files deleted: {0}", deletedFiles);
             }
 
-            return someStatus ;
+            return success ;
         }
 
         /// <summary>
