@@ -72,9 +72,9 @@ namespace Dravodor.AutoUpdater.MainModules
                             await Task.Delay(500);
                             // A new ServerManager is opened on each poll so the state read is
                             // fresh rather than the one cached by the outer instance.
-                            using (var serverManager1 = new ServerManager())
+                            using (var pollingServerManager = new ServerManager())
                             {
-                                appPool = serverManager1.ApplicationPools[poolName];
+                                appPool = pollingServerManager.ApplicationPools[poolName];
                             }
                         }
                         if (appPool.State == ObjectState.Started)

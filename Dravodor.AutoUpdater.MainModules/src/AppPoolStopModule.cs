@@ -70,9 +70,9 @@ namespace Dravodor.AutoUpdater.MainModules
                             await Task.Delay(500);
                             // A new ServerManager is opened on each poll so the state is read
                             // again rather than taken from the outer instance.
-                            using (var serverManager1 = new ServerManager())
+                            using (var pollingServerManager = new ServerManager())
                             {
-                                appPool = serverManager1.ApplicationPools[poolName];
+                                appPool = pollingServerManager.ApplicationPools[poolName];
                             }
                         }
                         if(appPool.State == ObjectState.Stopped)
