@@ -327,7 +327,7 @@ namespace Dravodor.AutoUpdater.MainModules
                 }
             }
             else {
-                LogInfo($"Pomijamy przy kopiowaniu podfoldery");
+                LogInfo("Pomijamy przy kopiowaniu podfoldery");
             }
         }
 
