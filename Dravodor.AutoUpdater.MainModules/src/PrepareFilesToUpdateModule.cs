@@ -93,7 +93,7 @@ namespace Dravodor.AutoUpdater.MainModules
 
                 // The returned path is the archive actually read, which for split packages is the
                 // combined "_all.zip" file, so that file is what gets deleted afterwards.
-                filePath = Upzip(packageVersion, filePath, parameters.TempAppFolder, parameters.PackagePrefixName);
+                filePath = Unzip(packageVersion, filePath, parameters.TempAppFolder, parameters.PackagePrefixName);
 
                 // remove temp package
                 IOPolicy.Execute(() => DeleteFile(filePath));
@@ -113,7 +113,7 @@ namespace Dravodor.AutoUpdater.MainModules
             }
         }
 
-        private string Upzip(Version packageVersion, string filePath, string tempAppFolder, string packagePrefixName)
+        private string Unzip(Version packageVersion, string filePath, string tempAppFolder, string packagePrefixName)
         {
             // remove old unpacked files
             if (Directory.Exists(tempAppFolder))
@@ -236,11 +236,11 @@ namespace Dravodor.AutoUpdater.MainModules
                 var match = reg.Match(Path.GetFileName(file));
                 if (match.Success)
                 {
-                    var f = Convert.ToInt32(match.Groups["major"].Value);
-                    var m = Convert.ToInt32(match.Groups["minor"].Value);
-                    var b = Convert.ToInt32(match.Groups["build"].Value);
-                    var r = Convert.ToInt32(match.Groups["revision"].Value);
-                    var version = new Version(f, m, b, r);
+                    var major = Convert.ToInt32(match.Groups["major"].Value);
+                    var minor = Convert.ToInt32(match.Groups["minor"].Value);
+                    var build = Convert.ToInt32(match.Groups["build"].Value);
+                    var revision = Convert.ToInt32(match.Groups["revision"].Value);
+                    var version = new Version(major, minor, build, revision);
 
                     // If using exact version - find exact package.
                     if (exactVersion && currentAppVersion == version)
