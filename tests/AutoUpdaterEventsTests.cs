@@ -146,7 +146,7 @@ namespace Dravodor.Tests
                 service.SetUpdateProcedure(new UpdateProcedure { Events = { new UpdaterEvent { Name = "UpdateDatabaseEvent",
                     Steps = { Move("") }, FailedSteps = new List<Step> { Move(Path.Combine(dir, "in")) } } } });
 
-                new UptadeDatabaseEventHandler(service).Handle(new UpdateDatabaseEvent());
+                new UpdateDatabaseEventHandler(service).Handle(new UpdateDatabaseEvent());
 
                 Assert.True(results.TryTake(out var result, 30000));
                 Assert.Equal(("UpdateDatabaseEvent", false), (result.EventName, result.Success));

@@ -29,11 +29,11 @@ namespace Dravodor.AutoUpdater.Model
         }
     }
 
-    public class UptadeDatabaseEventHandler : IDomainEventHandler<UpdateDatabaseEvent>
+    public class UpdateDatabaseEventHandler : IDomainEventHandler<UpdateDatabaseEvent>
     {
         private readonly IUpdateProcedureService updateProcedureService;
 
-        public UptadeDatabaseEventHandler(IUpdateProcedureService updateProcedureService)
+        public UpdateDatabaseEventHandler(IUpdateProcedureService updateProcedureService)
         {
             this.updateProcedureService = updateProcedureService;
         }

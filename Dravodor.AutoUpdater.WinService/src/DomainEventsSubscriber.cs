@@ -24,7 +24,7 @@ namespace Dravodor.AutoUpdater.WinService
             // The container is set before the subscriptions below.
             MessageBusSubscriber.SetIocConianer(container);
             MessageBusSubscriber.Subscribe<UpdateWebApiEventHandler, UpdateWebApiEvent>(DestinationType.Topic);
-            MessageBusSubscriber.Subscribe<UptadeDatabaseEventHandler, UpdateDatabaseEvent>(DestinationType.Topic);
+            MessageBusSubscriber.Subscribe<UpdateDatabaseEventHandler, UpdateDatabaseEvent>(DestinationType.Topic);
             
 
         }

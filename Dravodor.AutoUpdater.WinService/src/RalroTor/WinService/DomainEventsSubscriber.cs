@@ -15,7 +15,7 @@ namespace RalroTor.WinService {
             // from it when events arrive.
             MessageBusSubscriber.SetIocConianer(container);
             MessageBusSubscriber.Subscribe<UpdateWebApiEventHandler, UpdateWebApiEvent>(DestinationType.Topic);
-            MessageBusSubscriber.Subscribe<UptadeDatabaseEventHandler, UpdateDatabaseEvent>(DestinationType.Topic);
+            MessageBusSubscriber.Subscribe<UpdateDatabaseEventHandler, UpdateDatabaseEvent>(DestinationType.Topic);
         } 
     }
     
