@@ -11,7 +11,7 @@ namespace Dravodor.AutoUpdater.Model
     {
         private static IContainer container;
 
-        public static void SetIocConianer(IContainer iocContainer)
+        public static void SetIocContainer(IContainer iocContainer)
         {
             container = iocContainer;
         }

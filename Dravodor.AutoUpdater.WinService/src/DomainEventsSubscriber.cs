@@ -22,7 +22,7 @@ namespace Dravodor.AutoUpdater.WinService
         public void Subscribe()
         {
             // The container is set before the subscriptions below.
-            MessageBusSubscriber.SetIocConianer(container);
+            MessageBusSubscriber.SetIocContainer(container);
             MessageBusSubscriber.Subscribe<UpdateWebApiEventHandler, UpdateWebApiEvent>(DestinationType.Topic);
             MessageBusSubscriber.Subscribe<UpdateDatabaseEventHandler, UpdateDatabaseEvent>(DestinationType.Topic);
             

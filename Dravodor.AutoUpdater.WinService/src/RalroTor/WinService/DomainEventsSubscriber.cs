@@ -13,7 +13,7 @@ namespace RalroTor.WinService {
         public void Subscribe() {
             // The container must be set before any Subscribe call, so that handlers are resolved
             // from it when events arrive.
-            MessageBusSubscriber.SetIocConianer(container);
+            MessageBusSubscriber.SetIocContainer(container);
             MessageBusSubscriber.Subscribe<UpdateWebApiEventHandler, UpdateWebApiEvent>(DestinationType.Topic);
             MessageBusSubscriber.Subscribe<UpdateDatabaseEventHandler, UpdateDatabaseEvent>(DestinationType.Topic);
         } 
