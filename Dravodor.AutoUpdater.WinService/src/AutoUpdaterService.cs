@@ -156,7 +156,7 @@ namespace Dravodor.AutoUpdater.WinService
                 var attemptMax = 10;
                 // Waits at most 10 × 10 s = 100 s. The worker checks for cancellation only between
                 // attempts and once a minute while waiting.
-                while (IsStarupWorkerCancellationPending() && IsStarupWorkerBusy() && attempt < attemptMax)
+                while (IsStartupWorkerCancellationPending() && IsStartupWorkerBusy() && attempt < attemptMax)
                 {
                     logger?.Info("Wait for cancel StartupWorker ({0} of {1})", ++attempt, attemptMax);
                     Thread.Sleep(10000);
@@ -295,10 +295,10 @@ namespace Dravodor.AutoUpdater.WinService
                 // drives the back-off.
                 startupAttempt++;
             }
-            while (!IsStarupWorkerCancellationPending() && !WaitAndHandleNextTryAttempt(e));
+            while (!IsStartupWorkerCancellationPending() && !WaitAndHandleNextTryAttempt(e));
 
             // Setting Cancel makes RunWorkerCompleted see Cancelled and stop the service.
-            if (IsStarupWorkerCancellationPending())
+            if (IsStartupWorkerCancellationPending())
             {
                 e.Cancel = true;
                 logger.Warn("Startup worker has received CANCEL signal");
@@ -394,15 +394,15 @@ namespace Dravodor.AutoUpdater.WinService
 
             if (Program.Options != null && !string.IsNullOrWhiteSpace(Program.Options.ProcedureName))
             {
-                var procedureFileWihtProcedureName = $"{fileNameWithoutExtension}.{Program.Options.ProcedureName}.{fileExtension}";
-                var procedureFileExists = File.Exists(procedureFileWihtProcedureName);
+                var procedureFileWithProcedureName = $"{fileNameWithoutExtension}.{Program.Options.ProcedureName}.{fileExtension}";
+                var procedureFileExists = File.Exists(procedureFileWithProcedureName);
 
                 if (procedureFileExists)
                 {
-                    return procedureFileWihtProcedureName;
+                    return procedureFileWithProcedureName;
                 }
                 
-                logger.Warn("Procedure file '{0}' does not exists. Using default one", procedureFileWihtProcedureName);
+                logger.Warn("Procedure file '{0}' does not exists. Using default one", procedureFileWithProcedureName);
             }
 
             return $"{fileNameWithoutExtension}.{fileExtension}";
@@ -433,7 +433,7 @@ namespace Dravodor.AutoUpdater.WinService
         /// </summary>
         private bool WaitAndHandleNextTryAttempt(DoWorkEventArgs e)
         {
-            if (IsStarupWorkerCancellationPending())
+            if (IsStartupWorkerCancellationPending())
             {
                 e.Cancel = true;
                 return true;
@@ -463,7 +463,7 @@ namespace Dravodor.AutoUpdater.WinService
 
                 waitLoop--;
 
-                if (IsStarupWorkerCancellationPending())
+                if (IsStartupWorkerCancellationPending())
                 {
                     e.Cancel = true;
                     return true;
@@ -473,13 +473,13 @@ namespace Dravodor.AutoUpdater.WinService
             return false;
         }
 
-        private bool IsStarupWorkerCancellationPending()
+        private bool IsStartupWorkerCancellationPending()
         {
             // Returns false when there is no worker.
             return startupWorker != null && startupWorker.CancellationPending;
         }
 
-        private bool IsStarupWorkerBusy()
+        private bool IsStartupWorkerBusy()
         {
             return startupWorker != null && startupWorker.IsBusy;
         }
