@@ -20,7 +20,7 @@ internal static class Program {
 
         // Options stays null when parsing fails; startup still continues after the errors are
         // logged.
-        var parseResults = Parser.Default.ParseArguments<ArgOptions>(args)
+        Parser.Default.ParseArguments<ArgOptions>(args)
             .WithParsed(o => { Options = o; })
             .WithNotParsed(errors => { LogParsingErrors(errors); });
 
@@ -55,9 +55,9 @@ internal static class Program {
     private static void CurrentDomain_UnhandledException(object sender, UnhandledExceptionEventArgs e) {
         ILogger Log = LogManager.GetCurrentClassLogger();
         // Terminating exceptions log as Fatal, others as Error.
-        LogLevel ll = e.IsTerminating ? LogLevel.Fatal : LogLevel.Error;
-        var hString = e.IsTerminating ? "The application is going down because of this exception!" : "Application continous running";
-        if (e.ExceptionObject is Exception ex) Log.Log(ll, ex, $"Unhandled exception.{hString}");
-        else Log.Log(ll, $"Unhandled exception: {hString} : {e.ExceptionObject}");
+        LogLevel level = e.IsTerminating ? LogLevel.Fatal : LogLevel.Error;
+        var status = e.IsTerminating ? "The application is going down because of this exception!" : "Application continous running";
+        if (e.ExceptionObject is Exception ex) Log.Log(level, ex, $"Unhandled exception.{status}");
+        else Log.Log(level, $"Unhandled exception: {status} : {e.ExceptionObject}");
     }
 }
