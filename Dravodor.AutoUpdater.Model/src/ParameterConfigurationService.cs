@@ -41,8 +41,6 @@ namespace Dravodor.AutoUpdater.Model
         /// </summary>
         private void InitializeService()
         {
-            const bool isFileRead = true;
-
             try
             {
                 if (File.Exists(VARIABLES_FILE_NAME))
@@ -51,7 +49,7 @@ namespace Dravodor.AutoUpdater.Model
                     var jsonVariables = JsonSerializer.Deserialize<AutoUpdaterVariables>(jsonText, new JsonSerializerOptions
                         { PropertyNameCaseInsensitive = true});
                     paramDictionary = jsonVariables?.Variables ?? new Dictionary<string, string>();
-                    IsVariableFileLoaded |= isFileRead;
+                    IsVariableFileLoaded = true;
                 }
 
             }
@@ -119,7 +117,7 @@ namespace Dravodor.AutoUpdater.Model
         {
             try
             {
-                var jsonTextNew = Regex.Replace(jsonText, @"\$\[var:(?<key>[^\]]+)\]", match =>
+                return Regex.Replace(jsonText, @"\$\[var:(?<key>[^\]]+)\]", match =>
                 {
                     var matchKey = match.Groups["key"].Value;
                     if (this.paramDictionary?.TryGetValue(matchKey, out var paramValue) ?? false)
@@ -135,8 +133,6 @@ namespace Dravodor.AutoUpdater.Model
                     return match.Value;
 
                 });
-
-                return jsonTextNew;
             }
             catch (Exception e)
             {
