@@ -172,45 +172,45 @@ namespace Dravodor.AutoUpdater.Model
                 throw new BusinessException("Missing procedure");
             }
             var i = 0;
-            foreach (var commandInstance in steps)
+            foreach (var step in steps)
             {
                 i++;
-                logger.LogInformation("Step {0}: {1} - start", i, commandInstance.ModuleName);
-                if (!string.IsNullOrWhiteSpace(commandInstance.Description))
+                logger.LogInformation("Step {0}: {1} - start", i, step.ModuleName);
+                if (!string.IsNullOrWhiteSpace(step.Description))
                 {
-                    logger.LogInformation("Step {0}: {1}", i, commandInstance.Description);
+                    logger.LogInformation("Step {0}: {1}", i, step.Description);
                 }
 
-                var moduleInfo = moduleService.GetModuleInfo(commandInstance.ModuleName);
+                var moduleInfo = moduleService.GetModuleInfo(step.ModuleName);
                 if (moduleInfo == null)
                 {
-                    throw new BusinessException("Missing module: " + commandInstance.ModuleName);
+                    throw new BusinessException("Missing module: " + step.ModuleName);
                 }
 
                 try
                 {
                     // A disabled step still needs its module to be loaded, because the check above
                     // comes first.
-                    if (commandInstance.Disabled)
+                    if (step.Disabled)
                     {
                         logger.LogWarning("Step {0} is disabled. Going to the next step", i);
                         continue;
                     }
 
-                    if (!moduleService.RunModule(moduleInfo.Name, commandInstance.Parameters.ToString(), propertyContext))
+                    if (!moduleService.RunModule(moduleInfo.Name, step.Parameters.ToString(), propertyContext))
                     {
-                        logger.LogWarning("Step {0}: {1} ended the procedure. Ignoring following steps.", i, commandInstance.ModuleName);
-                        return new ExecutionResult(false, commandInstance.Important);
+                        logger.LogWarning("Step {0}: {1} ended the procedure. Ignoring following steps.", i, step.ModuleName);
+                        return new ExecutionResult(false, step.Important);
                     }
                 }
                 catch (Exception e)
                 {
                     logger.LogError(e, "Error");
-                    return new ExecutionResult(false, commandInstance.Important);
+                    return new ExecutionResult(false, step.Important);
                 }
                 finally
                 {
-                    logger.LogInformation("Step {0}: {1} - stop", i, commandInstance.ModuleName);
+                    logger.LogInformation("Step {0}: {1} - stop", i, step.ModuleName);
                 }
             }
 
