@@ -164,12 +164,12 @@ namespace Dravodor.AutoUpdater.Model
                 if (assembly != null)
                 {
                     var typeModuleInterface = typeof(IAutoUpdaterModule);
-                    foreach (var typeAutoUpdater in assembly.GetTypes().Where(p => typeModuleInterface.IsAssignableFrom(p) && p.IsClass && !p.IsAbstract))
+                    foreach (var moduleType in assembly.GetTypes().Where(p => typeModuleInterface.IsAssignableFrom(p) && p.IsClass && !p.IsAbstract))
                     {
-                        var property = typeAutoUpdater.GetProperty(MODULE_NAME_PROPERTY);
+                        var property = moduleType.GetProperty(MODULE_NAME_PROPERTY);
                         if (property != null)
                         {
-                            var instanceModule = (IAutoUpdaterModule)Activator.CreateInstance(typeAutoUpdater);
+                            var instanceModule = Activator.CreateInstance(moduleType);
 
                             var moduleName = property.GetValue(instanceModule) as string;
                             // A null Name throws here. That exception is not a
@@ -180,8 +180,8 @@ namespace Dravodor.AutoUpdater.Model
                                 // wins and the later one is only logged.
                                 if (!this.IsModuleRegistered(moduleName))
                                 {
-                                    this.moduleContainerBuilder.RegisterType(typeAutoUpdater).AsSelf().InstancePerLifetimeScope();
-                                    this.registeredModules.Add(new ModuleInfo {Name = moduleName, ModuleType = typeAutoUpdater});
+                                    this.moduleContainerBuilder.RegisterType(moduleType).AsSelf().InstancePerLifetimeScope();
+                                    this.registeredModules.Add(new ModuleInfo {Name = moduleName, ModuleType = moduleType});
 
                                     logger.LogInformation("Module {0} registered", moduleName);
                                 }
