@@ -22,9 +22,9 @@ namespace Dravodor.AutoUpdater.WinService
         public void Subscribe()
         {
             // The container is set before the subscriptions below.
-            MessageBusSubscriber.SetIocConianer(container);
+            MessageBusSubscriber.SetIocContainer(container);
             MessageBusSubscriber.Subscribe<UpdateWebApiEventHandler, UpdateWebApiEvent>(DestinationType.Topic);
-            MessageBusSubscriber.Subscribe<UptadeDatabaseEventHandler, UpdateDatabaseEvent>(DestinationType.Topic);
+            MessageBusSubscriber.Subscribe<UpdateDatabaseEventHandler, UpdateDatabaseEvent>(DestinationType.Topic);
             
 
         }
