@@ -29,14 +29,14 @@ namespace Dravodor.VarastoStore.Model
         {
             // Only interfaces listed in VarastoPluginInterfaceVersionType are matched, so an
             // unlisted interface yields no result.
-            var result = Array.Find(pluginType.GetInterfaces(), p => VarastoPluginInterfaceVersionType.VarastoPluginIterfaceType.Contains(p));
+            var result = Array.Find(pluginType.GetInterfaces(), p => VarastoPluginInterfaceVersionType.VarastoPluginInterfaceType.Contains(p));
 
             // When the type itself implements none of them, the direct base type is searched once;
             // deeper ancestors are never searched, and a null result is possible.
             if (result != null)
                 return result;
             else
-                return Array.Find(pluginType.BaseType.GetInterfaces(), p => VarastoPluginInterfaceVersionType.VarastoPluginIterfaceType.Contains(p));
+                return Array.Find(pluginType.BaseType.GetInterfaces(), p => VarastoPluginInterfaceVersionType.VarastoPluginInterfaceType.Contains(p));
         }
 
         #region IVarastoHost

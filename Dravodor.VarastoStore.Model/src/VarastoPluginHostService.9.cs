@@ -380,7 +380,7 @@ namespace Dravodor.VarastoStore.Model
                 Assembly assembly = Assembly.Load(AssemblyName.GetAssemblyName(fileName));
                 if (assembly != null)
                 {
-                    foreach (Type type in VarastoPluginInterfaceVersionType.VarastoPluginIterfaceType)
+                    foreach (Type type in VarastoPluginInterfaceVersionType.VarastoPluginInterfaceType)
                     {
                         interfaceName = type.Name;
 
