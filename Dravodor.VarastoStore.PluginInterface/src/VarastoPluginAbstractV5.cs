@@ -41,9 +41,9 @@ namespace Dravodor.VarastoStore.PluginInterface
             if (Host == null) return false;
 
             InstanceName = instanceName;
-            // The cast selects the object overload of Register, because this type does not
-            // implement IVarastoPlugin.
-            return Host.Register((object)this, GetAuthKey(), InstanceName);
+            // The object overload of Register is used, because this type does not implement
+            // IVarastoPlugin.
+            return Host.Register(this, GetAuthKey(), InstanceName);
         }
 
 
