@@ -112,7 +112,7 @@ namespace Dravodor.VarastoStore.WinService
                 }
 
                 i = 0;
-                while (this.IsStarupWorkerCancellationPending() && this.IsStarupWorkerBusy() && (i < maxTry))
+                while (this.IsStartupWorkerCancellationPending() && this.IsStartupWorkerBusy() && (i < maxTry))
                 {
                     logger?.Info("Wait for cancel main StartupWorker ({0} of {1})", ++i, maxTry);
                     System.Threading.Thread.Sleep(10000);
@@ -341,8 +341,8 @@ namespace Dravodor.VarastoStore.WinService
             logger.Info("All jobs scheduled for instance {0}", instanceName);
         }
 
-        private bool IsStarupWorkerCancellationPending() => this.startupWorker != null && this.startupWorker.CancellationPending;
-        private bool IsStarupWorkerBusy() => this.startupWorker != null && this.startupWorker.IsBusy;
+        private bool IsStartupWorkerCancellationPending() => this.startupWorker != null && this.startupWorker.CancellationPending;
+        private bool IsStartupWorkerBusy() => this.startupWorker != null && this.startupWorker.IsBusy;
 
         protected override void Dispose(bool disposing)
         {
