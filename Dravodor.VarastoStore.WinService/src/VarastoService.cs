@@ -210,8 +210,8 @@ namespace Dravodor.VarastoStore.WinService
         /// </summary>
         private void InstanceStartupWorker_RunCompleted(object sender, RunWorkerCompletedEventArgs e)
         {
-            var playStartWorker = sender as InstanceStartupWorker;
-            if (playStartWorker == null)
+            var instanceWorker = sender as InstanceStartupWorker;
+            if (instanceWorker == null)
             {
                 this.logger.Error("Initialization failed");
                 return;
@@ -219,21 +219,21 @@ namespace Dravodor.VarastoStore.WinService
 
             if (!e.Cancelled && e.Error == null)
             {
-                this.logger.Info("Instance {0} initialized", playStartWorker.InstanceName);
+                this.logger.Info("Instance {0} initialized", instanceWorker.InstanceName);
 
                 this.pluginHostService.ScanPlugins();
-                this.pluginHostService.AuthorizePlugins(playStartWorker.InstanceName);
+                this.pluginHostService.AuthorizePlugins(instanceWorker.InstanceName);
 
-                this.RunJobsForInstance(playStartWorker.InstanceName).GetAwaiter().GetResult();
-                this.pluginSchedulerService.ReschedulePluginExecution(playStartWorker.InstanceName).GetAwaiter().GetResult();
+                this.RunJobsForInstance(instanceWorker.InstanceName).GetAwaiter().GetResult();
+                this.pluginSchedulerService.ReschedulePluginExecution(instanceWorker.InstanceName).GetAwaiter().GetResult();
             }
             else if (e.Error != null)
             {
-                this.logger.Error(e.Error, "({0}) Startup worker error", playStartWorker.InstanceName);
+                this.logger.Error(e.Error, "({0}) Startup worker error", instanceWorker.InstanceName);
             }
             else
             {
-                this.logger.Warn("({0}) Startup worker cancelled", playStartWorker.InstanceName);
+                this.logger.Warn("({0}) Startup worker cancelled", instanceWorker.InstanceName);
             }
         }
 
