@@ -284,7 +284,7 @@ namespace Dravodor.VarastoStore.WinService
 
                 IDictionary<string, object> parameters = new Dictionary<string, object>()
                 {
-                    { "dbInstanceName" , instanceName}
+                    { VarastoJob.InstanceNameConst , instanceName}
                 };
 
                 // The job name combines the job type and the instance, so each instance gets its
@@ -294,7 +294,7 @@ namespace Dravodor.VarastoStore.WinService
 
                 var jobdetail1 = JobBuilder
                     .Create<CheckForNewInstructionsToCallJob>()
-                    .WithIdentity(job1name, "VarastoJobs")
+                    .WithIdentity(job1name, VarastoJob.GroupName)
                     .SetJobData(new JobDataMap(parameters))
                     .Build();
 
@@ -302,14 +302,14 @@ namespace Dravodor.VarastoStore.WinService
 
                 // The schedule comes from the instance's token parameters. If the cron expression
                 // is invalid, WithCronSchedule throws and the catch logs it.
-                cronExpression = centralServiceFactory.GetService(instanceName).GetCronExpressionFromTokenParameters("iConnector_CronInstruction");
+                cronExpression = centralServiceFactory.GetService(instanceName).GetCronExpressionFromTokenParameters(Consts.AuthServer.CronInstruction);
 
                 // The trigger uses the job's name and group as its identity, which gives one
                 // trigger per instance job.
                 ITrigger triggerJob1 = TriggerBuilder.Create()
-                    .WithIdentity(job1name, "VarastoJobs")
+                    .WithIdentity(job1name, VarastoJob.GroupName)
                     .WithCronSchedule(cronExpression)
-                    .ForJob(job1name, "VarastoJobs")
+                    .ForJob(job1name, VarastoJob.GroupName)
                     .Build();
 
                 await scheduler.ScheduleJob(jobdetail1, triggerJob1).ConfigureAwait(false);
@@ -320,14 +320,14 @@ namespace Dravodor.VarastoStore.WinService
 
                 var jobdetail2 = JobBuilder
                     .Create<SendWholesaleDataJob>()
-                    .WithIdentity(job2name, "VarastoJobs")
+                    .WithIdentity(job2name, VarastoJob.GroupName)
                     .SetJobData(new JobDataMap(parameters))
                     .Build();
 
                 ITrigger triggerJob2 = TriggerBuilder.Create()
-                    .WithIdentity(job2name, "VarastoJobs")
+                    .WithIdentity(job2name, VarastoJob.GroupName)
                     .WithCronSchedule(centralServiceFactory.GetService(instanceName).GetCronExpressionFromTokenParameters(Consts.VarastoCentral.CronStoreSendWholesaleDataConfig))
-                    .ForJob(job2name, "VarastoJobs")
+                    .ForJob(job2name, VarastoJob.GroupName)
                     .Build();
 
                 await scheduler.ScheduleJob(jobdetail2, triggerJob2).ConfigureAwait(false);
