@@ -148,14 +148,14 @@ namespace Dravodor.VarastoStore.WinService
 					var centralGatewayService = c.Resolve<IVarastoCentralGatewayService>();
 					// The connection string is passed on so a domain identity provider can build
 					// its repository.
-					var identifyProvider = c.Resolve<IIdentityProviderService>(new TypedParameter(typeof(string), dbConn));
+					var identityProvider = c.Resolve<IIdentityProviderService>(new TypedParameter(typeof(string), dbConn));
 					var mediatorService = c.Resolve<IVarastoMediatorService>();
 					// When client registration is disabled, the service gets a null registration
 					// service.
 					var registrationService = disableClientRegistration ? 
 						default(IRegistrationService) : c.Resolve<IRegistrationService>();
 
-					return new VarastoCentralService(dbConn, logger, centralGatewayService, identifyProvider, 
+					return new VarastoCentralService(dbConn, logger, centralGatewayService, identityProvider, 
 						mediatorService, registrationService, configManager);
 				})
 				.As<IVarastoCentralService>()
