@@ -76,9 +76,8 @@ namespace Dravodor.VarastoStore.WinService
 						c.DefaultRequestHeaders.CacheControl = new CacheControlHeaderValue {NoCache = true, NoStore = true};
 					}).SetHandlerLifetime(TimeSpan.FromMinutes(10));
 
-				var httpClientFactory = services.BuildServiceProvider()
+				return services.BuildServiceProvider()
 					.GetRequiredService<IHttpClientFactory>();
-				return httpClientFactory;
 			}).SingleInstance();
 
 
