@@ -23,7 +23,7 @@ namespace Dravodor.VarastoStore.WinService
 		
 		public string InstanceName { get; private set; }
 
-		private int firstLoginAttempt;
+		private int failedLoginAttempts;
 
 		/// <summary>
 		/// The central service is created once here for this instance name and reused on every
@@ -64,7 +64,7 @@ namespace Dravodor.VarastoStore.WinService
 				}
 
 				// Counts failed attempts and drives the backoff tier.
-				firstLoginAttempt++;
+				failedLoginAttempts++;
 
 			} while (IsStartupWorkerCancellationPending() == false 
 			         && WaitAndHandleNextTryAttempt(e) == false);
@@ -118,23 +118,23 @@ namespace Dravodor.VarastoStore.WinService
 			
 			// after few attempts added wainting time
 			int nextTryInMinutes = 1;
-			if (firstLoginAttempt >= 12) 
+			if (failedLoginAttempts >= 12) 
 				// 4 hours
 			{
 				nextTryInMinutes = 240; 
 			}
-			else if (firstLoginAttempt >= 8) 
+			else if (failedLoginAttempts >= 8) 
 				// 2 hours
 			{
 				nextTryInMinutes = 120;
 			}
-			else if (firstLoginAttempt >= 4) 
+			else if (failedLoginAttempts >= 4) 
 				// 1 hour
 			{
 				nextTryInMinutes = 60;
 			}
 			
-			logger.Warn("({InstanceName}) Waiting for next login try for {NextTryInMinutes} minutes after {FirstLoginAttempt} attempt", InstanceName, nextTryInMinutes, firstLoginAttempt);
+			logger.Warn("({InstanceName}) Waiting for next login try for {NextTryInMinutes} minutes after {FirstLoginAttempt} attempt", InstanceName, nextTryInMinutes, failedLoginAttempts);
 
 			// Waits one minute at a time; CancelAsync ends the wait at once.
 			while (nextTryInMinutes > 0)
