@@ -55,7 +55,7 @@ namespace Dravodor.VarastoStore.Settings
         /// <summary>
         /// Dystrybucja domen -> Baza danych
         /// </summary>
-        public Dictionary<string, DomainConfig> DomainConfiguration { get; set; } = new Dictionary<string, Settings.DomainConfig>();
+        public Dictionary<string, DomainConfig> DomainConfiguration { get; set; } = new Dictionary<string, DomainConfig>();
        
         /// <summary>
         /// Dowolne parametry np. Logi, TLS 1.2 itp...
