@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.Threading.Tasks;
 
 namespace Dravodor.VarastoStore.PluginInterface
@@ -35,24 +36,24 @@ namespace Dravodor.VarastoStore.PluginInterface
         /// <param name="parameters">Url-parameters. Each pair will be added automatically to Url and encoded.</param>
         /// <returns>CentralResultDTO object including request result</returns>
         [Obsolete("This method will be deleted. Use SendGetRequest instead")]
-        Task<CentralResultDTO> SendGetToCentral(IVarastoPlugin plugin, string instanceName, string apiUri, System.Collections.Generic.IList<System.Collections.Generic.KeyValuePair<string, string>> parameters, System.Collections.Generic.IList<System.Collections.Generic.KeyValuePair<string, string>> headers);
+        Task<CentralResultDTO> SendGetToCentral(IVarastoPlugin plugin, string instanceName, string apiUri, IList<KeyValuePair<string, string>> parameters, IList<KeyValuePair<string, string>> headers);
 
         /// <summary>
         /// Unwrapped Varasto plugin wrapper version using object
         /// </summary>
         [Obsolete("This method will be deleted. Use SendGetRequest instead")]
-        Task<CentralResultDTO> SendGetToCentral(object plugin, string instanceName, string apiUri, System.Collections.Generic.IList<System.Collections.Generic.KeyValuePair<string, string>> parameters, System.Collections.Generic.IList<System.Collections.Generic.KeyValuePair<string, string>> headers);
+        Task<CentralResultDTO> SendGetToCentral(object plugin, string instanceName, string apiUri, IList<KeyValuePair<string, string>> parameters, IList<KeyValuePair<string, string>> headers);
 
         /// <summary>
         /// Supersedes SendGetToCentral
         /// </summary>
-        Task<CentralResultDTO> SendGetRequest(object plugin, string instanceName, string apiUri, System.Collections.Generic.IList<System.Collections.Generic.KeyValuePair<string, string>> parameters, System.Collections.Generic.IList<System.Collections.Generic.KeyValuePair<string, string>> headers, ResultType resultType = ResultType.String);
+        Task<CentralResultDTO> SendGetRequest(object plugin, string instanceName, string apiUri, IList<KeyValuePair<string, string>> parameters, IList<KeyValuePair<string, string>> headers, ResultType resultType = ResultType.String);
 
         /// <summary>
         /// Sends authenticated GET -request to authentication server
         /// </summary>
         /// <param name="parameters">Url-parameters. Each pair will be added automatically to Url and encoded.</param>
-        Task<CentralResultDTO> SendGetToAuthServer(object plugin, string instanceName, string apiUri, System.Collections.Generic.IList<System.Collections.Generic.KeyValuePair<string, string>> parameters, System.Collections.Generic.IList<System.Collections.Generic.KeyValuePair<string, string>> headers);
+        Task<CentralResultDTO> SendGetToAuthServer(object plugin, string instanceName, string apiUri, IList<KeyValuePair<string, string>> parameters, IList<KeyValuePair<string, string>> headers);
 
         /// <summary>
         /// Sends POST -request to central server
@@ -66,39 +67,39 @@ namespace Dravodor.VarastoStore.PluginInterface
         /// <param name="body">Json-string to be sent in POST-body</param>
         /// <returns>CentralResultDTO object including request result</returns>
         [Obsolete("This method will be deleted. Use SendPostRequest instead")]
-        Task<CentralResultDTO> SendPostToCentral(IVarastoPlugin plugin, string instanceName, string apiUri, System.Collections.Generic.IList<System.Collections.Generic.KeyValuePair<string, string>> parameters, string body, System.Collections.Generic.IList<System.Collections.Generic.KeyValuePair<string, string>> headers);
+        Task<CentralResultDTO> SendPostToCentral(IVarastoPlugin plugin, string instanceName, string apiUri, IList<KeyValuePair<string, string>> parameters, string body, IList<KeyValuePair<string, string>> headers);
 
         /// <summary>
         /// Unwrapped Varasto plugin wrapper version using object
         /// </summary>
         [Obsolete("This method will be deleted. Use SendPostRequest instead")]
-        Task<CentralResultDTO> SendPostToCentral(object plugin, string instanceName, string apiUri, System.Collections.Generic.IList<System.Collections.Generic.KeyValuePair<string, string>> parameters, string body, System.Collections.Generic.IList<System.Collections.Generic.KeyValuePair<string, string>> headers);
+        Task<CentralResultDTO> SendPostToCentral(object plugin, string instanceName, string apiUri, IList<KeyValuePair<string, string>> parameters, string body, IList<KeyValuePair<string, string>> headers);
 
         /// <summary>
         /// Supersedes SendPostToCentral
         /// Sends POST -request to central server
         /// </summary>
-        Task<CentralResultDTO> SendPostRequest(object plugin, string instanceName, string apiUri, System.Collections.Generic.IList<System.Collections.Generic.KeyValuePair<string, string>> parameters, string body, System.Collections.Generic.IList<System.Collections.Generic.KeyValuePair<string, string>> headers);
+        Task<CentralResultDTO> SendPostRequest(object plugin, string instanceName, string apiUri, IList<KeyValuePair<string, string>> parameters, string body, IList<KeyValuePair<string, string>> headers);
 
         /// <summary>
         /// Sends authenticated POST -request to authentication server
         /// </summary>
-        Task<CentralResultDTO> SendPostToAuthServer(object plugin, string instanceName, string apiUri, System.Collections.Generic.IList<System.Collections.Generic.KeyValuePair<string, string>> parameters, string body, System.Collections.Generic.IList<System.Collections.Generic.KeyValuePair<string, string>> headers);
+        Task<CentralResultDTO> SendPostToAuthServer(object plugin, string instanceName, string apiUri, IList<KeyValuePair<string, string>> parameters, string body, IList<KeyValuePair<string, string>> headers);
 
         /// <summary>
         /// Sends PATCH -request to central server
         /// </summary>
-        Task<CentralResultDTO> SendPatchRequest(object plugin, string instanceName, string apiUri, System.Collections.Generic.IList<System.Collections.Generic.KeyValuePair<string, string>> parameters, string body, System.Collections.Generic.IList<System.Collections.Generic.KeyValuePair<string, string>> headers);
+        Task<CentralResultDTO> SendPatchRequest(object plugin, string instanceName, string apiUri, IList<KeyValuePair<string, string>> parameters, string body, IList<KeyValuePair<string, string>> headers);
 
         /// <summary>
         /// Sends PUT -request to central server
         /// </summary>
-        Task<CentralResultDTO> SendPutRequest(object plugin, string instanceName, string apiUri, System.Collections.Generic.IList<System.Collections.Generic.KeyValuePair<string, string>> parameters, string body, System.Collections.Generic.IList<System.Collections.Generic.KeyValuePair<string, string>> headers);
+        Task<CentralResultDTO> SendPutRequest(object plugin, string instanceName, string apiUri, IList<KeyValuePair<string, string>> parameters, string body, IList<KeyValuePair<string, string>> headers);
 
         /// <summary>
         /// Sends DELETE -request to central server
         /// </summary>
-        Task<CentralResultDTO> SendDeleteRequest(object plugin, string instanceName, string apiUri, System.Collections.Generic.IList<System.Collections.Generic.KeyValuePair<string, string>> parameters, System.Collections.Generic.IList<System.Collections.Generic.KeyValuePair<string, string>> headers);
+        Task<CentralResultDTO> SendDeleteRequest(object plugin, string instanceName, string apiUri, IList<KeyValuePair<string, string>> parameters, IList<KeyValuePair<string, string>> headers);
 
         /// <summary>
         /// Logs with a Trace or Verbose log level
