@@ -129,9 +129,9 @@ namespace Dravodor.VarastoStore.WinService
 
         private bool CheckInstanceStartupWorkers()
         {
-            var pendings = this.instanceStartupWorkers.Exists(p => p.IsStartupWorkerCancellationPending());
-            var busys = this.instanceStartupWorkers.Exists(p => p.IsStartupWorkerBusy());
-            return pendings && busys;
+            var anyPending = this.instanceStartupWorkers.Exists(p => p.IsStartupWorkerCancellationPending());
+            var anyBusy = this.instanceStartupWorkers.Exists(p => p.IsStartupWorkerBusy());
+            return anyPending && anyBusy;
         }
 
         private void LogBusyWorkers()
