@@ -184,9 +184,9 @@ namespace Dravodor.VarastoStore.WinService
                 foreach (var instance in instances)
                 {
                     var factory = this.container.Resolve<IServiceFactory<IVarastoCentralService>>();
-                    var instanceExec = new InstanceStartupWorker(instance, factory, NLog.LogManager.GetLogger(typeof(InstanceStartupWorker).FullName));
-                    instanceExec.RunCompleted += this.InstanceStartupWorker_RunCompleted;
-                    this.instanceStartupWorkers.Add(instanceExec);
+                    var instanceWorker = new InstanceStartupWorker(instance, factory, NLog.LogManager.GetLogger(typeof(InstanceStartupWorker).FullName));
+                    instanceWorker.RunCompleted += this.InstanceStartupWorker_RunCompleted;
+                    this.instanceStartupWorkers.Add(instanceWorker);
                 }
 
                 this.instanceStartupWorkers.ForEach(w => w.RunAsync());
