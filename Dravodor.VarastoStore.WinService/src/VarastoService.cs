@@ -112,7 +112,7 @@ namespace Dravodor.VarastoStore.WinService
                 }
 
                 i = 0;
-                while (this.IsStarupWorkerCancellationPending() && this.IsStarupWorkerBusy() && (i < maxTry))
+                while (this.IsStartupWorkerCancellationPending() && this.IsStartupWorkerBusy() && (i < maxTry))
                 {
                     logger?.Info("Wait for cancel main StartupWorker ({0} of {1})", ++i, maxTry);
                     System.Threading.Thread.Sleep(10000);
@@ -129,9 +129,9 @@ namespace Dravodor.VarastoStore.WinService
 
         private bool CheckInstanceStartupWorkers()
         {
-            var pendings = this.instanceStartupWorkers.Exists(p => p.IsStartupWorkerCancellationPending());
-            var busys = this.instanceStartupWorkers.Exists(p => p.IsStartupWorkerBusy());
-            return pendings && busys;
+            var anyPending = this.instanceStartupWorkers.Exists(p => p.IsStartupWorkerCancellationPending());
+            var anyBusy = this.instanceStartupWorkers.Exists(p => p.IsStartupWorkerBusy());
+            return anyPending && anyBusy;
         }
 
         private void LogBusyWorkers()
@@ -184,9 +184,9 @@ namespace Dravodor.VarastoStore.WinService
                 foreach (var instance in instances)
                 {
                     var factory = this.container.Resolve<IServiceFactory<IVarastoCentralService>>();
-                    var instanceExec = new InstanceStartupWorker(instance, factory, NLog.LogManager.GetLogger(typeof(InstanceStartupWorker).FullName));
-                    instanceExec.RunCompleted += this.InstanceStartupWorker_RunCompleted;
-                    this.instanceStartupWorkers.Add(instanceExec);
+                    var instanceWorker = new InstanceStartupWorker(instance, factory, NLog.LogManager.GetLogger(typeof(InstanceStartupWorker).FullName));
+                    instanceWorker.RunCompleted += this.InstanceStartupWorker_RunCompleted;
+                    this.instanceStartupWorkers.Add(instanceWorker);
                 }
 
                 this.instanceStartupWorkers.ForEach(w => w.RunAsync());
@@ -210,8 +210,8 @@ namespace Dravodor.VarastoStore.WinService
         /// </summary>
         private void InstanceStartupWorker_RunCompleted(object sender, RunWorkerCompletedEventArgs e)
         {
-            var playStartWorker = sender as InstanceStartupWorker;
-            if (playStartWorker == null)
+            var instanceWorker = sender as InstanceStartupWorker;
+            if (instanceWorker == null)
             {
                 this.logger.Error("Initialization failed");
                 return;
@@ -219,21 +219,21 @@ namespace Dravodor.VarastoStore.WinService
 
             if (!e.Cancelled && e.Error == null)
             {
-                this.logger.Info("Instance {0} initialized", playStartWorker.InstanceName);
+                this.logger.Info("Instance {0} initialized", instanceWorker.InstanceName);
 
                 this.pluginHostService.ScanPlugins();
-                this.pluginHostService.AuthorizePlugins(playStartWorker.InstanceName);
+                this.pluginHostService.AuthorizePlugins(instanceWorker.InstanceName);
 
-                this.RunJobsForInstance(playStartWorker.InstanceName).GetAwaiter().GetResult();
-                this.pluginSchedulerService.ReschedulePluginExecution(playStartWorker.InstanceName).GetAwaiter().GetResult();
+                this.RunJobsForInstance(instanceWorker.InstanceName).GetAwaiter().GetResult();
+                this.pluginSchedulerService.ReschedulePluginExecution(instanceWorker.InstanceName).GetAwaiter().GetResult();
             }
             else if (e.Error != null)
             {
-                this.logger.Error(e.Error, "({0}) Startup worker error", playStartWorker.InstanceName);
+                this.logger.Error(e.Error, "({0}) Startup worker error", instanceWorker.InstanceName);
             }
             else
             {
-                this.logger.Warn("({0}) Startup worker cancelled", playStartWorker.InstanceName);
+                this.logger.Warn("({0}) Startup worker cancelled", instanceWorker.InstanceName);
             }
         }
 
@@ -284,7 +284,7 @@ namespace Dravodor.VarastoStore.WinService
 
                 IDictionary<string, object> parameters = new Dictionary<string, object>()
                 {
-                    { "dbInstanceName" , instanceName}
+                    { VarastoJob.InstanceNameConst , instanceName}
                 };
 
                 // The job name combines the job type and the instance, so each instance gets its
@@ -294,7 +294,7 @@ namespace Dravodor.VarastoStore.WinService
 
                 var jobdetail1 = JobBuilder
                     .Create<CheckForNewInstructionsToCallJob>()
-                    .WithIdentity(job1name, "VarastoJobs")
+                    .WithIdentity(job1name, VarastoJob.GroupName)
                     .SetJobData(new JobDataMap(parameters))
                     .Build();
 
@@ -302,14 +302,14 @@ namespace Dravodor.VarastoStore.WinService
 
                 // The schedule comes from the instance's token parameters. If the cron expression
                 // is invalid, WithCronSchedule throws and the catch logs it.
-                cronExpression = centralServiceFactory.GetService(instanceName).GetCronExpressionFromTokenParameters("iConnector_CronInstruction");
+                cronExpression = centralServiceFactory.GetService(instanceName).GetCronExpressionFromTokenParameters(Consts.AuthServer.CronInstruction);
 
                 // The trigger uses the job's name and group as its identity, which gives one
                 // trigger per instance job.
                 ITrigger triggerJob1 = TriggerBuilder.Create()
-                    .WithIdentity(job1name, "VarastoJobs")
+                    .WithIdentity(job1name, VarastoJob.GroupName)
                     .WithCronSchedule(cronExpression)
-                    .ForJob(job1name, "VarastoJobs")
+                    .ForJob(job1name, VarastoJob.GroupName)
                     .Build();
 
                 await scheduler.ScheduleJob(jobdetail1, triggerJob1).ConfigureAwait(false);
@@ -320,14 +320,14 @@ namespace Dravodor.VarastoStore.WinService
 
                 var jobdetail2 = JobBuilder
                     .Create<SendWholesaleDataJob>()
-                    .WithIdentity(job2name, "VarastoJobs")
+                    .WithIdentity(job2name, VarastoJob.GroupName)
                     .SetJobData(new JobDataMap(parameters))
                     .Build();
 
                 ITrigger triggerJob2 = TriggerBuilder.Create()
-                    .WithIdentity(job2name, "VarastoJobs")
+                    .WithIdentity(job2name, VarastoJob.GroupName)
                     .WithCronSchedule(centralServiceFactory.GetService(instanceName).GetCronExpressionFromTokenParameters(Consts.VarastoCentral.CronStoreSendWholesaleDataConfig))
-                    .ForJob(job2name, "VarastoJobs")
+                    .ForJob(job2name, VarastoJob.GroupName)
                     .Build();
 
                 await scheduler.ScheduleJob(jobdetail2, triggerJob2).ConfigureAwait(false);
@@ -341,8 +341,8 @@ namespace Dravodor.VarastoStore.WinService
             logger.Info("All jobs scheduled for instance {0}", instanceName);
         }
 
-        private bool IsStarupWorkerCancellationPending() => this.startupWorker != null && this.startupWorker.CancellationPending;
-        private bool IsStarupWorkerBusy() => this.startupWorker != null && this.startupWorker.IsBusy;
+        private bool IsStartupWorkerCancellationPending() => this.startupWorker != null && this.startupWorker.CancellationPending;
+        private bool IsStartupWorkerBusy() => this.startupWorker != null && this.startupWorker.IsBusy;
 
         protected override void Dispose(bool disposing)
         {
