@@ -62,11 +62,11 @@ namespace Dravodor.VarastoStore.AutoUpdaterPlugin
                 var serviceStatusLog = GetAutoUpdaterServiceStatus(GetParameterValue<string>(parameters, "AutoUpdaterServiceName", null));
                 if (serviceStatusLog != null) logList.List.Add(serviceStatusLog);
 
-                var checkNetFrameworkVersion = CheckNetFrameworkVersion();
-                if (checkNetFrameworkVersion != null) logList.List.Add(checkNetFrameworkVersion);
+                var frameworkVersionLog = CheckNetFrameworkVersion();
+                if (frameworkVersionLog != null) logList.List.Add(frameworkVersionLog);
 
-                var checkOsVersion = CheckOsVersion();
-                if (checkOsVersion != null) logList.List.Add(checkOsVersion);
+                var osVersionLog = CheckOsVersion();
+                if (osVersionLog != null) logList.List.Add(osVersionLog);
 
                 // A post is made only when at least one value changed since its last run. An empty
                 // run still returns true.
@@ -155,9 +155,9 @@ namespace Dravodor.VarastoStore.AutoUpdaterPlugin
             {
                 if (File.Exists(previousValueFilePath))
                 {
-                    var version = File.ReadAllText(previousValueFilePath);
+                    var previousValue = File.ReadAllText(previousValueFilePath);
 
-                    if (currentValue != version)
+                    if (currentValue != previousValue)
                     {
                         File.WriteAllText(previousValueFilePath, currentValue);
                         return true;
@@ -239,7 +239,7 @@ namespace Dravodor.VarastoStore.AutoUpdaterPlugin
             if (File.Exists(path))
             {
                 LogDebug("Plik " + path + " istnieje. Odczytujemy wersje pliku");
-                return System.Diagnostics.FileVersionInfo.GetVersionInfo(path).FileVersion?.ToString();
+                return System.Diagnostics.FileVersionInfo.GetVersionInfo(path).FileVersion;
             }
 
             LogWarning("Plik " + path + " nie istnieje!");
@@ -267,10 +267,8 @@ namespace Dravodor.VarastoStore.AutoUpdaterPlugin
                 return Environment.GetEnvironmentVariable("ProgramW6432") ?? GetProgramFilesFolder();
 
             // Prefers the x86 folder when it exists; on a 32-bit OS only programfiles is set.
-            var programfiles = Environment.GetEnvironmentVariable("programfiles(x86)") ??
+            return Environment.GetEnvironmentVariable("programfiles(x86)") ??
                                Environment.GetEnvironmentVariable("programfiles");
-
-            return programfiles;
         }
 
         public override IList<Parameter> GetParameters()
