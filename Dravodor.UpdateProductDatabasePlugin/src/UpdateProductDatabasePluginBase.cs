@@ -105,9 +105,7 @@ namespace Dravodor.UpdateProductDatabasePlugin
           return false;
         }
 
-        var isImported = await ImportDataFromCentral(productDatabaseId.Value, cancellationToken).ConfigureAwait(false);
-
-        return isImported;
+        return await ImportDataFromCentral(productDatabaseId.Value, cancellationToken).ConfigureAwait(false);
       }
       catch (Exception exception)
       {
@@ -216,9 +214,9 @@ namespace Dravodor.UpdateProductDatabasePlugin
 
           // True means the import succeeded; false after the retry policy is exhausted leads to
           // another wait and attempt.
-          var isPersitantErrorWhenUploadingProductsDatabase = importRetryPolicy.Execute(() => updateProductDatabaseRepository.HurtImport(responseFromCentral, GetParameterValue<int>(executionParameters, "ImportToDbTimeout")));
+          var isImported = importRetryPolicy.Execute(() => updateProductDatabaseRepository.HurtImport(responseFromCentral, GetParameterValue<int>(executionParameters, "ImportToDbTimeout")));
 
-          if (isPersitantErrorWhenUploadingProductsDatabase)
+          if (isImported)
           {
             LogInfo($"({InstanceName}) Import completed");
             break;
@@ -276,12 +274,12 @@ namespace Dravodor.UpdateProductDatabasePlugin
       {
         dto = new DTO.HurtImportDTO();
 
-        var item = Path.Combine(outputFolderName, id);
+        var extractionFolderPath = Path.Combine(outputFolderName, id);
         var part1Path = Path.Combine(outputFolderName, id, $"{id}.part1");
         var part2Path = Path.Combine(outputFolderName, id, $"{id}.part2");
         var part3Path = Path.Combine(outputFolderName, id, $"{id}.part3");
 
-        zipFile.ExtractAll(item);
+        zipFile.ExtractAll(extractionFolderPath);
 
         dto.Towary = File.ReadAllText(part1Path);
         dto.TowaryKlasy = File.ReadAllText(part2Path);

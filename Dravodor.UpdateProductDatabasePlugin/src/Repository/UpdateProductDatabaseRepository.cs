@@ -72,11 +72,11 @@ namespace Dravodor.UpdateProductDatabasePlugin.Repository
 
                     command.Parameters.Add(xmlOutParameter);
 
-                    // Input parameter despite its name; its direction defaults to Input.
-                    SqlParameter xmlOutExchangeModeParameter = new SqlParameter("@TRYB_WYMIANY", SqlDbType.Int);
-                    xmlOutExchangeModeParameter.Value = 2;
+                    // Its direction defaults to Input.
+                    SqlParameter exchangeModeParameter = new SqlParameter("@TRYB_WYMIANY", SqlDbType.Int);
+                    exchangeModeParameter.Value = 2;
 
-                    command.Parameters.Add(xmlOutExchangeModeParameter);
+                    command.Parameters.Add(exchangeModeParameter);
 
                     command.ExecuteNonQuery();
 
