@@ -195,7 +195,7 @@ namespace Dravodor.VarastoStore.LoyalityProgramExportPlugins
                     base.LogWarning("Cancellation requested");
                     return false;
                 }
-                base.LogInfo($"Pobieranie promocji dla punktu: " + punkt.AMES_ID_PS);
+                base.LogInfo("Pobieranie promocji dla punktu: " + punkt.AMES_ID_PS);
                 string xml = await dbOfferPipeline.ExecuteAsync(
                     async token => await PobierzPromocje(connectionString, punkt.AMES_ID_PS, cancellationToken).ConfigureAwait(false), cancellationToken).ConfigureAwait(false);
                 // A shop whose promotions could not be read is not sent and fails the run.
@@ -273,7 +273,7 @@ namespace Dravodor.VarastoStore.LoyalityProgramExportPlugins
             }
             catch (Exception ex) 
             { 
-                LogError($"Nie udało się pobrać danych do eksportu dla punktu " + punkt, ex);
+                LogError("Nie udało się pobrać danych do eksportu dla punktu " + punkt, ex);
                 return null;                
             }
         }        
@@ -305,8 +305,8 @@ namespace Dravodor.VarastoStore.LoyalityProgramExportPlugins
                             LogError($"Błąd podczas wysyłania danych do API: {response.StatusCode} - {response.ReasonPhrase}");
                             // The response body is logged only to help with diagnosis. The false
                             // result is what triggers the retry.
-                            string otherStatuses = await response.Content.ReadAsStringAsync().ConfigureAwait(false);
-                            LogError("Response content: " + otherStatuses);
+                            string responseContent = await response.Content.ReadAsStringAsync().ConfigureAwait(false);
+                            LogError("Response content: " + responseContent);
                             return false;
                         }
                     }
@@ -315,7 +315,7 @@ namespace Dravodor.VarastoStore.LoyalityProgramExportPlugins
             }
             catch (Exception ex)
             {
-                LogError($"Nie udało się wysłać danych do API", ex);
+                LogError("Nie udało się wysłać danych do API", ex);
                 return false;
             }
         }
