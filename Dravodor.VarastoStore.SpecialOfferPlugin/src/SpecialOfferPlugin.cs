@@ -79,17 +79,17 @@ namespace Dravodor.VarastoStore.SpecialOfferPlugin
                     // Started after OpenAsync, so the logged time covers only the stored procedure
                     // call, not connecting.
                     stopWatch.Start();
-                    using (var command = new SqlCommand($"dbo.CBT_IHURT_PROMOCJE_IMPORT", conn))
+                    using (var command = new SqlCommand("dbo.CBT_IHURT_PROMOCJE_IMPORT", conn))
                     {
                         // Seconds; allows up to two minutes for the import before the command
                         // times out.
                         command.CommandTimeout = 120;
                         command.CommandType = CommandType.StoredProcedure;
-                        var currentParameters = new SqlParameter("@XML_PROMOCJE", SqlDbType.Xml)
+                        var xmlParameter = new SqlParameter("@XML_PROMOCJE", SqlDbType.Xml)
                         {
                             Value = xml
                         };
-                        command.Parameters.Add(currentParameters);
+                        command.Parameters.Add(xmlParameter);
                         await command.ExecuteNonQueryAsync(cancellationToken).ConfigureAwait(false);
                         stopWatch.Stop();
                         LogInfo($"({instanceName})SaveSpecialOffer: Query time {stopWatch.ElapsedMilliseconds} ms");
