@@ -136,9 +136,9 @@ namespace Dravodor.KursyWalutNBP.Services
 
             if (!response.IsSuccessStatusCode)
             {
-                var responseReadString = response.Content.ReadAsStringAsync().Result;
+                var responseContent = response.Content.ReadAsStringAsync().Result;
 
-                if (!String.IsNullOrEmpty(responseReadString) && responseReadString.Contains(bladDataLimit))
+                if (!String.IsNullOrEmpty(responseContent) && responseContent.Contains(bladDataLimit))
                 {
                     throw new NieprawidloweZapytanieException(bladDataLimit);
                 }
