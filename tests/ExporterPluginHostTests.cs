@@ -118,7 +118,7 @@ namespace Dravodor.Tests
                 if (call.GetArg(0) is PluginStateRequest state) states.Add(state.PluginLog);
                 return call.MethodName.StartsWith("Update") && !call.MethodName.Contains("PluginCron") ? (object)true : Task.FromResult(true);
             }).Object;
-            var central = new Fake<IVarastoCentralService>(call => Task.FromResult(new PluginAuthorizationRepsonseDto
+            var central = new Fake<IVarastoCentralService>(call => Task.FromResult(new PluginAuthorizationResponseDto
             {
                 List = new[] { new PluginAuthorizationResponseDetailsDto { PluginName = plugin, IsAuthorized = true, ConnectionStringAllowed = true, CronExpression = "0 0 3 * * ?" } }
             })).Object;

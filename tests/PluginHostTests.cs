@@ -134,7 +134,7 @@ namespace Dravodor.Tests
                 host.ScanPlugins();
                 host.AuthorizePlugins("1");
                 // As the service's stop does while the job runs.
-                if (cancelAfterMs != null) _ = Task.Delay(cancelAfterMs.Value).ContinueWith(t => host.CancellAllPluginJobs());
+                if (cancelAfterMs != null) _ = Task.Delay(cancelAfterMs.Value).ContinueWith(t => host.CancelAllPluginJobs());
                 await host.Execute(plugin, null, "1");
             }
             Assert.True(states.Last().State == state, states.Last().State + " " + states.Last().AdditionalInfo);

@@ -24,9 +24,9 @@ namespace Dravodor.VarastoStore.Model
             /// <summary>
             /// These are keys naming settings, not the values themselves.
             /// </summary>
-            public const string FixedCronUpdateProductDatebase = "FixedCronUpdateProductDatabaseConfig";
+            public const string FixedCronUpdateProductDatabase = "FixedCronUpdateProductDatabaseConfig";
 
-            public const string TimeoutStoreUpdateProductDatebase = "TimeoutStoreUpdateProductDatabase";
+            public const string TimeoutStoreUpdateProductDatabase = "TimeoutStoreUpdateProductDatabase";
 
             public const string DisableWholesaleSendJob = "DisableWholesaleSendJob";
         }

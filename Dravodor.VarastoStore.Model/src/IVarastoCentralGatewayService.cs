@@ -20,7 +20,7 @@ namespace Dravodor.VarastoStore.Model
         Task<IList<InstructionDTO>> GetInstructions(OAuthTokenResult token);
         Task<bool> ConfirmInstructions(ConfirmInstructionListDTO instructions, OAuthTokenResult token);
         Task<bool> SendLogsFiles(string compressFileFolder, string logFileName, OAuthTokenResult token);
-        Task<PluginAuthorizationRepsonseDto> GetPluginAuthorizationAsync(IEnumerable<PluginAuthorizationRequestDto> plugins, OAuthTokenResult token);
+        Task<PluginAuthorizationResponseDto> GetPluginAuthorizationAsync(IEnumerable<PluginAuthorizationRequestDto> plugins, OAuthTokenResult token);
 
         /// <summary>
         /// The host is picked by hostTarget; use Other with a full URI in apiUri.

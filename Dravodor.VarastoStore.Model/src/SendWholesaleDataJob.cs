@@ -100,7 +100,7 @@ namespace Dravodor.VarastoStore.Model
                                 return;
                             }
 
-                            if (!varastoCentralService.SendWholeserviceData(new WholesaleAndClientAppDataDTOList()
+                            if (!varastoCentralService.SendWholesaleData(new WholesaleAndClientAppDataDTOList()
                             {
                                 WholesaleAndClientAppDataList = data
                             }))

@@ -56,10 +56,10 @@ namespace Dravodor.VarastoStore.Model
         /// <summary>
         /// Posts one package of stock rows to central; false when central refuses it or there is no token.
         /// </summary>
-        bool SendWholeserviceData(WholesaleAndClientAppDataDTOList data);
+        bool SendWholesaleData(WholesaleAndClientAppDataDTOList data);
 
         Task<bool> ReportState(PluginLogDto pluginHistory);
-        Task<PluginAuthorizationRepsonseDto> GetPluginAuthorizationData(IEnumerable<PluginAuthorizationRequestDto> plugins);
+        Task<PluginAuthorizationResponseDto> GetPluginAuthorizationData(IEnumerable<PluginAuthorizationRequestDto> plugins);
     }
 
 
@@ -92,6 +92,6 @@ namespace Dravodor.VarastoStore.Model
         /// them.
         /// </summary>
         Task Execute(string pluginName, string parameters, string instanceName, Guid? instructionId = null);
-        void CancellAllPluginJobs();
+        void CancelAllPluginJobs();
     }
 }

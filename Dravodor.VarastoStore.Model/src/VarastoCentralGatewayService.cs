@@ -140,7 +140,7 @@ namespace Dravodor.VarastoStore.Model
             }
         }
 
-        public async Task<PluginAuthorizationRepsonseDto> GetPluginAuthorizationAsync(IEnumerable<PluginAuthorizationRequestDto> plugins, OAuthTokenResult token)
+        public async Task<PluginAuthorizationResponseDto> GetPluginAuthorizationAsync(IEnumerable<PluginAuthorizationRequestDto> plugins, OAuthTokenResult token)
         {
             try
             {

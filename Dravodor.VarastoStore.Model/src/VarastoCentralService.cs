@@ -47,7 +47,7 @@ namespace Dravodor.VarastoStore.Model
         private ResiliencePipeline<bool> confirmInstructionPipeline;
         private ResiliencePipeline<bool> sendLogsPipeline;
         private ResiliencePipeline<CentralResultDTO> gatewayResiliencePipeline;
-        private ResiliencePipeline<PluginAuthorizationRepsonseDto> pluginResiliencePipeline;
+        private ResiliencePipeline<PluginAuthorizationResponseDto> pluginResiliencePipeline;
 
         private readonly ILogger logger;
         private readonly IVarastoCentralGatewayService gatewayService;
@@ -246,15 +246,15 @@ namespace Dravodor.VarastoStore.Model
             // A response whose List is null counts as a failure, the same as a null response.
             // After the retries run out, a response with a null List can still be returned to the
             // caller.
-            ResiliencePipelineBuilder<PluginAuthorizationRepsonseDto> retryPluginAuthorizationPipeline = new ResiliencePipelineBuilder<PluginAuthorizationRepsonseDto>().AddRetry(
-                new RetryStrategyOptions<PluginAuthorizationRepsonseDto>
+            ResiliencePipelineBuilder<PluginAuthorizationResponseDto> retryPluginAuthorizationPipeline = new ResiliencePipelineBuilder<PluginAuthorizationResponseDto>().AddRetry(
+                new RetryStrategyOptions<PluginAuthorizationResponseDto>
                 {
                     ShouldHandle = arg => new ValueTask<bool>(arg.Outcome.Result == null || arg.Outcome.Result.List == null),
                     MaxRetryAttempts = 3,
                     Delay = TimeSpan.FromSeconds(10),
                 }
             ).AddRetry(
-                new RetryStrategyOptions<PluginAuthorizationRepsonseDto>()
+                new RetryStrategyOptions<PluginAuthorizationResponseDto>()
                 {
                     ShouldHandle = arg => new ValueTask<bool>(arg.Outcome.Exception is System.UnauthorizedAccessException),
                     MaxRetryAttempts = 3,
@@ -266,7 +266,7 @@ namespace Dravodor.VarastoStore.Model
                     },
                 }
             ).AddRetry(
-                new RetryStrategyOptions<PluginAuthorizationRepsonseDto>()
+                new RetryStrategyOptions<PluginAuthorizationResponseDto>()
                 {
                     ShouldHandle = arg => new ValueTask<bool>(arg.Outcome.Exception != null && !(arg.Outcome.Exception is System.UnauthorizedAccessException)),
                     MaxRetryAttempts = 3,
@@ -496,12 +496,12 @@ namespace Dravodor.VarastoStore.Model
         /// This method does not check or renew the token beforehand; it relies on the pipeline's
         /// Unauthorized layer.
         /// </summary>
-        public async Task<PluginAuthorizationRepsonseDto> GetPluginAuthorizationData(IEnumerable<PluginAuthorizationRequestDto> plugins)
+        public async Task<PluginAuthorizationResponseDto> GetPluginAuthorizationData(IEnumerable<PluginAuthorizationRequestDto> plugins)
         {
             Guard.That(plugins).IsNotNull();
 
             // An empty request returns a response with a default List and never calls the server.
-            if(plugins.Any() == false) return new PluginAuthorizationRepsonseDto();
+            if(plugins.Any() == false) return new PluginAuthorizationResponseDto();
 
             try
             {
@@ -515,7 +515,7 @@ namespace Dravodor.VarastoStore.Model
             catch
             {
                 var convertedList = plugins.ToList().ConvertAll(p => new PluginAuthorizationResponseDetailsDto { PluginName = p.PluginName, IsAuthorized = false, ConnectionStringAllowed = false, CronExpression = null });
-                return new PluginAuthorizationRepsonseDto { List = convertedList };
+                return new PluginAuthorizationResponseDto { List = convertedList };
             }
         }
 
@@ -704,7 +704,7 @@ namespace Dravodor.VarastoStore.Model
             return int.TryParse(GetParameterFromToken(name), out var numberOfRecords) ? numberOfRecords : 20000;
         }
 
-        public bool SendWholeserviceData(WholesaleAndClientAppDataDTOList data)
+        public bool SendWholesaleData(WholesaleAndClientAppDataDTOList data)
         {
             if (!ValidateToken())
             {

@@ -339,7 +339,7 @@ namespace Dravodor.VarastoStore.Model
                 // The central service is called synchronously; any failure here falls through to
                 // the outer catch, which only logs it, so the stored authorization data stays
                 // unchanged.
-                PluginAuthorizationRepsonseDto response = varastoCentralServiceFactory.GetService(instanceName).GetPluginAuthorizationData(dtoList).GetAwaiter().GetResult();
+                PluginAuthorizationResponseDto response = varastoCentralServiceFactory.GetService(instanceName).GetPluginAuthorizationData(dtoList).GetAwaiter().GetResult();
                 if (response?.List != null)
                 {
                     foreach (PluginAuthorizationResponseDetailsDto pluginAuthorizationDto in response.List)
@@ -427,7 +427,7 @@ namespace Dravodor.VarastoStore.Model
             varastoMediatorService.SendConfirmInstructions(confirmInstruction);
         }
 
-        public void CancellAllPluginJobs()
+        public void CancelAllPluginJobs()
         {
             // Every running plugin shares this one token source, so cancelling stops all jobs at
             // once.

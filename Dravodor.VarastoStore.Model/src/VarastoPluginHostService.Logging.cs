@@ -22,7 +22,7 @@ namespace Dravodor.VarastoStore.Model
 
            // HostTarget.Other and ResultType.NotSet leave routing and result shaping to the chain.
            // A DELETE sends no body, so null is passed where a body would go.
-           return await dispacherChain.Handle(HostTarget.Other, instanceName, apiUri, "DELETE", parameters, null, headers, ResultType.NotSet).ConfigureAwait(false);
+           return await dispatcherChain.Handle(HostTarget.Other, instanceName, apiUri, "DELETE", parameters, null, headers, ResultType.NotSet).ConfigureAwait(false);
         }
 
 

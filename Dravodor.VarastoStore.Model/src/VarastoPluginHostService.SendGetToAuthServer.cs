@@ -29,7 +29,7 @@ namespace Dravodor.VarastoStore.Model
             }
 
             // GET requests carry no body, so null is passed in the body position.
-            return await this.dispacherChain.Handle(HostTarget.Other, instanceName, apiUri, "GET", parameters, null, headers, resultType).ConfigureAwait(false);
+            return await this.dispatcherChain.Handle(HostTarget.Other, instanceName, apiUri, "GET", parameters, null, headers, resultType).ConfigureAwait(false);
         }
 
         /// <summary>
@@ -55,7 +55,7 @@ namespace Dravodor.VarastoStore.Model
             }
 
             // Auth server replies are always read as JSON, whatever the caller might want.
-            return await this.dispacherChain.Handle(HostTarget.AuthServer, instanceName, apiUri, "GET", parameters, null, headers, ResultType.JSON).ConfigureAwait(false);
+            return await this.dispatcherChain.Handle(HostTarget.AuthServer, instanceName, apiUri, "GET", parameters, null, headers, ResultType.JSON).ConfigureAwait(false);
         }
 
         public async Task<CentralResultDTO> SendPostToCentral(IVarastoPlugin plugin, string instanceName, string apiUri, IList<KeyValuePair<string, string>> parameters, string body, IList<KeyValuePair<string, string>> headers)
@@ -70,7 +70,7 @@ namespace Dravodor.VarastoStore.Model
             }
 
             // The body is sent as given, and no result type is passed to the chain.
-            return await dispacherChain.Handle(HostTarget.Central, instanceName, apiUri, "POST", parameters, body, headers).ConfigureAwait(false);
+            return await dispatcherChain.Handle(HostTarget.Central, instanceName, apiUri, "POST", parameters, body, headers).ConfigureAwait(false);
         }
     }
 }

@@ -61,7 +61,7 @@ namespace Dravodor.VarastoStore.Model
 
             // Only reached once CheckPermission passed; the request is always sent as a GET with a
             // null body and a JSON result type, and the chain's result is returned unchanged.
-            return await dispacherChain.Handle(
+            return await dispatcherChain.Handle(
                 HostTarget.Central,
                 instanceName, 
                 apiUri, 
@@ -104,7 +104,7 @@ namespace Dravodor.VarastoStore.Model
                         GetPluginNameWithoutNamespace(plugin.Name), apiUri)))
                     .ConfigureAwait(false);
 
-            return await dispacherChain.Handle(
+            return await dispatcherChain.Handle(
                 HostTarget.Central,
                 instanceName, 
                 apiUri, 

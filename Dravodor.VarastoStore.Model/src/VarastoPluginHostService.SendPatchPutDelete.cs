@@ -62,7 +62,7 @@ namespace Dravodor.VarastoStore.Model
                 return await Task.FromResult(new CentralResultDTO(false, null, string.Format("Brak dostępu plugina {0} do metody PATCH {1}", GetPluginNameWithoutNamespace(((dynamic)plugin).Name), apiUri))).ConfigureAwait(false);
             // The verb is passed as a plain string and routed as HostTarget.Other; the chain
             // decides everything after this point.
-            return await dispacherChain.Handle(HostTarget.Other, instanceName, apiUri, "PATCH", parameters, body, headers).ConfigureAwait(false);
+            return await dispatcherChain.Handle(HostTarget.Other, instanceName, apiUri, "PATCH", parameters, body, headers).ConfigureAwait(false);
         }
 
         /// <summary>
@@ -91,7 +91,7 @@ namespace Dravodor.VarastoStore.Model
         {
             if (!CheckPermission((dynamic)plugin, instanceName))
                 return await Task.FromResult(new CentralResultDTO(false, null, string.Format("Brak dostępu plugina {0} do metody PUT {1}", GetPluginNameWithoutNamespace(((dynamic)plugin).Name), apiUri))).ConfigureAwait(false);
-            return await dispacherChain.Handle(HostTarget.Other, instanceName, apiUri, "PUT", parameters, body, headers).ConfigureAwait(false);
+            return await dispatcherChain.Handle(HostTarget.Other, instanceName, apiUri, "PUT", parameters, body, headers).ConfigureAwait(false);
         }
 
         /// <summary>

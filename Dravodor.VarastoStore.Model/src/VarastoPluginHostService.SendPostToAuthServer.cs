@@ -51,7 +51,7 @@ namespace Dravodor.VarastoStore.Model
             // HostTarget.AuthServer routes the request through the dispatcher chain towards the
             // authorisation server; ResultType.NoError is the starting state passed into the
             // chain.
-            return await dispacherChain.Handle(HostTarget.AuthServer, instanceName, apiUri, "POST", parameters, body, headers, ResultType.NoError).ConfigureAwait(false);
+            return await dispatcherChain.Handle(HostTarget.AuthServer, instanceName, apiUri, "POST", parameters, body, headers, ResultType.NoError).ConfigureAwait(false);
         }
 
 
@@ -69,7 +69,7 @@ namespace Dravodor.VarastoStore.Model
             }
 
             // HostTarget.Other sends the request to a service other than the authorisation server.
-            return await dispacherChain.Handle(HostTarget.Other, instanceName, apiUri, "POST", parameters, body, headers, ResultType.NoError).ConfigureAwait(false);
+            return await dispatcherChain.Handle(HostTarget.Other, instanceName, apiUri, "POST", parameters, body, headers, ResultType.NoError).ConfigureAwait(false);
         }
 
         /// <summary>

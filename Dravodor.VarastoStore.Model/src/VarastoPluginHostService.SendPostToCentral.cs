@@ -64,7 +64,7 @@ namespace Dravodor.VarastoStore.Model
             // The request always goes to HostTarget.Central with the POST verb and
             // ResultType.UNDEFINED, so the dispatcher chain, not this method, decides how the
             // response is read.
-            return await dispacherChain.Handle(HostTarget.Central,
+            return await dispatcherChain.Handle(HostTarget.Central,
                                         instanceName,
                                         apiUri,
                                         "POST",

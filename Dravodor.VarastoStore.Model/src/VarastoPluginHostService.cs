@@ -28,7 +28,7 @@ namespace Dravodor.VarastoStore.Model
         /// One source shared by all plugins, so cancelling it reaches every plugin at once.
         /// </summary>
         private readonly CancellationTokenSource pluginCancellationTokenSource;
-        private readonly DispatcherHandlerAbstract dispacherChain;
+        private readonly DispatcherHandlerAbstract dispatcherChain;
         private readonly ContainerBuilder pluginContainerBuilder;
         private IContainer pluginContainer;
 
@@ -69,9 +69,9 @@ namespace Dravodor.VarastoStore.Model
             {
                 // The first handler becomes the chain head; each later one is linked after the
                 // previous, so the chain ends at the delete handler.
-                if (dispacherChain == null)
+                if (dispatcherChain == null)
                 {
-                    dispacherChain = handler;
+                    dispatcherChain = handler;
                     current = handler;
                     continue;
                 }

@@ -80,7 +80,7 @@ namespace Dravodor.VarastoStore.WinService
             // must not dereference it.
             logger?.Info("VarastoStore STOP signal received. Shutting down...");
 
-            pluginHostService?.CancellAllPluginJobs();
+            pluginHostService?.CancelAllPluginJobs();
 
             var scheduler = this.schedulerFactory?.GetScheduler().ConfigureAwait(false).GetAwaiter().GetResult();
 

@@ -15,7 +15,7 @@ public interface IOAuthService
     /// <summary>
     /// Every data call takes the token from Login, so log in first and pass the result along.
     /// </summary>
-    Task<PluginAuthorizationRepsonseDto> GetPluginAuthorizationAsync( IEnumerable<PluginAuthorizationRequestDto> requestDto, OAuthTokenResult token );
+    Task<PluginAuthorizationResponseDto> GetPluginAuthorizationAsync( IEnumerable<PluginAuthorizationRequestDto> requestDto, OAuthTokenResult token );
     Task SavePluginLogs( IEnumerable<PluginLogDto> pluginLogs, OAuthTokenResult token );
 
     /// <summary>

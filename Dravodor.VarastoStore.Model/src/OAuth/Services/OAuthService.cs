@@ -149,7 +149,7 @@ namespace Dravodor.VarastoStore.Model.OAuth.Services
         /// again; 403 is not an error but marks every requested plugin unauthorized with no
         /// connection string and no schedule.
         /// </summary>
-        public async Task<PluginAuthorizationRepsonseDto> GetPluginAuthorizationAsync(IEnumerable<PluginAuthorizationRequestDto> requestDto, OAuthTokenResult token)
+        public async Task<PluginAuthorizationResponseDto> GetPluginAuthorizationAsync(IEnumerable<PluginAuthorizationRequestDto> requestDto, OAuthTokenResult token)
         {
             if (baseUrl == null)
             {
@@ -169,7 +169,7 @@ namespace Dravodor.VarastoStore.Model.OAuth.Services
 
                 if (response.StatusCode == HttpStatusCode.OK)
                 {
-                    var res = JsonConvert.DeserializeObject<PluginAuthorizationRepsonseDto>(response.Content);
+                    var res = JsonConvert.DeserializeObject<PluginAuthorizationResponseDto>(response.Content);
 
                     if (res != null)
                     {
@@ -191,7 +191,7 @@ namespace Dravodor.VarastoStore.Model.OAuth.Services
                 {
                     var list = requestDto.ToList().ConvertAll(p => new PluginAuthorizationResponseDetailsDto() { PluginName = p.PluginName, IsAuthorized = false, ConnectionStringAllowed = false, CronExpression = null });
 
-                    return new PluginAuthorizationRepsonseDto()
+                    return new PluginAuthorizationResponseDto()
                     {
                         List = list
                     };

@@ -5,7 +5,7 @@ namespace Dravodor.VarastoStore.Model
     /// <summary>
     /// A null List is read by the authorization handler as no authorizations at all.
     /// </summary>
-    public class PluginAuthorizationRepsonseDto
+    public class PluginAuthorizationResponseDto
     {
         public IEnumerable<PluginAuthorizationResponseDetailsDto> List { get; set; }
     }
