@@ -35,7 +35,7 @@ namespace Dravodor.VarastoStore.Model
             {
                 var pluginJobName = VarastoJob.GetPluginJobName(authorizedPlugin.Name, instanceName);
                 // SingleOrDefault throws if two triggers share this name and group.
-                var existing = triggerKeys.SingleOrDefault(p => p.Name == pluginJobName && p.Group == "PluginGroup");
+                var existing = triggerKeys.SingleOrDefault(p => p.Name == pluginJobName && p.Group == GenericPluginJob.PluginGroupName);
                 if (existing != null)
                 {
                     // Update runs before removal; an unauthorised plugin makes the update return
@@ -64,18 +64,18 @@ namespace Dravodor.VarastoStore.Model
             // "PluginParameters"; renaming them stops parameter changes from being detected.
             var jdm = new Dictionary<string, object>
             {
-                { "PluginNameConst", authorizedPlugin.Name },
-                { "PluginJobName", pluginJobName },
-                { "PluginParameters", authorizedPlugin.AuthInfo.PluginParameters },
-                { "dbInstanceName", instanceName }
+                { GenericPluginJob.PluginNameConst, authorizedPlugin.Name },
+                { GenericPluginJob.JobNameConst, pluginJobName },
+                { GenericPluginJob.JobParameterConst, authorizedPlugin.AuthInfo.PluginParameters },
+                { VarastoJob.InstanceNameConst, instanceName }
             };
 
-            var job = JobBuilder.Create<GenericPluginJob>().WithIdentity(pluginJobName, "PluginGroup")
+            var job = JobBuilder.Create<GenericPluginJob>().WithIdentity(pluginJobName, GenericPluginJob.PluginGroupName)
                 .SetJobData(new JobDataMap((IDictionary<string, object>)jdm))
                 .Build();
 
-            var trigger = TriggerBuilder.Create().WithIdentity(pluginJobName, "PluginGroup")
-                .WithCronSchedule(authorizedPlugin.AuthInfo.CronExpression).ForJob(pluginJobName, "PluginGroup")
+            var trigger = TriggerBuilder.Create().WithIdentity(pluginJobName, GenericPluginJob.PluginGroupName)
+                .WithCronSchedule(authorizedPlugin.AuthInfo.CronExpression).ForJob(pluginJobName, GenericPluginJob.PluginGroupName)
                 .Build();
 
             // The returned value is the first fire time, logged in local time.
@@ -93,7 +93,7 @@ namespace Dravodor.VarastoStore.Model
 
             logger.Info("Usuwamy job-a {0}", pluginJobName);
             // Deleting the job also removes its triggers in Quartz.
-            await scheduler.DeleteJob(new JobKey(pluginJobName, "PluginGroup")).ConfigureAwait(false);
+            await scheduler.DeleteJob(new JobKey(pluginJobName, GenericPluginJob.PluginGroupName)).ConfigureAwait(false);
         }
 
         private async Task UpdateTriggerIfChanged(TriggerKey triggerKey, string pluginJobName, string instanceName, PluginAuthorizationDto authInfo)
@@ -112,18 +112,18 @@ namespace Dravodor.VarastoStore.Model
 
             IJobDetail? newJobDetail = null;
             string? newCronExpression = null;
-            var jobDetail = await scheduler.GetJobDetail(new JobKey(pluginJobName, "PluginGroup")).ConfigureAwait(false);
+            var jobDetail = await scheduler.GetJobDetail(new JobKey(pluginJobName, GenericPluginJob.PluginGroupName)).ConfigureAwait(false);
 
             // A missing "PluginParameters" entry reads as null, which differs from any non-null
             // new value.
-            if (jobDetail is not null && (string)jobDetail.JobDataMap["PluginParameters"] != authInfo.PluginParameters)
+            if (jobDetail is not null && (string)jobDetail.JobDataMap[GenericPluginJob.JobParameterConst] != authInfo.PluginParameters)
             {
                 var newJobDataMap = new JobDataMap();
                 // Copies every entry and swaps only "PluginParameters", so the other job data
                 // survives the replacement.
                 foreach (var key in jobDetail.JobDataMap.Keys)
                 {
-                    if (key != "PluginParameters")
+                    if (key != GenericPluginJob.JobParameterConst)
                     {
                         newJobDataMap[key] = jobDetail.JobDataMap[key];
                     }
@@ -153,8 +153,8 @@ namespace Dravodor.VarastoStore.Model
             {
                 // Starting one minute ahead keeps the new trigger from firing at once during
                 // rescheduling.
-                var updatedTrigger = TriggerBuilder.Create().WithIdentity(pluginJobName, "PluginGroup")
-                    .WithCronSchedule(newCronExpression ?? cronTrigger.CronExpressionString).StartAt(System.DateTimeOffset.Now.AddMinutes(1)).ForJob(pluginJobName, "PluginGroup")
+                var updatedTrigger = TriggerBuilder.Create().WithIdentity(pluginJobName, GenericPluginJob.PluginGroupName)
+                    .WithCronSchedule(newCronExpression ?? cronTrigger.CronExpressionString).StartAt(System.DateTimeOffset.Now.AddMinutes(1)).ForJob(pluginJobName, GenericPluginJob.PluginGroupName)
                     .Build();
 
                 // RescheduleJob returns null when the trigger was not found or will never fire.

@@ -46,7 +46,7 @@ namespace Dravodor.VarastoStore.Model
             SetDbInstanceName(context);
             var storeRepository = storeRepositoryFactory.GetRepository(instanceName);
             var varastoCentralService = varastoCentralServiceFactory.GetService(instanceName);
-            var result = varastoCentralService.GetParameterFromToken<bool?>("DisableWholesaleSendJob");
+            var result = varastoCentralService.GetParameterFromToken<bool?>(Consts.VarastoCentral.DisableWholesaleSendJob);
 
             // A missing parameter counts as disabled, so the job only runs when the central
             // explicitly sends false.
@@ -70,8 +70,8 @@ namespace Dravodor.VarastoStore.Model
                 long? newTimestamp = null;
 
                     varastoCentralService.LoginUser();
-                    var timeout = varastoCentralService.GetTimeoutFromTokenParameters("TimeoutStoreSendWholesale");
-                    var numberOfRecords = varastoCentralService.GetNumberOfRecords("NumberOfRecordInPackageForStore");
+                    var timeout = varastoCentralService.GetTimeoutFromTokenParameters(Consts.VarastoCentral.TimeoutStoreSendWholesale);
+                    var numberOfRecords = varastoCentralService.GetNumberOfRecords(Consts.VarastoCentral.NumberOfRecordInPackageForStore);
                     var timestamp = getTimestampResult.Timestamp;
                     IList<WholesaleAndClientAppDataDTO> data;
                     do

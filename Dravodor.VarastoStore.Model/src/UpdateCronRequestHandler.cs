@@ -32,8 +32,8 @@ namespace Dravodor.VarastoStore.Model
             // update.
             this.jobNameToCronConfigKey = new Dictionary<string, string>(StringComparer.InvariantCultureIgnoreCase)
             {
-                { "CheckForNewInstructionsToCallJob", "iConnector_CronInstruction" },
-                { "SendWholesaleDataJob", Consts.VarastoCentral.CronStoreSendWholesaleDataConfig },
+                { CheckForNewInstructionsToCallJob.Name, Consts.AuthServer.CronInstruction },
+                { SendWholesaleDataJob.Name, Consts.VarastoCentral.CronStoreSendWholesaleDataConfig },
             };
         }
 

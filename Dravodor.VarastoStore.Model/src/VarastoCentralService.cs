@@ -422,7 +422,7 @@ namespace Dravodor.VarastoStore.Model
             {
                 var updateCronRequest = new UpdateCronRequest(new Dictionary<string, string>
                     {
-                        { "iConnector_CronInstruction", instructionCron}
+                        { Consts.AuthServer.CronInstruction, instructionCron}
                     },
                     instanceName
                 );
@@ -528,21 +528,21 @@ namespace Dravodor.VarastoStore.Model
             if (Parameters == null)
             {
                 logger.Warn("Brak tokena. Cron domyślny");
-                return "0 0 0/1 1/1 * ? *";
+                return Consts.VarastoCentral.DefaultCron;
             }
             if (Parameters.ContainsKey(name))
             {
                 if (!CronExpression.IsValidExpression(Parameters[name]))
                 {
                     logger.Warn("Cron expression w tokenie jest niepoprawny. Cron domyślny");
-                    return "0 0 0/1 1/1 * ? *";
+                    return Consts.VarastoCentral.DefaultCron;
                 }
                 return Parameters[name];
             }
             else
             {
                 logger.Warn("Brak crona w tokenie. Cron domyślny");
-                return "0 0 0/1 1/1 * ? *";
+                return Consts.VarastoCentral.DefaultCron;
             }
         }
 

@@ -59,17 +59,17 @@ namespace Dravodor.VarastoStore.Model.Services
                     {
                         dataMap = new JobDataMap
                         {
-                            {"TriggerParameterNameConst", Newtonsoft.Json.JsonConvert.SerializeObject(parameters)},
-                            {"InstructionIdNameConst", instruction.Id},
-                            {"dbInstanceName", InstanceName }
+                            {GenericPluginJob.TriggerParameterNameConst, Newtonsoft.Json.JsonConvert.SerializeObject(parameters)},
+                            {GenericPluginJob.InstructionIdNameConst, instruction.Id},
+                            {VarastoJob.InstanceNameConst, InstanceName }
                         };
                     }
                     else
                     {
                         dataMap = new JobDataMap(parameters)
                         {
-                            {"InstructionIdNameConst", instruction.Id},
-                            {"dbInstanceName", InstanceName }
+                            {GenericPluginJob.InstructionIdNameConst, instruction.Id},
+                            {VarastoJob.InstanceNameConst, InstanceName }
                         };
                     }
                     await sched.TriggerJob(trigger.JobKey, dataMap).ConfigureAwait(false);

@@ -34,14 +34,14 @@ namespace Dravodor.VarastoStore.Model.Handlers
                 var triggers = await sched.GetTriggerKeys(GroupMatcher<TriggerKey>.AnyGroup()).ConfigureAwait(false);
                 var pluginJobName = VarastoJob.GetPluginJobName(request.PluginName, request.InstanceName);
 
-                var triggerKey = triggers.SingleOrDefault(p => p.Name == pluginJobName && p.Group == "PluginGroup");
+                var triggerKey = triggers.SingleOrDefault(p => p.Name == pluginJobName && p.Group == GenericPluginJob.PluginGroupName);
 
                 if (triggerKey != null && await sched.GetTrigger(triggerKey).ConfigureAwait(false) is ICronTrigger existingTrigger && !existingTrigger.CronExpressionString.Equals(request.PluginAuthorization.CronExpression))
                 {
                     var quartzTrigger = TriggerBuilder.Create()
-                        .WithIdentity(pluginJobName, "PluginGroup")
+                        .WithIdentity(pluginJobName, GenericPluginJob.PluginGroupName)
                         .WithCronSchedule(request.PluginAuthorization.CronExpression)
-                        .ForJob(pluginJobName, "PluginGroup")
+                        .ForJob(pluginJobName, GenericPluginJob.PluginGroupName)
                         .Build();
                     var rescheduleDatetimeOffset = await sched.RescheduleJob(triggerKey, quartzTrigger).ConfigureAwait(false);
                     if (rescheduleDatetimeOffset.HasValue)
