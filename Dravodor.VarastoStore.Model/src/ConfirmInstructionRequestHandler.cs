@@ -29,9 +29,7 @@ namespace Dravodor.VarastoStore.Model
 
             // Every instruction goes in a single central call; the returned bool is the whole
             // result.
-            var xx = await this.varastoCentralServiceFactory.GetService(message.InstanceName).ConfirmInstructions(new ConfirmInstructionListDTO { List = message.Instructions }).ConfigureAwait(false);
-
-            return xx;
+            return await this.varastoCentralServiceFactory.GetService(message.InstanceName).ConfirmInstructions(new ConfirmInstructionListDTO { List = message.Instructions }).ConfigureAwait(false);
         }
     }
 }

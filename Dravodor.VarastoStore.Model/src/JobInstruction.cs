@@ -32,12 +32,12 @@ namespace Dravodor.VarastoStore.Model
 
             if (instruction.Type == InstructionType.QuartzJob)
             {
-                // Despite the variable name, these are trigger keys. A job is found by matching a
+                // A job is found by matching a
                 // trigger name against the instance-specific job name, so a job without a matching
                 // trigger is not handled.
-                var jobName = await sched.GetTriggerKeys(GroupMatcher<TriggerKey>.AnyGroup()).ConfigureAwait(false);
+                var triggerKeys = await sched.GetTriggerKeys(GroupMatcher<TriggerKey>.AnyGroup()).ConfigureAwait(false);
 
-                if (jobName.FirstOrDefault(p => p.Name.Equals(VarastoJob.GetJobName(instruction.Command, this.manualJobService.InstanceName))) != null)
+                if (triggerKeys.FirstOrDefault(p => p.Name.Equals(VarastoJob.GetJobName(instruction.Command, this.manualJobService.InstanceName))) != null)
                 {
                     return true;
                 }
@@ -50,8 +50,7 @@ namespace Dravodor.VarastoStore.Model
 
         protected override async Task<string> HandleInstruction(InstructionDTO instruction, Dictionary<string, object> parameters)
         {
-            var result = await this.manualJobService.CallInstructionsQuartzJob(instruction, parameters).ConfigureAwait(false);
-            return result;
+            return await this.manualJobService.CallInstructionsQuartzJob(instruction, parameters).ConfigureAwait(false);
         }
 
         /// <summary>

@@ -505,12 +505,10 @@ namespace Dravodor.VarastoStore.Model
 
             try
             {
-                var resultDto = await pluginResiliencePipeline.ExecuteAsync(
-                                    async CancellationToken =>
+                return await pluginResiliencePipeline.ExecuteAsync(
+                                    async cancellationToken =>
                                         await gatewayService.GetPluginAuthorizationAsync(plugins, Token).ConfigureAwait(false)
                                 ).ConfigureAwait(false);
-
-                return resultDto;
             }
             catch
             {
@@ -576,7 +574,7 @@ namespace Dravodor.VarastoStore.Model
             )
         {
             var result = await gatewayResiliencePipeline.ExecuteAsync(
-                            async cancelationToken =>
+                            async cancellationToken =>
                                 await gatewayService.SendHttpPostRequest(
                                                         hostTarget,
                                                         apiUri,
@@ -605,7 +603,7 @@ namespace Dravodor.VarastoStore.Model
         )
         {
             var result = await gatewayResiliencePipeline.ExecuteAsync(
-                            async cancelationToken => await gatewayService.SendHttpPatchRequest(hostTarget, apiUri, parameters, body, Token, headers).ConfigureAwait(false)
+                            async cancellationToken => await gatewayService.SendHttpPatchRequest(hostTarget, apiUri, parameters, body, Token, headers).ConfigureAwait(false)
 
                         ).ConfigureAwait(false);
 
@@ -626,7 +624,7 @@ namespace Dravodor.VarastoStore.Model
         )
         {
             var result = await gatewayResiliencePipeline.ExecuteAsync(
-                            async cancelationToken => await gatewayService.SendHttpPutRequest(hostTarget, apiUri, parameters, body, Token, headers).ConfigureAwait(false)
+                            async cancellationToken => await gatewayService.SendHttpPutRequest(hostTarget, apiUri, parameters, body, Token, headers).ConfigureAwait(false)
                         ).ConfigureAwait(false);
 
             if (result == null)
@@ -645,7 +643,7 @@ namespace Dravodor.VarastoStore.Model
         )
         {
             var result = await gatewayResiliencePipeline.ExecuteAsync(
-                            async cancelationToken => await gatewayService.SendHttpDeleteRequest(hostTarget, apiUri, parameters, Token, headers).ConfigureAwait(false)
+                            async cancellationToken => await gatewayService.SendHttpDeleteRequest(hostTarget, apiUri, parameters, Token, headers).ConfigureAwait(false)
                         ).ConfigureAwait(false);
 
             if (result == null)
@@ -664,7 +662,7 @@ namespace Dravodor.VarastoStore.Model
         )
         {
             var result = await gatewayResiliencePipeline.ExecuteAsync(
-                            async cancelationToken => await gatewayService.GetProductDataUpdateProduct(apiUri, parameters, Token, headers).ConfigureAwait(false)
+                            async cancellationToken => await gatewayService.GetProductDataUpdateProduct(apiUri, parameters, Token, headers).ConfigureAwait(false)
                         ).ConfigureAwait(false);
 
             if (result == null)
@@ -683,7 +681,7 @@ namespace Dravodor.VarastoStore.Model
         )
         {
             var result = await gatewayResiliencePipeline.ExecuteAsync(
-                            async cancelationToken => await gatewayService.SendPostZipToCentral(apiUri, parameters, dto, Token, headers).ConfigureAwait(false)
+                            async cancellationToken => await gatewayService.SendPostZipToCentral(apiUri, parameters, dto, Token, headers).ConfigureAwait(false)
                         ).ConfigureAwait(false);
 
             if (result == null)

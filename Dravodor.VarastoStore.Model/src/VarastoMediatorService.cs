@@ -26,8 +26,7 @@ namespace Dravodor.VarastoStore.Model
                 throw new ArgumentNullException(nameof(request));
             }
 
-            var result = this.mediator.Send(request).Result;
-            return result;
+            return this.mediator.Send(request).Result;
         }
 
         public async Task<bool> SendConfirmInstructions(ConfirmInstructionRequest request)
@@ -37,8 +36,7 @@ namespace Dravodor.VarastoStore.Model
                 throw new ArgumentNullException(nameof(request));
             }
 
-            var result = await this.mediator.Send(request).ConfigureAwait(false);
-            return result;
+            return await this.mediator.Send(request).ConfigureAwait(false);
         }
 
         public async Task<bool> ReportPluginState(PluginStateRequest request)
@@ -48,8 +46,7 @@ namespace Dravodor.VarastoStore.Model
                 throw new ArgumentNullException(nameof(request));
             }
 
-            var result = await this.mediator.Send(request).ConfigureAwait(false);
-            return result;
+            return await this.mediator.Send(request).ConfigureAwait(false);
         }
 
         public async Task<bool> UpdatePluginCron(UpdatePluginCronRequest request)
@@ -59,8 +56,7 @@ namespace Dravodor.VarastoStore.Model
                 throw new ArgumentNullException(nameof(request));
             }
 
-            var result = await this.mediator.Send(request).ConfigureAwait(false);
-            return result;
+            return await this.mediator.Send(request).ConfigureAwait(false);
         }
 
         /// <summary>
@@ -79,8 +75,7 @@ namespace Dravodor.VarastoStore.Model
                 throw new ArgumentException("Instance name was not provided");
             }
 
-            var result = this.mediator.Send(request).Result;
-            return result;
+            return this.mediator.Send(request).Result;
         }
     }
 }
