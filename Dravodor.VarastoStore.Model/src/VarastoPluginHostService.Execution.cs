@@ -85,8 +85,7 @@ namespace Dravodor.VarastoStore.Model
                         }
                         else
                         {
-                            string lastErrorDesc = pluginResult.LastError;
-                            await varastoMediatorService.ReportPluginState(new PluginStateRequest(new PluginLogDto(pluginName, PluginState.ExecutionError, lastErrorDesc), instanceName)).ConfigureAwait(false);
+                            await varastoMediatorService.ReportPluginState(new PluginStateRequest(new PluginLogDto(pluginName, PluginState.ExecutionError, pluginResult.LastError), instanceName)).ConfigureAwait(false);
                         }
                     }
                 }
@@ -367,7 +366,7 @@ namespace Dravodor.VarastoStore.Model
         private void AddScannedPlugins(string fileName)
         {
             string interfaceName = string.Empty;
-            string namePlugin = string.Empty;
+            string pluginName = string.Empty;
             try
             {
                 // ignores interface definition assembly
@@ -396,15 +395,15 @@ namespace Dravodor.VarastoStore.Model
                             // A throwaway instance is created only to read its Name property, so
                             // each plugin type needs a public parameterless constructor; otherwise
                             // the exception is caught below and the rest of this file is skipped.
-                            object instancePlugin = Activator.CreateInstance(pluginType);
-                            namePlugin = pluginType.GetProperty("Name").GetValue(instancePlugin) as string;
+                            object pluginInstance = Activator.CreateInstance(pluginType);
+                            pluginName = pluginType.GetProperty("Name").GetValue(pluginInstance) as string;
 
                             // The first type that reports a given non-blank Name wins; later types
                             // with the same Name, in this or another file, are skipped and never
                             // registered in the container.
-                            if (!string.IsNullOrWhiteSpace(namePlugin) && !plugins.Exists(p => p.PluginName == namePlugin))
+                            if (!string.IsNullOrWhiteSpace(pluginName) && !plugins.Exists(p => p.PluginName == pluginName))
                             {
-                                plugins.Add(new PluginDiscoverInfo(namePlugin, pluginType, type));
+                                plugins.Add(new PluginDiscoverInfo(pluginName, pluginType, type));
                                 pluginContainerBuilder.RegisterType(pluginType).AsSelf().InstancePerLifetimeScope();
                             }
                         }
@@ -414,7 +413,7 @@ namespace Dravodor.VarastoStore.Model
             }
             catch (Exception ex)
             {
-                logger.Error(ex, "Plugin {PluginName} with interface {InterfaceName} load exception", namePlugin, interfaceName);
+                logger.Error(ex, "Plugin {PluginName} with interface {InterfaceName} load exception", pluginName, interfaceName);
             }
         }
 

@@ -15,17 +15,17 @@ namespace Dravodor.VarastoStore.Model
         {
             // Members are bound at run time, so a plugin without a Name property fails here rather
             // than at compile time.
-            dynamic controller = plugin;
-            if (controller == null || string.IsNullOrWhiteSpace(controller.Name))
+            dynamic dynamicPlugin = plugin;
+            if (dynamicPlugin == null || string.IsNullOrWhiteSpace(dynamicPlugin.Name))
             {
                 throw new ArgumentException("Could not load plugin");
             }
-            if (this.registeredPlugins.IsRegistered(instanceName, controller.Name))
+            if (this.registeredPlugins.IsRegistered(instanceName, dynamicPlugin.Name))
             {
                 return true;
             }
-            var version = controller.GetType().Assembly.GetName().Version;
-            var location = controller.GetType().Assembly.Location;
+            var version = dynamicPlugin.GetType().Assembly.GetName().Version;
+            var location = dynamicPlugin.GetType().Assembly.Location;
             var pluginDir = Path.GetDirectoryName(location);
             // The interface library is expected beside the plugin's own assembly; with no such
             // file there is no version.
@@ -37,10 +37,10 @@ namespace Dravodor.VarastoStore.Model
             {
                 interfaceVersion = interfaceAssemblyName.Version.ToString();
             }
-            var pluginType = controller.GetType();
+            var pluginType = dynamicPlugin.GetType();
             var interfaceType = this.GetInterfaceType(pluginType);
-            this.registeredPlugins.Add(instanceName, new PluginInfo(pluginType, controller.Name, authKey, version.ToString(), interfaceType, interfaceVersion, null));
-            this.logger.Info(string.Format("{1}: Plugin {0} registered", controller.Name, instanceName));
+            this.registeredPlugins.Add(instanceName, new PluginInfo(pluginType, dynamicPlugin.Name, authKey, version.ToString(), interfaceType, interfaceVersion, null));
+            this.logger.Info(string.Format("{1}: Plugin {0} registered", dynamicPlugin.Name, instanceName));
             return true;
         }
     }
