@@ -46,11 +46,11 @@ namespace Dravodor.VarastoStore.Model
             // The instance name must be set first, since every service lookup below uses it.
             SetDbInstanceName(context);
 
-            var schedulerFactory = await this.schedulerFactory.GetScheduler(context.CancellationToken).ConfigureAwait(false);
+            var scheduler = await this.schedulerFactory.GetScheduler(context.CancellationToken).ConfigureAwait(false);
 
             // The chain is rebuilt on each run. Order matters: JobInstruction comes first, so any
             // QuartzJob instruction with a matching trigger is handled there.
-            startChainProcessor = new JobInstruction(this.logger, manualJobServiceFactory.GetService(this.instanceName), schedulerFactory);
+            startChainProcessor = new JobInstruction(this.logger, manualJobServiceFactory.GetService(this.instanceName), scheduler);
             startChainProcessor
                 .SetupNext(new SendExtendedLogsInstruction(logger, manualJobServiceFactory.GetService(instanceName)))
                 .SetupNext(new SendLogsInstruction(logger, manualJobServiceFactory.GetService(instanceName)));
@@ -59,9 +59,9 @@ namespace Dravodor.VarastoStore.Model
 
             try
             {
-                var varastoCenterServices = varastoCentralServiceFactory.GetService(instanceName);
+                var varastoCentralService = varastoCentralServiceFactory.GetService(instanceName);
 
-                var instructions = await varastoCenterServices.GetInstructions().ConfigureAwait(false);
+                var instructions = await varastoCentralService.GetInstructions().ConfigureAwait(false);
 
                 // A null result means the fetch failed; the run ends with no confirmations sent.
                 if (instructions == null)
@@ -76,7 +76,7 @@ namespace Dravodor.VarastoStore.Model
 
                     // Received or Error is confirmed for all instructions before any is run. This
                     // call also removes duplicates from the list, so the loop skips them.
-                    await ConfirmReceivedIntructions(instructions).ConfigureAwait(false);
+                    await ConfirmReceivedInstructions(instructions).ConfigureAwait(false);
 
                     foreach (var instruction in instructions)
                     {
@@ -158,7 +158,7 @@ namespace Dravodor.VarastoStore.Model
         /// <summary>
         /// Every instruction is confirmed in one request, with duplicates marked Error.
         /// </summary>
-        private async Task ConfirmReceivedIntructions(IList<InstructionDTO> instructionsResult)
+        private async Task ConfirmReceivedInstructions(IList<InstructionDTO> instructionsResult)
         {
             var confirmAll = instructionsResult.ToList().ConvertAll(p => new ConfirmInstructionDTO(p.Id));
 

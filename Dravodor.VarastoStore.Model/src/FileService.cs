@@ -49,12 +49,12 @@ namespace Dravodor.VarastoStore.Model
                     // A missing directory is resolved relative to the executable's folder (this
                     // assembly's, beside it; on Mono the process's main module is mono itself), not
                     // the working directory.
-                    var dirpathCity = Path.Combine(Path.GetDirectoryName(typeof(FileService).Assembly.Location), directoryPath);
+                    var absoluteDirectoryPath = Path.Combine(Path.GetDirectoryName(typeof(FileService).Assembly.Location), directoryPath);
                     var fileName = Path.GetFileName(path);
-                    var filepath = Path.Combine(dirpathCity, fileName);
+                    var filepath = Path.Combine(absoluteDirectoryPath, fileName);
 
-                    if (!Directory.Exists(dirpathCity))
-                        Directory.CreateDirectory(dirpathCity);
+                    if (!Directory.Exists(absoluteDirectoryPath))
+                        Directory.CreateDirectory(absoluteDirectoryPath);
 
                     return filepath;
                 }
@@ -84,12 +84,12 @@ namespace Dravodor.VarastoStore.Model
                 {
                     // Unlike the method above, this returns a folder when the folder is created,
                     // but the input unchanged when it already exists.
-                    var dirpathCity = Path.Combine(Path.GetDirectoryName(typeof(FileService).Assembly.Location), folderPath);
+                    var absoluteDirectoryPath = Path.Combine(Path.GetDirectoryName(typeof(FileService).Assembly.Location), folderPath);
 
-                    if (!Directory.Exists(dirpathCity))
-                        Directory.CreateDirectory(dirpathCity);
+                    if (!Directory.Exists(absoluteDirectoryPath))
+                        Directory.CreateDirectory(absoluteDirectoryPath);
 
-                    return dirpathCity;
+                    return absoluteDirectoryPath;
                 }
 
                 return path;
@@ -109,8 +109,8 @@ namespace Dravodor.VarastoStore.Model
         {
             try
             {
-                var writeAllow = false;
-                var writeDeny = false;
+                var readAllow = false;
+                var readDeny = false;
                 var accessControlList = Directory.GetAccessControl(folderPath);
                 if (accessControlList == null)
                     return false;
@@ -125,12 +125,12 @@ namespace Dravodor.VarastoStore.Model
                     if ((FileSystemRights.Read & rule.FileSystemRights) != FileSystemRights.Read) continue;
 
                     if (rule.AccessControlType == AccessControlType.Allow)
-                        writeAllow = true;
+                        readAllow = true;
                     else if (rule.AccessControlType == AccessControlType.Deny)
-                        writeDeny = true;
+                        readDeny = true;
                 }
 
-                return writeAllow && !writeDeny;
+                return readAllow && !readDeny;
             }
             catch (Exception ex)
             {

@@ -31,7 +31,7 @@ namespace Dravodor.VarastoStore.Model
             #region gatewayRegistrationPipeline
 
             // Retries a false result up to 3 times, 10 s apart.
-            var rr = new RetryStrategyOptions<bool>
+            var falseResultRetry = new RetryStrategyOptions<bool>
             {
                 ShouldHandle = args => new ValueTask<bool>(!args.Outcome.Result),
                 MaxRetryAttempts = 3,
@@ -40,7 +40,7 @@ namespace Dravodor.VarastoStore.Model
 
             // The exception retry is added last, so it is the inner one: exceptions are retried
             // before the outer false-result retry sees them.
-            var re = new RetryStrategyOptions<bool>
+            var exceptionRetry = new RetryStrategyOptions<bool>
             {
                 ShouldHandle = args => new ValueTask<bool>(args.Outcome.Exception != null),
                 MaxRetryAttempts = 3,
@@ -49,8 +49,8 @@ namespace Dravodor.VarastoStore.Model
 
             // Worst case: 4 outer × 4 inner attempts, i.e. up to 16 calls.
             gatewayRegistrationPipeline = new ResiliencePipelineBuilder<bool>()
-                .AddRetry(rr)
-                .AddRetry(re)
+                .AddRetry(falseResultRetry)
+                .AddRetry(exceptionRetry)
                 .Build();
 
             #endregion
@@ -58,14 +58,14 @@ namespace Dravodor.VarastoStore.Model
             #region gatewayCheckStatusPipeline
 
             // Invalid is retried like a failure; the final status is saved whatever it is.
-            var rCheckStatus = new RetryStrategyOptions<RegistrationStatus>
+            var invalidStatusRetry = new RetryStrategyOptions<RegistrationStatus>
             {
                 ShouldHandle = args => new ValueTask<bool>(args.Outcome.Result == RegistrationStatus.Invalid),
                 MaxRetryAttempts = 3,
                 Delay = TimeSpan.FromSeconds(10),
             };
 
-            var reCheckStatus = new RetryStrategyOptions<RegistrationStatus>
+            var checkStatusExceptionRetry = new RetryStrategyOptions<RegistrationStatus>
             {
                 ShouldHandle = args => new ValueTask<bool>(args.Outcome.Exception != null),
                 MaxRetryAttempts = 3,
@@ -73,8 +73,8 @@ namespace Dravodor.VarastoStore.Model
             };
 
             gatewayCheckStatusPipeline = new ResiliencePipelineBuilder<RegistrationStatus>()
-                .AddRetry(rCheckStatus)
-                .AddRetry(reCheckStatus)
+                .AddRetry(invalidStatusRetry)
+                .AddRetry(checkStatusExceptionRetry)
                 .Build();
             #endregion
 

@@ -9,7 +9,7 @@ namespace Dravodor.VarastoStore.Model
     /// </summary>
     public class RepositoryFactory<T> : IRepositoryFactory<T>
     {
-        private readonly string defaultStoreRepository;
+        private readonly string defaultInstanceName;
         private readonly Func<string, T> factory;
         private readonly Dictionary<string, T> instances;
         private readonly object dictLock = new object();
@@ -19,12 +19,12 @@ namespace Dravodor.VarastoStore.Model
             this.instances = new Dictionary<string, T>();
             this.factory = factory;
 
-            defaultStoreRepository = DbInstanceProviderService.DefaultName;
+            defaultInstanceName = DbInstanceProviderService.DefaultName;
         }
 
         public T GetDefaultRepository()
         {
-            return this.GetRepository(defaultStoreRepository);
+            return this.GetRepository(defaultInstanceName);
         }
 
         /// <summary>

@@ -41,17 +41,17 @@ namespace Dravodor.VarastoStore.Model
         /// </summary>
         protected override string ValidateParameters(InstructionDTO instruction, Dictionary<string, object> parameters)
         {
-            SendExtendedLogsParametersDto p;
+            SendExtendedLogsParametersDto logParameters;
             try
             {
                 if (!string.IsNullOrWhiteSpace(instruction.Params))
                 {
                     // The JSON literal null gives the defaults, as empty Params does.
-                    p = JsonConvert.DeserializeObject<SendExtendedLogsParametersDto>(instruction.Params) ?? new SendExtendedLogsParametersDto();
+                    logParameters = JsonConvert.DeserializeObject<SendExtendedLogsParametersDto>(instruction.Params) ?? new SendExtendedLogsParametersDto();
                 }
                 else
                 {
-                    p = new SendExtendedLogsParametersDto();
+                    logParameters = new SendExtendedLogsParametersDto();
                 }
             }
             catch (Exception ex)
@@ -62,10 +62,10 @@ namespace Dravodor.VarastoStore.Model
 
             // Placeholders are expanded before the folder is stored under "additionalFolder". A
             // null or blank value passes through unchanged.
-            var additionalLogFolder = SetupVariables(p.AdditionalLogFolder);
+            var additionalLogFolder = SetupVariables(logParameters.AdditionalLogFolder);
 
-            parameters.Add("dateFrom", p.StartDate?.Date ?? DateTime.Now.AddDays(-3).Date);
-            parameters.Add("dateTo", p.EndDate?.Date ?? DateTime.Now.Date);
+            parameters.Add("dateFrom", logParameters.StartDate?.Date ?? DateTime.Now.AddDays(-3).Date);
+            parameters.Add("dateTo", logParameters.EndDate?.Date ?? DateTime.Now.Date);
             parameters.Add("additionalFolder", additionalLogFolder);
 
             return "";

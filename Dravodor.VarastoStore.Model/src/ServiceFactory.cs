@@ -8,7 +8,7 @@ namespace Dravodor.VarastoStore.Model
     /// </summary>
     public class ServiceFactory<T> : IServiceFactory<T>
     {
-        private readonly string defaultVarastoCentralService;
+        private readonly string defaultInstanceName;
         private readonly Func<string, T> factory;
         private readonly Dictionary<string, T> instances;
         private readonly object dictLock = new object();
@@ -18,12 +18,12 @@ namespace Dravodor.VarastoStore.Model
             this.instances = new Dictionary<string, T>();
             this.factory = factory;
 
-            defaultVarastoCentralService = DbInstanceProviderService.DefaultName;
+            defaultInstanceName = DbInstanceProviderService.DefaultName;
         }
 
         public T GetDefaultService()
         {
-            return this.GetService(defaultVarastoCentralService);
+            return this.GetService(defaultInstanceName);
         }
 
         /// <summary>

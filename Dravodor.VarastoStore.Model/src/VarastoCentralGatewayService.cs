@@ -285,8 +285,8 @@ namespace Dravodor.VarastoStore.Model
             // null, and TryParse then fails, giving null. The value is read as whole seconds: "30"
             // gives a 30-second TimeSpan. Non-numeric values also give null, and the client
             // default then applies.
-            var timoutParameter = parameters.FirstOrDefault(p => p.Key.Equals(TimeoutConstString, StringComparison.OrdinalIgnoreCase));
-            if (int.TryParse(timoutParameter.Value, out var timeoutInSec))
+            var timeoutParameter = parameters.FirstOrDefault(p => p.Key.Equals(TimeoutConstString, StringComparison.OrdinalIgnoreCase));
+            if (int.TryParse(timeoutParameter.Value, out var timeoutInSec))
             {
                 return TimeSpan.FromSeconds(timeoutInSec);
             }
@@ -699,11 +699,11 @@ namespace Dravodor.VarastoStore.Model
             // without escaping. A key with no matching placeholder leaves the path unchanged.
             foreach (var p in parameters)
             {
-                string s = ("{" + p.Key + "}");
+                string placeholder = ("{" + p.Key + "}");
 
-                if (apiResource.Contains(s))
+                if (apiResource.Contains(placeholder))
                 {
-                    apiResource = apiResource.Replace(s, p.Value);
+                    apiResource = apiResource.Replace(placeholder, p.Value);
                 }
             }
             return apiResource;

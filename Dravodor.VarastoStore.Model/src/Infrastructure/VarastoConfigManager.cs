@@ -20,8 +20,8 @@ namespace Dravodor.VarastoStore.Model.Infrastructure
         {
             this.logger = logger;
 
-            var cms = new ConfigMigrationService(logger, this);
-            cms.Migrate();
+            var migrationService = new ConfigMigrationService(logger, this);
+            migrationService.Migrate();
 
             ReloadConfiguration();
         }

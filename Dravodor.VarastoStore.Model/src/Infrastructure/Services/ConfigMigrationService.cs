@@ -258,9 +258,7 @@ namespace Dravodor.VarastoStore.Model.Infrastructure.Services
             // The encrypted appSetting takes priority over the plain DefaultConnection entry.
             if (oldConfigurationInstance?.AppSettings.Settings["connectionString"] != null)
             {
-                var connectionString = SecurityUtilsOld.DecryptStringAsync(oldConfigurationInstance?.AppSettings.Settings["connectionString"].Value, false).GetAwaiter().GetResult();
-
-                return connectionString;
+                return SecurityUtilsOld.DecryptStringAsync(oldConfigurationInstance?.AppSettings.Settings["connectionString"].Value, false).GetAwaiter().GetResult();
             }
 
             var connStr = oldConfigurationInstance?.ConnectionStrings.ConnectionStrings["DefaultConnection"];
@@ -434,7 +432,7 @@ namespace Dravodor.VarastoStore.Model.Infrastructure.Services
         /// A file that fails to decrypt with the current method is assumed to use the old one. Any
         /// exception counts, including a read error.
         /// </summary>
-        private bool ShouldMigrateFromPreviuosEncryptionMethod
+        private bool ShouldMigrateFromPreviousEncryptionMethod
         {
             get
             {
@@ -466,7 +464,7 @@ namespace Dravodor.VarastoStore.Model.Infrastructure.Services
 
         private void MigrateEncryptedConfigs()
         {
-            if (!ShouldMigrateFromPreviuosEncryptionMethod)
+            if (!ShouldMigrateFromPreviousEncryptionMethod)
                 return;
 
             try
@@ -479,8 +477,8 @@ namespace Dravodor.VarastoStore.Model.Infrastructure.Services
 
                 // The old decryption is blocked on synchronously; this runs from the
                 // constructor-driven startup path, not inside an async context.
-                var str = SecurityUtilsOld.DecryptStringAsync(encStr, true).GetAwaiter().GetResult();
-                var newEncStr = SecurityUtils.EncryptString(str);
+                var decryptedConfig = SecurityUtilsOld.DecryptStringAsync(encStr, true).GetAwaiter().GetResult();
+                var newEncStr = SecurityUtils.EncryptString(decryptedConfig);
 
                 File.WriteAllText(configFullPath, newEncStr);
             }
