@@ -16,13 +16,13 @@ namespace Dravodor.VarastoStore.Model
         /// <summary>
         /// Returns the number of zip segments written, or -1 on any failure, which is logged.
         /// </summary>
-        public int CompressNlog(List<string> filePath, string compressFilePath,int MBPackageSize = 0)
+        public int CompressNlog(List<string> filePaths, string compressFilePath,int MBPackageSize = 0)
         {
             using (ZipFile zip = new ZipFile())
             {
                 try
                 {
-                    foreach (var file in filePath)
+                    foreach (var file in filePaths)
                     {
                         // An empty directory path puts every file at the archive root; duplicate
                         // file names make AddItem throw, which returns -1.

@@ -6,7 +6,7 @@ namespace Dravodor.VarastoStore.Model
         public static class VarastoStoreAppSettings
         {
             [System.Obsolete("To be deleted")]
-            public const string ReponsesFolder = "Responses";
+            public const string ResponsesFolder = "Responses";
         }
         public static class VarastoCentral
         {

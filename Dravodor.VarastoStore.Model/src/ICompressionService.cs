@@ -6,7 +6,7 @@ namespace Dravodor.VarastoStore.Model
         /// <summary>
         /// Returns a count; a package size of 0 is the default.
         /// </summary>
-        int CompressNlog(List<string> filePath, string compressFilePath, int MBPackageSize = 0);
+        int CompressNlog(List<string> filePaths, string compressFilePath, int MBPackageSize = 0);
 
     }
 }

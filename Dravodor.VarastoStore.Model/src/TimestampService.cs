@@ -53,8 +53,8 @@ namespace Dravodor.VarastoStore.Model
                 if (!string.IsNullOrEmpty(timestampPath) && File.Exists(timestampPath))
                 {
                     // The reader disposes this stream too.
-                    FileStream fileStreamSettings = new FileStream(timestampPath, FileMode.Open, FileAccess.Read);
-                    using (StreamReader sr = new StreamReader(fileStreamSettings, System.Text.Encoding.UTF8))
+                    FileStream fileStream = new FileStream(timestampPath, FileMode.Open, FileAccess.Read);
+                    using (StreamReader sr = new StreamReader(fileStream, System.Text.Encoding.UTF8))
                     {
                         var timestampFile = await sr.ReadToEndAsync().ConfigureAwait(false);
                         // long.TryParse allows the trailing newline that SaveTimestamp writes.
