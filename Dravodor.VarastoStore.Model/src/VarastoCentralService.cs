@@ -47,7 +47,7 @@ namespace Dravodor.VarastoStore.Model
         private ResiliencePipeline<bool> confirmInstructionPipeline;
         private ResiliencePipeline<bool> sendLogsPipeline;
         private ResiliencePipeline<CentralResultDTO> gatewayResiliencePipeline;
-        private ResiliencePipeline<PluginAuthorizationRepsonseDto> pluginResiliencePipeline;
+        private ResiliencePipeline<PluginAuthorizationResponseDto> pluginResiliencePipeline;
 
         private readonly ILogger logger;
         private readonly IVarastoCentralGatewayService gatewayService;
@@ -246,15 +246,15 @@ namespace Dravodor.VarastoStore.Model
             // A response whose List is null counts as a failure, the same as a null response.
             // After the retries run out, a response with a null List can still be returned to the
             // caller.
-            ResiliencePipelineBuilder<PluginAuthorizationRepsonseDto> retryPluginAuthorizationPipeline = new ResiliencePipelineBuilder<PluginAuthorizationRepsonseDto>().AddRetry(
-                new RetryStrategyOptions<PluginAuthorizationRepsonseDto>
+            ResiliencePipelineBuilder<PluginAuthorizationResponseDto> retryPluginAuthorizationPipeline = new ResiliencePipelineBuilder<PluginAuthorizationResponseDto>().AddRetry(
+                new RetryStrategyOptions<PluginAuthorizationResponseDto>
                 {
                     ShouldHandle = arg => new ValueTask<bool>(arg.Outcome.Result == null || arg.Outcome.Result.List == null),
                     MaxRetryAttempts = 3,
                     Delay = TimeSpan.FromSeconds(10),
                 }
             ).AddRetry(
-                new RetryStrategyOptions<PluginAuthorizationRepsonseDto>()
+                new RetryStrategyOptions<PluginAuthorizationResponseDto>()
                 {
                     ShouldHandle = arg => new ValueTask<bool>(arg.Outcome.Exception is System.UnauthorizedAccessException),
                     MaxRetryAttempts = 3,
@@ -266,7 +266,7 @@ namespace Dravodor.VarastoStore.Model
                     },
                 }
             ).AddRetry(
-                new RetryStrategyOptions<PluginAuthorizationRepsonseDto>()
+                new RetryStrategyOptions<PluginAuthorizationResponseDto>()
                 {
                     ShouldHandle = arg => new ValueTask<bool>(arg.Outcome.Exception != null && !(arg.Outcome.Exception is System.UnauthorizedAccessException)),
                     MaxRetryAttempts = 3,
@@ -422,7 +422,7 @@ namespace Dravodor.VarastoStore.Model
             {
                 var updateCronRequest = new UpdateCronRequest(new Dictionary<string, string>
                     {
-                        { "iConnector_CronInstruction", instructionCron}
+                        { Consts.AuthServer.CronInstruction, instructionCron}
                     },
                     instanceName
                 );
@@ -496,26 +496,24 @@ namespace Dravodor.VarastoStore.Model
         /// This method does not check or renew the token beforehand; it relies on the pipeline's
         /// Unauthorized layer.
         /// </summary>
-        public async Task<PluginAuthorizationRepsonseDto> GetPluginAuthorizationData(IEnumerable<PluginAuthorizationRequestDto> plugins)
+        public async Task<PluginAuthorizationResponseDto> GetPluginAuthorizationData(IEnumerable<PluginAuthorizationRequestDto> plugins)
         {
             Guard.That(plugins).IsNotNull();
 
             // An empty request returns a response with a default List and never calls the server.
-            if(plugins.Any() == false) return new PluginAuthorizationRepsonseDto();
+            if(plugins.Any() == false) return new PluginAuthorizationResponseDto();
 
             try
             {
-                var resultDto = await pluginResiliencePipeline.ExecuteAsync(
-                                    async CancellationToken =>
+                return await pluginResiliencePipeline.ExecuteAsync(
+                                    async cancellationToken =>
                                         await gatewayService.GetPluginAuthorizationAsync(plugins, Token).ConfigureAwait(false)
                                 ).ConfigureAwait(false);
-
-                return resultDto;
             }
             catch
             {
                 var convertedList = plugins.ToList().ConvertAll(p => new PluginAuthorizationResponseDetailsDto { PluginName = p.PluginName, IsAuthorized = false, ConnectionStringAllowed = false, CronExpression = null });
-                return new PluginAuthorizationRepsonseDto { List = convertedList };
+                return new PluginAuthorizationResponseDto { List = convertedList };
             }
         }
 
@@ -528,21 +526,21 @@ namespace Dravodor.VarastoStore.Model
             if (Parameters == null)
             {
                 logger.Warn("Brak tokena. Cron domyślny");
-                return "0 0 0/1 1/1 * ? *";
+                return Consts.VarastoCentral.DefaultCron;
             }
             if (Parameters.ContainsKey(name))
             {
                 if (!CronExpression.IsValidExpression(Parameters[name]))
                 {
                     logger.Warn("Cron expression w tokenie jest niepoprawny. Cron domyślny");
-                    return "0 0 0/1 1/1 * ? *";
+                    return Consts.VarastoCentral.DefaultCron;
                 }
                 return Parameters[name];
             }
             else
             {
                 logger.Warn("Brak crona w tokenie. Cron domyślny");
-                return "0 0 0/1 1/1 * ? *";
+                return Consts.VarastoCentral.DefaultCron;
             }
         }
 
@@ -576,7 +574,7 @@ namespace Dravodor.VarastoStore.Model
             )
         {
             var result = await gatewayResiliencePipeline.ExecuteAsync(
-                            async cancelationToken =>
+                            async cancellationToken =>
                                 await gatewayService.SendHttpPostRequest(
                                                         hostTarget,
                                                         apiUri,
@@ -605,7 +603,7 @@ namespace Dravodor.VarastoStore.Model
         )
         {
             var result = await gatewayResiliencePipeline.ExecuteAsync(
-                            async cancelationToken => await gatewayService.SendHttpPatchRequest(hostTarget, apiUri, parameters, body, Token, headers).ConfigureAwait(false)
+                            async cancellationToken => await gatewayService.SendHttpPatchRequest(hostTarget, apiUri, parameters, body, Token, headers).ConfigureAwait(false)
 
                         ).ConfigureAwait(false);
 
@@ -626,7 +624,7 @@ namespace Dravodor.VarastoStore.Model
         )
         {
             var result = await gatewayResiliencePipeline.ExecuteAsync(
-                            async cancelationToken => await gatewayService.SendHttpPutRequest(hostTarget, apiUri, parameters, body, Token, headers).ConfigureAwait(false)
+                            async cancellationToken => await gatewayService.SendHttpPutRequest(hostTarget, apiUri, parameters, body, Token, headers).ConfigureAwait(false)
                         ).ConfigureAwait(false);
 
             if (result == null)
@@ -645,7 +643,7 @@ namespace Dravodor.VarastoStore.Model
         )
         {
             var result = await gatewayResiliencePipeline.ExecuteAsync(
-                            async cancelationToken => await gatewayService.SendHttpDeleteRequest(hostTarget, apiUri, parameters, Token, headers).ConfigureAwait(false)
+                            async cancellationToken => await gatewayService.SendHttpDeleteRequest(hostTarget, apiUri, parameters, Token, headers).ConfigureAwait(false)
                         ).ConfigureAwait(false);
 
             if (result == null)
@@ -664,7 +662,7 @@ namespace Dravodor.VarastoStore.Model
         )
         {
             var result = await gatewayResiliencePipeline.ExecuteAsync(
-                            async cancelationToken => await gatewayService.GetProductDataUpdateProduct(apiUri, parameters, Token, headers).ConfigureAwait(false)
+                            async cancellationToken => await gatewayService.GetProductDataUpdateProduct(apiUri, parameters, Token, headers).ConfigureAwait(false)
                         ).ConfigureAwait(false);
 
             if (result == null)
@@ -683,7 +681,7 @@ namespace Dravodor.VarastoStore.Model
         )
         {
             var result = await gatewayResiliencePipeline.ExecuteAsync(
-                            async cancelationToken => await gatewayService.SendPostZipToCentral(apiUri, parameters, dto, Token, headers).ConfigureAwait(false)
+                            async cancellationToken => await gatewayService.SendPostZipToCentral(apiUri, parameters, dto, Token, headers).ConfigureAwait(false)
                         ).ConfigureAwait(false);
 
             if (result == null)
@@ -704,7 +702,7 @@ namespace Dravodor.VarastoStore.Model
             return int.TryParse(GetParameterFromToken(name), out var numberOfRecords) ? numberOfRecords : 20000;
         }
 
-        public bool SendWholeserviceData(WholesaleAndClientAppDataDTOList data)
+        public bool SendWholesaleData(WholesaleAndClientAppDataDTOList data)
         {
             if (!ValidateToken())
             {
