@@ -7,7 +7,7 @@ using System.Threading.Tasks;
 
 namespace Dravodor.VarastoStore.ExporterPlugins
 {
-	public class MonthlyExporterPlugin : ExporterPuginBase
+	public class MonthlyExporterPlugin : ExporterPluginBase
 	{
 		/// <summary>
 		/// Prices ("CE") keep their own start: an explicit date is used with its time of day, else

@@ -19,7 +19,7 @@ namespace Dravodor.VarastoStore.ExporterPlugins
     /// Base for exporter plugins. Derived classes decide the date range for each data type, and
     /// this class handles settings, file building, upload and cleanup.
     /// </summary>
-    public abstract class ExporterPuginBase : VarastoPluginAbstractV5
+    public abstract class ExporterPluginBase : VarastoPluginAbstractV5
     {
         private readonly ResiliencePipeline<List<DatabaseSettings>> getDatabaseSettingsPipeline;
         private readonly ResiliencePipeline deletePipeline;
@@ -38,7 +38,7 @@ namespace Dravodor.VarastoStore.ExporterPlugins
 
         protected virtual Dictionary<string, object> AdditionalParameters { get; } = new Dictionary<string, object>();
 
-        protected ExporterPuginBase()
+        protected ExporterPluginBase()
         {
             // Settings are read up to six times, with a 10 second pause between attempts. A null
             // result is retried like an exception, and the last failure reaches the caller.
