@@ -112,8 +112,7 @@ namespace Dravodor.VarastoStore.ExporterPlugins.Tasks
                             session.SessionLogPath = Path.Combine(logPath, $"winscp-{DateTime.Now:yyyyMMdd}.log");
                         }
 
-                        var fingerprint = GetFingerprint(session, sessionOptions);
-                        sessionOptions.SshHostKeyFingerprint = fingerprint;
+                        sessionOptions.SshHostKeyFingerprint = GetFingerprint(session, sessionOptions);
                         session.Open(sessionOptions);
 
                         TransferOptions transferOptions = new TransferOptions
@@ -158,8 +157,7 @@ namespace Dravodor.VarastoStore.ExporterPlugins.Tasks
             if (fingerprint != null) return fingerprint;
             try
             {
-                var fp = session.ScanFingerprint(sessionOptions, "SHA-256");
-                fingerprint = fp;
+                fingerprint = session.ScanFingerprint(sessionOptions, "SHA-256");
                 return fingerprint;
             }
             catch (Exception ex)
@@ -168,8 +166,7 @@ namespace Dravodor.VarastoStore.ExporterPlugins.Tasks
             }
             try
             {
-                var fp = session.ScanFingerprint(sessionOptions, "MD5");
-                fingerprint = fp;
+                fingerprint = session.ScanFingerprint(sessionOptions, "MD5");
                 return fingerprint;
             }
             catch (Exception ex)
