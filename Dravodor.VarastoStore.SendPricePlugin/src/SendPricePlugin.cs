@@ -259,9 +259,9 @@ namespace Dravodor.VarastoStore.SendPricePlugin
                         command.Parameters.AddWithValue("TS", timestamp);
                         command.Parameters.AddWithValue("LICZBA_REKORDOW", numberOfRecords);
 
-                        var timestampR = new SqlParameter("@R_TS", SqlDbType.BigInt);
-                        timestampR.Direction = ParameterDirection.Output;
-                        command.Parameters.Add(timestampR);
+                        var newTimestampParameter = new SqlParameter("@R_TS", SqlDbType.BigInt);
+                        newTimestampParameter.Direction = ParameterDirection.Output;
+                        command.Parameters.Add(newTimestampParameter);
 
                         // The output parameter @R_TS has a value only after the reader is closed,
                         // so it is read after Close.
@@ -296,7 +296,7 @@ namespace Dravodor.VarastoStore.SendPricePlugin
                         {
                             // An unreadable marker gives an empty list instead of an error, which
                             // the caller treats as the end of the data.
-                            var isParsed = timestampR.Value != null && long.TryParse(timestampR.Value.ToString(), out newTimestamp);
+                            var isParsed = newTimestampParameter.Value != null && long.TryParse(newTimestampParameter.Value.ToString(), out newTimestamp);
                             if (!isParsed)
                             {
                                 this.LogInfo($"({instanceName})Niepoprawny format zwroconego timestamp z procedury skladowanej");

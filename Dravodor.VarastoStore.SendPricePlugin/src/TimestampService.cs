@@ -46,7 +46,7 @@ namespace Dravodor.VarastoStore.SendPricePlugin
         /// </summary>
         public async Task<long> GetTimestamp(string timestampPath)
         {
-             var timestampTmp = -1L;
+             var timestamp = -1L;
             
             try
             {
@@ -58,27 +58,27 @@ namespace Dravodor.VarastoStore.SendPricePlugin
                     var fs = new FileStream(timestampPath, FileMode.Open, FileAccess.Read);
                     using (var streamReader = new StreamReader(fs, Encoding.UTF8))
                     {
-                        var timestampR = await streamReader.ReadToEndAsync().ConfigureAwait(false);
+                        var timestampText = await streamReader.ReadToEndAsync().ConfigureAwait(false);
 
                         // long.TryParse allows leading and trailing white space, so the line break
                         // written by SaveTimestamp still parses.
-                        if (!string.IsNullOrEmpty(timestampR) && long.TryParse(timestampR, out timestampTmp))
+                        if (!string.IsNullOrEmpty(timestampText) && long.TryParse(timestampText, out timestamp))
                         {
-                            return timestampTmp;
+                            return timestamp;
                         }
                     }
                 }
                 else
-                { timestampTmp = 0L;
+                { timestamp = 0L;
                     // The first run creates the folder (none for a bare file name) and a file
                     // holding 0, so the reading starts from the beginning.
                     var timestampFolder = Path.GetDirectoryName(timestampPath);
                     if (!string.IsNullOrEmpty(timestampFolder))
                         Directory.CreateDirectory(timestampFolder);
-                    await SaveTimestamp(timestampTmp, timestampPath).ConfigureAwait(false);
+                    await SaveTimestamp(timestamp, timestampPath).ConfigureAwait(false);
                 }
 
-                return timestampTmp;
+                return timestamp;
             }
             catch(Exception e)
             {
