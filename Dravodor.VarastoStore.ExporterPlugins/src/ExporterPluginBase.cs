@@ -188,7 +188,7 @@ namespace Dravodor.VarastoStore.ExporterPlugins
             var result = GetParameterValue<DateTime>(parameters, name);
             // The host returns DateTime.MinValue for an unset date, which is turned into null here
             // so the derived classes choose their own default.
-            return result == DateTime.MinValue ? null : (DateTime?)result;
+            return result == DateTime.MinValue ? null : result;
         }
 
         /// <summary>
