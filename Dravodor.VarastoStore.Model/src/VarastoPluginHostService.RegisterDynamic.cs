@@ -29,7 +29,7 @@ namespace Dravodor.VarastoStore.Model
             var pluginDir = Path.GetDirectoryName(location);
             // The interface library is expected beside the plugin's own assembly; with no such
             // file there is no version.
-            var interfaceFullPath = (string)Path.Combine(pluginDir, interfaceDllFileName);
+            var interfaceFullPath = Path.Combine(pluginDir, interfaceDllFileName);
             var interfaceAssemblyName = File.Exists(interfaceFullPath) ? AssemblyName.GetAssemblyName(interfaceFullPath) : null;
             // Stays null when the interface library carries no version.
             string interfaceVersion = null;
