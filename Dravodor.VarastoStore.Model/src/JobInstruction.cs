@@ -32,9 +32,8 @@ namespace Dravodor.VarastoStore.Model
 
             if (instruction.Type == InstructionType.QuartzJob)
             {
-                // A job is found by matching a
-                // trigger name against the instance-specific job name, so a job without a matching
-                // trigger is not handled.
+                // A job is found by matching a trigger name against the instance-specific job name,
+                // so a job without a matching trigger is not handled.
                 var triggerKeys = await sched.GetTriggerKeys(GroupMatcher<TriggerKey>.AnyGroup()).ConfigureAwait(false);
 
                 if (triggerKeys.FirstOrDefault(p => p.Name.Equals(VarastoJob.GetJobName(instruction.Command, this.manualJobService.InstanceName))) != null)
